@@ -1,0 +1,25 @@
+namespace DcmBurner.Runtime;
+
+/// <summary>
+/// Eine anzeigbare Laufzeit-Momentaufnahme des Empfängers und des Web-Dienstes.
+/// </summary>
+public sealed record RuntimeStatus(
+	bool ReceiverListening,
+	string ReceiverAe,
+	int ReceiverPort,
+	string ReceiverError,
+	bool WebRunning,
+	string WebUrl,
+	int Studies,
+	int OpenJobs,
+	Core.Licensing.LicenseResult License,
+	string PublisherName,
+	int? DemoMinutesLeft = null,
+	bool AutoMode = false,
+	int AutoPending = 0,
+	string? AutoMessage = null,
+	bool AutoMessageIsError = false,
+	string? DatabaseNotice = null,
+	string? PublisherNotice = null,
+	string? CertificateNotice = null,
+	bool Receiving = false);

@@ -1,4 +1,3 @@
-using DcmBurner.Core.Models;
 using Microsoft.Data.Sqlite;
 
 namespace DcmBurner.Data;

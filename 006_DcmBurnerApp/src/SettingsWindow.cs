@@ -1552,9 +1552,9 @@ internal sealed class SettingsWindow : Window
         var until = result.ValidUntil is { } date ? $" Valid until {date:dd/MM/yyyy}." : "";
         (string Text, SolidColorBrush Brush, string Detail) shown = result.Status switch
         {
-            LicenseStatus.Valid when result.Source == LicenseSource.File =>
+            LicenseStatus.Valid when result.Source == LicenseSource.FileOnComputer =>
                 ("Valid licence (file)", Brushes.ForestGreen, T("Licence file for {0}, bound to this computer.{1}", result.Customer, until)),
-            LicenseStatus.Valid when result.Source == LicenseSource.FileAndDongle =>
+            LicenseStatus.Valid when result.Source == LicenseSource.FileOnUsbKey =>
                 ("Valid licence (file + USB key)", Brushes.ForestGreen, T("Licence file for {0}, bound to the USB key {1}.{2}", result.Customer, result.Serial, until)),
             LicenseStatus.Valid =>
                 ("Valid license", Brushes.ForestGreen, T("Key {0}, registered {1}.", result.Serial, FormatDate(result.RegistrationDate))),
@@ -1584,8 +1584,8 @@ internal sealed class SettingsWindow : Window
             _licenseType.Text = result.Status == LicenseStatus.Valid
                 ? result.Source switch
                 {
-                    LicenseSource.FileAndDongle => "Licensed by: way 1, the USB key, with a licence file for its serial number.",
-                    LicenseSource.File => "Licensed by: way 2, the licence file for this computer.",
+                    LicenseSource.FileOnUsbKey => "Licensed by: way 1, the USB key, with a licence file for its serial number.",
+                    LicenseSource.FileOnComputer => "Licensed by: way 2, the licence file for this computer.",
                     _ => "Licensed by: way 1, the USB key with the activation list."
                 }
                 : "Not licensed: the program runs as a demonstration.";

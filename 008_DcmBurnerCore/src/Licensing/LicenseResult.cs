@@ -1,8 +1,6 @@
 namespace DcmBurner.Core.Licensing;
 
-public enum LicenseSource { None, Dongle, File, HardwareId }
-
-public sealed record LicenseResult(LicenseStatus Status, string? Serial, int RegistrationDate)
+public sealed record LicenseResult(LicenseStatus Status, string? Serial = null, int RegistrationDate = 0)
 {
     /// <summary>
     /// Every status other than Valid runs in demo mode.

@@ -1,3 +1,4 @@
+using DcmBurner.Core.Media;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -213,7 +214,7 @@ public sealed class RimageBridgeClient
                 w.WriteNumber("MediaCount", r.MediaCount);
             }
             // Any media value other than Cd is written as DVDR.
-            w.WriteString("MediaType", r.Media == RimageMediaType.Cd ? "CDR" : "DVDR");
+            w.WriteString("MediaType", r.Media == MediaType.CD ? "CDR" : "DVDR");
             w.WriteNumber("Copies", r.Copies);
             w.WriteString("VolumeName", r.VolumeName);
             w.WriteString("LabelTemplate", r.LabelTemplate);

@@ -339,6 +339,14 @@ public sealed class DcmStore
         if (!string.IsNullOrWhiteSpace(c.ReceivedFrom)) { where.Add("s.received_at >= $rf"); p.Add(("$rf", c.ReceivedFrom.Trim())); }
         if (!string.IsNullOrWhiteSpace(c.ReceivedTo))   { where.Add("s.received_at <= $rt"); p.Add(("$rt", c.ReceivedTo.Trim())); }
         if (c.Burned is { } b) { where.Add("s.burned = $bu"); p.Add(("$bu", b ? 1 : 0)); }
+        if (c.IncludeUids.Count > 0)
+        {
+            string[] names = [.. c.IncludeUids.Select((_, i) => "$iu" + i)];
+            where.Add($"s.study_uid IN ({string.Join(",", names)})");
+            p.AddRange(c.IncludeUids.Select((u, i) => (names[i], (object?)u)));
+        }
+        if (c.Queries.Any(q => q.Mode == QueryMode.Pending))
+            where.Add("s.study_uid IN (SELECT x.study_uid FROM burn_session_studies x JOIN burn_sessions b ON b.session_id = x.session_id WHERE b.finished = 0)");
 
         string whereSql = where.Count == 0 ? "" : "WHERE " + string.Join(" AND ", where);
         // Only these whitelisted columns are pasted into ORDER BY; any other sort name falls back

@@ -44,4 +44,20 @@ public sealed class StudyCriteria
     public int Take { get; init; } = 100;
 
     public int Skip { get; init; }
+
+    /// <summary>
+    /// When not empty, only these studies.
+    /// </summary>
+    public IReadOnlySet<string> IncludeUids { get; init; } = new HashSet<string>();
+
+    public IReadOnlyList<Query> Queries { get; init; } = [];
+}
+
+/// <summary>A canned filter of the study list.</summary>
+public sealed record Query(QueryMode Mode);
+
+public enum QueryMode
+{
+    /// <summary>Studies of a job not finished yet.</summary>
+    Pending
 }

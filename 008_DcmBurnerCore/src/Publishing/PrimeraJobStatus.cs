@@ -1,0 +1,44 @@
+using DcmBurner.Core.Config;
+
+namespace DcmBurner.Core.Publishing;
+
+/// <summary>
+/// How a Primera job stands, from the <c>&lt;id&gt;.PJL</c> file the Primera's job server keeps next to
+/// the job's order:
+/// <code>
+/// [JobStatus]
+/// JobState=1          2 once the batch of the job is over
+/// State=5             10 once the job is over
+/// BadDiscs=0          discs the robot rejected
+/// Reasons=            why, in the publisher's words
+/// Activity=Recording  what it is doing now
+/// </code>
+/// </summary>
+public sealed record PrimeraJobStatus(int JobState, int State, int BadDiscs, string Reasons, string Activity)
+{
+    /// <summary>The job's status, or null when it has no readable .PJL (yet).</summary>
+    public static PrimeraJobStatus? Read(string jobFolder, string sessionId)
+    {
+        var path = Path.Combine(jobFolder, sessionId + ".PJL");
+        if (jobFolder.Length == 0 || !File.Exists(path))
+            return null;
+
+        IniFile ini;
+        try
+        {
+            ini = IniFile.Load(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // The job server may be rewriting the file; the next pass reads it.
+            return null;
+        }
+
+        return new PrimeraJobStatus(
+            ini.GetInt("JobStatus", "JobState", 0),
+            ini.GetInt("JobStatus", "State", 0),
+            Math.Max(0, ini.GetInt("JobStatus", "BadDiscs", 0)),
+            ini.Get("JobStatus", "Reasons").Trim(),
+            ini.Get("JobStatus", "Activity").Trim());
+    }
+}

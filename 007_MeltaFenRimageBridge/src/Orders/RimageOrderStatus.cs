@@ -1,7 +1,5 @@
 namespace MeltaFen.RimageBridge.Orders
 {
-    public enum RimageOrderKind { Image, Production }
-
     /// <summary>
     /// Parsed unsolicited order status message. The two kinds use
     /// DIFFERENT attribute names for the same concept:

@@ -40,7 +40,7 @@ namespace MeltaFen.RimageBridge.SessionData
                 case "MultiPatient":
                     {
                         MultiPatientLabelResult label = MultiPatientLabelFieldsBuilder.Build(
-                            request.SessionDatabasePath, request.MediaNumber, institutionOverride: null);
+                            request.SessionDatabasePath, request.MediaNumber, institutionNameOverride: null);
                         // A declared SourceJobId that differs from the session aborts, since the
                         // labels would describe another job.
                         ReconcileSourceJobId(request, label.Composition.JobId);

@@ -15,6 +15,6 @@ namespace MeltaFen.RimageBridge.SessionData
         public int MediaNumber { get; set; }
         public int DiscCount { get; set; }
         public List<(string, string)> Patients { get; } = new List<(string, string)>();
-        public List<(string, string)> Studies { get; } = new List<(string, string)>();
+        public List<(string StudyInstanceUID, string Modality)> Studies { get; } = new List<(string StudyInstanceUID, string Modality)>();
     }
 }

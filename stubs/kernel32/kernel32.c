@@ -1,0 +1,49 @@
+/* Stand-in for the Windows kernel32 library: the few kernel32 calls the programs make, for
+   machines that have no Windows. build.sh builds it to libkernel32.so. Errors are reported
+   through errno, which the runtimes read as the last Win32 error. */
+#include <errno.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <sys/stat.h>
+#include <unistd.h>
+
+/* UTF-16 (as the runtimes pass Unicode strings) to a new UTF-8 string. */
+static char *utf8(const uint16_t *s)
+{
+    size_t n = 0;
+    while (s[n]) n++;
+    char *out = malloc(n * 3 + 1), *p = out;
+    for (size_t i = 0; i < n; i++) {
+        uint32_t c = s[i];
+        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
+        if (c < 0x80) *p++ = (char)c;
+        else if (c < 0x800) { *p++ = (char)(0xC0 | c >> 6); *p++ = (char)(0x80 | (c & 0x3F)); }
+        else if (c < 0x10000) { *p++ = (char)(0xE0 | c >> 12); *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F)); }
+        else { *p++ = (char)(0xF0 | c >> 18); *p++ = (char)(0x80 | (c >> 12 & 0x3F)); *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F)); }
+    }
+    *p = 0;
+    return out;
+}
+
+/* The libraries "loaded" here are stand-ins whose work is done by managed code: a load
+   succeeds for a readable file and gives a handle to its path. 2 = ERROR_FILE_NOT_FOUND,
+   193 = ERROR_BAD_EXE_FORMAT. */
+void *LoadLibraryExW(const uint16_t *file, void *reserved, uint32_t flags)
+{
+    (void)reserved; (void)flags;
+    char *path = utf8(file);
+    struct stat st;
+    if (stat(path, &st) != 0 || access(path, R_OK) != 0) { free(path); errno = 2; return NULL; }
+    if (!S_ISREG(st.st_mode)) { free(path); errno = 193; return NULL; }
+    return path;
+}
+
+static uint32_t error_mode;
+
+uint32_t SetErrorMode(uint32_t mode)
+{
+    uint32_t old = error_mode;
+    error_mode = mode;
+    return old;
+}

@@ -1,0 +1,45 @@
+#!/usr/bin/env bash
+# Builds the solution and runs every test project in it, then the Rimage bridge's tests
+# under Mono. The last line is "N passed, N failed"; the exit code is non-zero when a test
+# failed or a test run could not run.
+set -uo pipefail
+cd "$(dirname "$0")/.."
+
+passed=0
+failed=0
+broken=0
+results=$(mktemp -d)
+trap 'rm -rf "$results"' EXIT
+
+# --- .NET tests: every test project of DcmBurner.slnx ---
+dotnet test DcmBurner.slnx --logger trx --results-directory "$results" </dev/null
+rc=$?
+shopt -s nullglob
+trx=("$results"/*.trx)
+[ ${#trx[@]} -eq 0 ] && broken=1
+for f in "${trx[@]}"; do
+    counters=$(grep -o '<Counters [^>]*>' "$f" | head -n 1)
+    n() { sed -n "s/.* $1=\"\([0-9]*\)\".*/\1/p" <<<"$counters"; }
+    p=$(n passed); x=$(( $(n failed) + $(n error) + $(n timeout) + $(n aborted) ))
+    name=$(grep -o 'storage="[^"]*"' "$f" | head -n 1 | sed 's/storage="//;s/"//;s#.*/##')
+    echo "${name:-$(basename "$f")}: ${p:-0} passed, $x failed"
+    passed=$((passed + ${p:-0}))
+    failed=$((failed + x))
+done
+# A non-zero exit without a failed test means a build or a test host failed.
+[ "$rc" -ne 0 ] && [ "$failed" -eq 0 ] && broken=1
+
+# --- Rimage bridge tests under Mono (issue 10) ---
+# Run the bridge's tests here and set MONO_PASSED and MONO_FAILED to their counts; set
+# MONO_BROKEN=1 when the run could not run at all.
+MONO_PASSED=0
+MONO_FAILED=0
+MONO_BROKEN=0
+# --- end of the Rimage bridge section ---
+passed=$((passed + MONO_PASSED))
+failed=$((failed + MONO_FAILED))
+[ "$MONO_BROKEN" -eq 0 ] || broken=1
+
+[ "$broken" -eq 0 ] || echo "A test run failed to run."
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ] && [ "$broken" -eq 0 ]

@@ -106,6 +106,8 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     public static readonly DicomTag OperatorsName = T(0x0008, 0x1070, DicomVR.PN);
     public static readonly DicomTag AdmittingDiagnosesDescription = T(0x0008, 0x1080, DicomVR.LO);
     public static readonly DicomTag ManufacturerModelName = T(0x0008, 0x1090, DicomVR.LO);
+    public static readonly DicomTag ReferencedSeriesSequence = T(0x0008, 0x1115, DicomVR.SQ);
+    public static readonly DicomTag ReferencedImageSequence = T(0x0008, 0x1140, DicomVR.SQ);
     public static readonly DicomTag ReferencedSOPClassUID = T(0x0008, 0x1150, DicomVR.UI);
     public static readonly DicomTag ReferencedSOPInstanceUID = T(0x0008, 0x1155, DicomVR.UI);
     public static readonly DicomTag ReferencedSOPSequence = T(0x0008, 0x1199, DicomVR.SQ);

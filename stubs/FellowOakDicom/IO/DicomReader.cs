@@ -80,6 +80,14 @@ internal sealed class DicomReader
         }
     }
 
+    /// <summary>An unknown tag in Implicit VR whose value begins with an item tag is a sequence.</summary>
+    private bool StartsWithItem()
+    {
+        var item = ReadUInt32();
+        _s.Position -= 4;
+        return item == 0xE000FFFE;
+    }
+
     private ushort PeekGroup()
     {
         var group = ReadUInt16();
@@ -146,7 +154,7 @@ internal sealed class DicomReader
         }
         if (length > end - Pos)
             throw new DicomDataException($"{tag} length {length} runs past the end of the data.");
-        if (vr == DicomVR.SQ)
+        if (vr == DicomVR.SQ || !explicitVR && vr == DicomVR.UN && length >= 8 && StartsWithItem())
         {
             ds.Set(ReadSequence(tag, Pos + length, false, explicitVR, encoding));
             return true;

@@ -5,7 +5,8 @@ using System.Text;
 namespace FellowOakDicom.IO.Writer;
 
 /// <summary>Writes Part-10 files and little endian dataset bodies. Sequences and items are
-/// written with undefined length, values padded to even length.</summary>
+/// written with defined length, encapsulated pixel data with undefined length, values padded
+/// to even length.</summary>
 internal static class DicomWriter
 {
     private const uint Undefined = 0xFFFFFFFF;
@@ -35,16 +36,17 @@ internal static class DicomWriter
         WriteDataset(w, dataset, syntax.IsExplicitVR, DicomEncoding.Default, null);
     }
 
+    /// <summary><paramref name="origin"/>: the offset in the file of the stream's position 0.</summary>
     private static void WriteDataset(BinaryWriter w, DicomDataset ds, bool explicitVR, Encoding encoding,
-        Action<DicomDataset, long>? onItem)
+        Action<DicomDataset, long>? onItem, long origin = 0)
     {
         if (ds.TryGetString(DicomTag.SpecificCharacterSet, out var cs)) encoding = DicomEncoding.For(cs);
         // Group lengths (retired outside group 0002) are left out: they would go stale.
-        WriteItems(w, ds.Where(i => i.Tag.Element != 0), explicitVR, encoding, onItem);
+        WriteItems(w, ds.Where(i => i.Tag.Element != 0), explicitVR, encoding, onItem, origin);
     }
 
     private static void WriteItems(BinaryWriter w, IEnumerable<DicomItem> items, bool explicitVR, Encoding encoding,
-        Action<DicomDataset, long>? onItem)
+        Action<DicomDataset, long>? onItem, long origin = 0)
     {
         foreach (var item in items)
         {
@@ -61,16 +63,24 @@ internal static class DicomWriter
                     if (odd) w.Write(vr.PadByte);
                     break;
                 case DicomSequence s:
-                    WriteHeader(w, s.Tag, DicomVR.SQ, Undefined, explicitVR);
-                    foreach (var child in s.Items)
+                    // Sequences and items get defined lengths: each is written aside first.
+                    w.Flush();
+                    var contentOrigin = origin + w.BaseStream.Position + (explicitVR ? 12 : 8);
+                    using (var content = new MemoryStream())
                     {
+                        var cw = new BinaryWriter(content);
+                        foreach (var child in s.Items)
+                        {
+                            onItem?.Invoke(child, contentOrigin + content.Position);
+                            using var body = new MemoryStream();
+                            WriteDataset(new BinaryWriter(body), child, explicitVR, encoding, onItem, contentOrigin + content.Position + 8);
+                            WriteTag(cw, DicomTag.Item, (uint)body.Length);
+                            body.WriteTo(content);
+                        }
+                        WriteHeader(w, s.Tag, DicomVR.SQ, (uint)content.Length, explicitVR);
                         w.Flush();
-                        onItem?.Invoke(child, w.BaseStream.Position);
-                        WriteTag(w, DicomTag.Item, Undefined);
-                        WriteDataset(w, child, explicitVR, encoding, onItem);
-                        WriteTag(w, DicomTag.ItemDelimitationItem, 0);
+                        content.WriteTo(w.BaseStream);
                     }
-                    WriteTag(w, DicomTag.SequenceDelimitationItem, 0);
                     break;
                 case DicomFragmentSequence f:
                     WriteHeader(w, f.Tag, f.VR, Undefined, explicitVR);

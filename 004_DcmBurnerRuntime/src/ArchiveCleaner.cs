@@ -56,14 +56,14 @@ public sealed class ArchiveCleaner
     public int RemoveOlderThan(int days, DateTime now)
     {
         var open = _store.GetStudiesInOpenSessions();
-        // LastSeenAt is compared as text, so both sides must use the sortable "yyyy-MM-dd
+        // ReceivedAt is compared as text, so both sides must use the sortable "yyyy-MM-dd
         // HH:mm:ss" form. "9999" sorts after any such timestamp, so zero or a negative day count
         // selects every study outside open sessions.
         var limit = days <= 0
             ? "9999"
             : now.AddDays(-days).ToString("yyyy-MM-dd HH:mm:ss");
         var stale = _store.GetStudyInventory()
-            .Where(s => string.CompareOrdinal(s.LastSeenAt, limit) < 0 && !open.Contains(s.StudyUid))
+            .Where(s => string.CompareOrdinal(s.ReceivedAt, limit) < 0 && !open.Contains(s.StudyUid))
             .Select(s => s.StudyUid)
             .ToList();
         var removed = RemoveStudies(stale);
@@ -82,7 +82,7 @@ public sealed class ArchiveCleaner
         var removed = 0;
         // A session counts only when finished, completed and given a real medium; a session whose
         // CreatedAt does not parse is skipped, not removed.
-        foreach (var session in _store.GetSessions(onlyFinished: false)
+        foreach (var session in _store.GetSessions(openOnly: false)
             .Where(x => x.Finished && x.Status == "Completed" && x.Media != "---"))
         {
             if (!DateTime.TryParse(session.CreatedAt, out var created))
@@ -165,9 +165,9 @@ public sealed class ArchiveCleaner
         string? orderFolder = null)
     {
         var deleted = 0;
-        // Only finished sessions waiting for the publisher are considered; each is handled on its
+        // Only open sessions waiting for the publisher are considered; each is handled on its
         // own so one failure leaves the rest running.
-        foreach (var job in _store.GetSessions(onlyFinished: true)
+        foreach (var job in _store.GetSessions(openOnly: true)
             .Where(j => j.Status == "Wait"))
         {
             try

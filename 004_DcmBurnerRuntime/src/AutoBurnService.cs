@@ -186,10 +186,10 @@ public sealed class AutoBurnService : IDisposable
             {
                 StudyUids = studies,
                 Copies = settings.Copies,
-                Mode = PatientMode.KeepPatient
+                Mode = PatientMode.SeparatePerPatient
             };
             // Preparing the discs runs on the thread pool so the tick does not block on that work.
-            var discs = await Task.Run(() => coordinator.Prepare(request, null, ct), ct);
+            var discs = await Task.Run(() => coordinator.Prepare(request, progress: null, ct), ct);
             var labels = string.Join(", ", discs.Select(d => d.Plan.Label));
             return new AutoBurnOutcome(burst.PatientId, profileName, studies, true, false,
                 Translator.T("Auto burn: patient {0}, {1}, {2} sent to the publisher ({3}).",

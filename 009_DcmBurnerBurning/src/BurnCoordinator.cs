@@ -129,8 +129,8 @@ public sealed partial class BurnCoordinator
 
         // The DICOMDIR is generated, so it is estimated per image rather than measured, and it is taken
         // out of the disc's capacity rather than left to surprise the fit afterwards.
-        return _settings.SpanOptions(_writer, nonImageBytes: nonImage, dicomDirOverheadSeconds: 0,
-                                     dicomDirBytesPerImage: _profile.AddDicomDir ? DicomDirBytesPerImage : 0);
+        return _settings.SpanOptions(_writer, perDiscOverheadBytes: nonImage, fileOverheadFactor: 0,
+                                     perFileOverheadBytes: _profile.AddDicomDir ? DicomDirBytesPerImage : 0);
     }
 
     /// <summary>What a selection would occupy, without preparing or writing anything.</summary>
@@ -171,7 +171,7 @@ public sealed partial class BurnCoordinator
             long capacity = options.Capacities.For(media);
             if (!_writer.SupportedMedia.Contains(media))
             {
-                fits.Add(new MediumFit(media, capacity, Supported: false, IsOneDisc: false, DiscCount: 0));
+                fits.Add(new MediumFit(media, capacity, Supported: false, FitsOnOne: false, DiscsNeeded: 0));
                 continue;
             }
 
@@ -181,8 +181,8 @@ public sealed partial class BurnCoordinator
                 images.Select(i => new SpanItem(i.SopUid, i.FileSize)), options.ForSingleMedium(media));
             fits.Add(new MediumFit(media, capacity,
                                    Supported: true,
-                                   IsOneDisc: single.IsValid && single.Discs.Count == 1,
-                                   DiscCount: single.IsValid ? single.Discs.Count : 0));
+                                   FitsOnOne: single.IsValid && single.Discs.Count == 1,
+                                   DiscsNeeded: single.IsValid ? single.Discs.Count : 0));
         }
 
         var discs = new List<DiscSummary>();
@@ -520,9 +520,9 @@ public sealed partial class BurnCoordinator
             Verify = _settings.Verify,
             Publisher = _settings.PublisherName,
             OutputStacker = _settings.OutputStacker,
-            BinId = _writer.Kind == PublisherKind.PrimeraPro && !_settings.UseStandardPublisherSettings
-                ? (disc.Media == MediaType.Cd ? _settings.PickCdFrom : _settings.PickDvdFrom) : null,
-            BurnSpeed = disc.Media == MediaType.Cd ? _settings.BurnSpeedCd : _settings.BurnSpeedDvd,
+            BinId = _writer.Kind == PublisherKind.Primera && !_settings.UseStandardPublisherSettings
+                ? (disc.Media == MediaType.CD ? _settings.PickCdFrom : _settings.PickDvdFrom) : null,
+            BurnSpeed = disc.Media == MediaType.CD ? _settings.BurnSpeedCd : _settings.BurnSpeedDvd,
             LabelTemplate = printedLabel.Length > 0 && _writer.Kind == PublisherKind.Rimage ? printedLabel : "",
             LabelMode = single ? RimageLabelMode.SinglePatient : RimageLabelMode.MultiPatient,
 
@@ -748,7 +748,7 @@ public sealed partial class BurnCoordinator
         return candidate;
     }
 
-    private string VolumeLabel() => _writer.Kind == PublisherKind.PatientMaster
+    private string VolumeLabel() => _writer.Kind == PublisherKind.Epson
         ? _settings.VolumeLabelName
         : ApplicationName;
 
@@ -881,7 +881,7 @@ public sealed partial class BurnCoordinator
         {
             JobId = bridge.RetryJobId(sessionId),
             MediaFolder = Str("MediaFolder"),
-            Media = Str("MediaType") == "DVDR" ? MediaType.Dvd : MediaType.Cd,
+            Media = Str("MediaType") == "DVDR" ? MediaType.DVD : MediaType.CD,
             Copies = Math.Max(1, Num("Copies")),
             VolumeName = Str("VolumeName"),
             LabelTemplate = Str("LabelTemplate"),
@@ -901,7 +901,7 @@ public sealed partial class BurnCoordinator
         var removed = new List<string>();
         var bridge = RimageClient();
 
-        foreach (BurnSessionRow session in _store.GetSessions(includeFinished: true))
+        foreach (BurnSessionRow session in _store.GetSessions(openOnly: false))
         {
             string jobId = bridge.CurrentJobId(session.SessionId);
             if (jobId.Length == 0)
@@ -925,7 +925,7 @@ public sealed partial class BurnCoordinator
             }
 
             string status = job.ToBurnStatus();
-            string message = job.Kind is RimageJobState.Busy or RimageJobState.Failed
+            string message = job.Kind is RimageJobState.Cancelled or RimageJobState.Failed
                 ? (job.ErrorMessage.Length > 0 ? job.ErrorMessage : job.Message) + (job.ErrorCode.Length > 0 ? " (" + job.ErrorCode + ")" : "")
                 : job.IsTerminal ? "" : job.Attention;
 
@@ -999,7 +999,7 @@ public sealed partial class BurnCoordinator
         if (jobFolder.Length == 0)
             return removed;
 
-        foreach (BurnSessionRow session in _store.GetSessions(includeFinished: true))
+        foreach (BurnSessionRow session in _store.GetSessions(openOnly: false))
         {
             string? detected = DetectStatus(jobFolder, session.SessionId, _writer.StatusFiles);
             string? message = null;
@@ -1030,7 +1030,7 @@ public sealed partial class BurnCoordinator
 
             if (detected != null)
             {
-                if (_writer.Kind == PublisherKind.PrimeraPro)
+                if (_writer.Kind == PublisherKind.Primera)
                 {
                     PrimeraJobStatus? job = PrimeraJobStatus.Read(jobFolder, session.SessionId);
 
@@ -1183,7 +1183,7 @@ public sealed partial class BurnCoordinator
     {
         // Only jobs that are not finished are looked up, so a finished job's id comes back as
         // Unknown.
-        BurnSessionRow? session = _store.GetSessions(includeFinished: false)
+        BurnSessionRow? session = _store.GetSessions(openOnly: true)
             .FirstOrDefault(s => s.SessionId == sessionId);
         if (session == null)
             return new RemoveJobResult(RemoveJobOutcome.Unknown);

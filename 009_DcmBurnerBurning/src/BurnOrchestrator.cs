@@ -1,9 +1,5 @@
 using System.Text.Json;
 using DcmBurner.Core;
-using DcmBurner.Core.Cd;
-using DcmBurner.Core.Dicom;
-using DcmBurner.Core.Dicomdir;
-using DcmBurner.Core.Jpeg;
 using DcmBurner.Core.Span;
 
 namespace DcmBurner.Burning;

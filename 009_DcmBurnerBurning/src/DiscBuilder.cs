@@ -230,7 +230,7 @@ public sealed class DiscBuilder(AppPaths paths)
                         $"STUDY{study}",
                         $"SERIES{series}",
                         $"IM{counter}");
-                    var target = Path.Combine(data, relative) + (o.AddDcmExtension ? ".DCM" : "");
+                    var target = Path.Combine(data, relative.Replace('\\', Path.DirectorySeparatorChar)) + (o.AddDcmExtension ? ".DCM" : "");
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
 
                     var source = Path.Combine(paths.ImagesFolder, img.RelativeFile);

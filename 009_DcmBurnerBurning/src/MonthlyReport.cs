@@ -1,4 +1,5 @@
 using DcmBurner.Core.Storage;
+using DcmBurner.Data;
 
 namespace DcmBurner.Burning;
 
@@ -14,6 +15,16 @@ public static class MonthlyReport
         "SessionNumber", "Copy", "Media", "ImageCount", "DiscSize", "TimeStamp", "Status",
         "PatientID", "PatientName", "BirthDay", "Gender", "Description", "Modality", "StudyDate", "StudyTime", "AE-Title",
     };
+
+    /// <summary>Appends a burned disc's lines, one per patient and study, to the month's file.</summary>
+    public static string Append(AppPaths paths, DcmStore store, string sessionId, DateTime when)
+    {
+        var file = FileFor(paths, when);
+        Directory.CreateDirectory(paths.ReportFolder);
+        foreach (var row in store.GetReportRows(sessionId))
+            AppendFor(paths, Path.GetFileName(file), row);
+        return file;
+    }
 
     public static string FileFor(AppPaths paths, DateTime when) => Path.Combine(paths.ReportFolder, when.ToString("yyyy_MM") + ".csv");
 

@@ -47,3 +47,39 @@ uint32_t SetErrorMode(uint32_t mode)
     error_mode = mode;
     return old;
 }
+
+/* MoveFileEx: a rename that replaces the target only with MOVEFILE_REPLACE_EXISTING (1); with
+   MOVEFILE_WRITE_THROUGH (8) the file and its folder are synced before it returns. A failure
+   leaves the errno of the rename (EEXIST for a target that is there), which .NET reads as the
+   last error here. */
+#include <fcntl.h>
+#include <libgen.h>
+#include <stdio.h>
+#include <string.h>
+
+static void sync_path(const char *path, int folder)
+{
+    char *copy = strdup(path);
+    int fd = open(folder ? dirname(copy) : copy, O_RDONLY);
+    if (fd >= 0) { fsync(fd); close(fd); }
+    free(copy);
+}
+
+int MoveFileExW(const uint16_t *existing, const uint16_t *target, uint32_t flags)
+{
+    char *from = utf8(existing), *to = utf8(target);
+    struct stat st;
+    int ok;
+    if (!(flags & 1) && lstat(to, &st) == 0) { errno = EEXIST; ok = 0; }
+    else ok = rename(from, to) == 0;
+    if (ok && (flags & 8)) { sync_path(to, 0); sync_path(to, 1); }
+    int saved = errno;
+    free(from); free(to);
+    errno = saved;
+    return ok;
+}
+
+int MoveFileEx(const uint16_t *existing, const uint16_t *target, uint32_t flags)
+{
+    return MoveFileExW(existing, target, flags);
+}

@@ -12,14 +12,14 @@ results=$(mktemp -d)
 trap 'rm -rf "$results"' EXIT
 
 # --- .NET tests: every test project of DcmBurner.slnx ---
-dotnet test DcmBurner.slnx --logger trx --results-directory "$results" </dev/null
-rc=$?
+dotnet test DcmBurner.slnx --logger trx --results-directory "$results" </dev/null 2>&1 | tee "$results/console.txt"
+rc=${PIPESTATUS[0]}
 shopt -s nullglob
 trx=("$results"/*.trx)
 [ ${#trx[@]} -eq 0 ] && broken=1
 for f in "${trx[@]}"; do
     counters=$(grep -o '<Counters [^>]*>' "$f" | head -n 1)
-    n() { sed -n "s/.* $1=\"\([0-9]*\)\".*/\1/p" <<<"$counters"; }
+    n() { local v; v=$(sed -n "s/.* $1=\"\([0-9]*\)\".*/\1/p" <<<"$counters"); echo "${v:-0}"; }
     p=$(n passed); x=$(( $(n failed) + $(n error) + $(n timeout) + $(n aborted) ))
     name=$(grep -o 'storage="[^"]*"' "$f" | head -n 1 | sed 's/storage="//;s/"//;s#.*/##')
     echo "${name:-$(basename "$f")}: ${p:-0} passed, $x failed"
@@ -28,6 +28,8 @@ for f in "${trx[@]}"; do
 done
 # A non-zero exit without a failed test means a build or a test host failed.
 [ "$rc" -ne 0 ] && [ "$failed" -eq 0 ] && broken=1
+# Every test assembly that ran must have left its results.
+[ "$(grep -c '^Test run for ' "$results/console.txt")" -eq ${#trx[@]} ] || broken=1
 
 # --- Rimage bridge tests under Mono (issue 10) ---
 # Run the bridge's tests here and set MONO_PASSED and MONO_FAILED to their counts; set

@@ -1,6 +1,7 @@
 // Stands in for the fo-dicom library (namespace FellowOakDicom), which no registry serves here:
 // written from its callers and the DICOM standard (PS3.10 section 7, the DICOM file format).
 using FellowOakDicom.IO;
+using FellowOakDicom.IO.Buffer;
 using FellowOakDicom.IO.Writer;
 
 namespace FellowOakDicom;
@@ -16,10 +17,11 @@ public enum FileReadOption
 /// <summary>A DICOM Part-10 file: preamble, meta information and dataset.</summary>
 public sealed class DicomFile
 {
-    private DicomFile(DicomFileMetaInformation meta, DicomDataset dataset)
+    private DicomFile(DicomFileMetaInformation meta, DicomDataset dataset, IFileReference? file = null)
     {
         FileMetaInfo = meta;
         Dataset = dataset;
+        File = file;
     }
 
     /// <summary>A new file of the dataset; the meta information is made from it.</summary>
@@ -27,6 +29,8 @@ public sealed class DicomFile
 
     public DicomFileMetaInformation FileMetaInfo { get; }
     public DicomDataset Dataset { get; }
+    /// <summary>The file it was opened from; null for a new one.</summary>
+    public IFileReference? File { get; }
 
     public static DicomFile Open(string path) => Open(path, FileReadOption.ReadAll);
 
@@ -37,7 +41,7 @@ public sealed class DicomFile
         var (meta, syntax) = reader.ReadPreambleAndMeta(path);
         var dataset = new DicomDataset(syntax);
         reader.ReadBody(dataset, syntax);
-        return new DicomFile(new DicomFileMetaInformation(meta), dataset);
+        return new DicomFile(new DicomFileMetaInformation(meta), dataset, new FileReference(Path.GetFullPath(path)));
     }
 
     public static Task<DicomFile> OpenAsync(string path, FileReadOption option) =>
@@ -47,8 +51,23 @@ public sealed class DicomFile
     public void Save(string path)
     {
         var syntax = FileMetaInfo.TransferSyntax;
+        // Values still left in the file are read first, as the file may be the one overwritten.
+        LoadLazy(Dataset);
         using var fs = new FileStream(path, FileMode.Create, FileAccess.Write);
         DicomWriter.WriteFile(fs, FileMetaInfo, Dataset, syntax);
+    }
+
+    private static void LoadLazy(DicomDataset dataset)
+    {
+        foreach (var item in dataset)
+        {
+            switch (item)
+            {
+                case DicomElement { Buffer: FileByteBuffer lazy }: _ = lazy.Data; break;
+                case DicomFragmentSequence f: foreach (var b in f.Fragments) _ = b.Data; break;
+                case DicomSequence s: foreach (var d in s.Items) LoadLazy(d); break;
+            }
+        }
     }
 
     internal static DicomFile Create(DicomFileMetaInformation meta, DicomDataset dataset) => new(meta, dataset);

@@ -18,8 +18,8 @@ internal interface ISettingsHost
     Task ApplyReceiverSettingsAsync();
 
     /// <summary>
-    /// Netzwerk-Adresse der laufenden Web-Oberfläche.
-    /// <c>null</c> = nicht von hier zuständig. <c>""</c> = soll aus sein.
+    /// Startet die Web-Oberfläche mit den gespeicherten Einstellungen neu.
+    /// <c>null</c> = läuft, sonst der Grund, warum nicht.
     /// </summary>
     Task<string?> ApplyWebSettingsAsync();
 
@@ -32,16 +32,17 @@ internal interface ISettingsHost
     string LocalLoginToken { get; }
 
     /// <summary>
-    /// Returns a string for the caller to show; the flag controls whether source files are deleted
-    /// after import.
+    /// Returns null when the import has started, otherwise the reason for the caller to show; the
+    /// flag controls whether source files are deleted after import.
     /// </summary>
-    string StartImport(string folder, bool recursive, bool deleteAfterwards);
+    string? StartImport(string folder, bool recursive, bool deleteAfterwards);
     /// <summary>
     /// Archivgröße in Aufnahmen.
     /// </summary>
     int ArchiveStudies { get; }
     /// <summary>
-    /// Null signals that the archive could not be cleared; otherwise the count returned.
+    /// The count of studies removed; -1 when not everything could be removed, null when the
+    /// archive is not kept by this program.
     /// </summary>
     int? ClearArchive();
 }

@@ -18,7 +18,6 @@ using DcmBurner.Core.Licensing;
 using DcmBurner.Core.Localization;
 using DcmBurner.Core.Publishing;
 using DcmBurner.Core.Security;
-using DcmBurner.Core.Service;
 using DcmBurner.Runtime;
 using DcmBurner.Web;
 using Microsoft.Web.WebView2.Core;
@@ -902,14 +901,14 @@ internal sealed class MainWindow : Window
 
     private static string Describe(LicenseStatus s) => s switch
     {
-        LicenseStatus.NoKey => Translator.T("no USB key"),
-        LicenseStatus.UpgradeNeeded => Translator.T("upgrade needed"),
+        LicenseStatus.NoDongle => Translator.T("no USB key"),
+        LicenseStatus.UpgradeRequired => Translator.T("upgrade needed"),
         LicenseStatus.NotActivated => Translator.T("not activated"),
         LicenseStatus.ActivationExpired => Translator.T("activation too old"),
-        LicenseStatus.TimeRollback => Translator.T("licence file not valid"),
-        LicenseStatus.FingerprintMismatch => Translator.T("licence file for another computer"),
-        LicenseStatus.Expired => Translator.T("licence ended"),
-        LicenseStatus.NotAllowedLegacy => Translator.T("licence does not cover this version"),
+        LicenseStatus.FileInvalid => Translator.T("licence file not valid"),
+        LicenseStatus.FileWrongComputer => Translator.T("licence file for another computer"),
+        LicenseStatus.FileExpired => Translator.T("licence ended"),
+        LicenseStatus.FileDoesNotCoverVersion => Translator.T("licence does not cover this version"),
         _ => Translator.T("no valid license"),
     };
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows;
@@ -280,8 +281,8 @@ internal sealed class SettingsWindow : Window
         page.Heading("Disc publisher");
         _publisherBox = page.Combo("Publisher", "Publisher",
         [
-            ("Epson Discproducer PP-xxx", PublisherKind.EpsonPp),
-            ("Primera Bravo series", PublisherKind.PrimeraBravo),
+            ("Epson Discproducer PP-xxx", PublisherKind.Epson),
+            ("Primera Bravo series", PublisherKind.Primera),
             ("All Pro Solutions (Zeus)", PublisherKind.AllProSolutions),
             ("Rimage", PublisherKind.Rimage)
         ], () => _model.Publisher, v => _model.Publisher = v).Box;
@@ -574,7 +575,7 @@ internal sealed class SettingsWindow : Window
             _model.Publisher = kind;
             PublisherDefaults.Apply(_model, kind, _host.Paths.SettingsFolder);
             // the unit name of the Epson software is in its status file
-            if (kind == PublisherKind.EpsonPp && string.IsNullOrWhiteSpace(_model.PublisherName) && _model.JobFolder.Length > 0)
+            if (kind == PublisherKind.Epson && string.IsNullOrWhiteSpace(_model.PublisherName) && _model.JobFolder.Length > 0)
             {
                 // The Epson unit name is read only when none is set and a job folder exists. A
                 // missing status file or a missing NAME key leaves the name empty.
@@ -633,10 +634,10 @@ internal sealed class SettingsWindow : Window
     /// <summary>The publisher of the Publisher combo box.</summary>
     private static PublisherKind PublisherAt(int index) => index switch
     {
-        1 => PublisherKind.PrimeraBravo,
+        1 => PublisherKind.Primera,
         2 => PublisherKind.AllProSolutions,
         3 => PublisherKind.Rimage,
-        _ => PublisherKind.EpsonPp
+        _ => PublisherKind.Epson
     };
 
     /// <summary>Keeps the publisher page in step with the publisher: each settings group belongs to one publisher only.</summary>
@@ -649,10 +650,10 @@ internal sealed class SettingsWindow : Window
             return;
         }
         var kind = PublisherAt(_publisherBox.SelectedIndex);
-        SetShown(_epsonUnit, kind == PublisherKind.EpsonPp);
-        SetShown(_epsonStacker, kind == PublisherKind.EpsonPp);
+        SetShown(_epsonUnit, kind == PublisherKind.Epson);
+        SetShown(_epsonStacker, kind == PublisherKind.Epson);
         // The separator field belongs to the profile page and is null until that page exists.
-        SetShown(_profileSeparator, kind is not (PublisherKind.EpsonPp or PublisherKind.Rimage)); // EPSON and Rimage label data has fixed fields
+        SetShown(_profileSeparator, kind is not (PublisherKind.Epson or PublisherKind.Rimage)); // EPSON and Rimage label data has fixed fields
         foreach (var group in new[] { _rimageRoot, _rimageInstitution, _rimageClean, _rimageStart, _rimageProgram })
         {
             SetShown(group, kind == PublisherKind.Rimage);
@@ -670,11 +671,11 @@ internal sealed class SettingsWindow : Window
         }
         foreach (var group in new[] { _primeraBins0, _primeraBins1, _primeraBins2, _primeraBins3, _primeraSpeed1, _primeraSpeed2 })
         {
-            SetShown(group, kind == PublisherKind.PrimeraBravo);
+            SetShown(group, kind == PublisherKind.Primera);
         }
         foreach (var b in _primeraButtons)
         {
-            b.Visibility = kind == PublisherKind.PrimeraBravo ? Visibility.Visible : Visibility.Collapsed;
+            b.Visibility = kind == PublisherKind.Primera ? Visibility.Visible : Visibility.Collapsed;
         }
         foreach (var group in new[] { _apsPath, _apsSpeed1, _apsSpeed2 })
         {
@@ -682,7 +683,7 @@ internal sealed class SettingsWindow : Window
         }
         if (_epsonImage is not null)
         {
-            _epsonImage.Visibility = kind == PublisherKind.EpsonPp ? Visibility.Visible : Visibility.Collapsed;
+            _epsonImage.Visibility = kind == PublisherKind.Epson ? Visibility.Visible : Visibility.Collapsed;
         }
         // the Zeus label data limits belong to All Pro only
         foreach (var group in new[] { _apsLimits1, _apsLimits2, _apsLimits3, _apsLimits4 })
@@ -1560,19 +1561,19 @@ internal sealed class SettingsWindow : Window
                 ("Valid license", Brushes.ForestGreen, T("Key {0}, registered {1}.", result.Serial, FormatDate(result.RegistrationDate))),
             LicenseStatus.NoDongle =>
                 ("No USB key found", Brushes.Firebrick, "Insert the DCMburner USB key, or import a licence file. Until then the program runs as a demonstration."),
-            LicenseStatus.DongleTooOld =>
+            LicenseStatus.UpgradeRequired =>
                 ("The key is for an older version", Brushes.Firebrick, "Ask your supplier for an upgrade."),
             LicenseStatus.NotActivated =>
                 ("Key found, not activated", Brushes.DarkOrange, T("Key {0}. ", result.Serial) + (result.Detail ?? "Load the activation list, or import a licence file.")),
-            LicenseStatus.ActivationTooOld =>
+            LicenseStatus.ActivationExpired =>
                 ("The activation is for an older version", Brushes.Firebrick, T("Key {0}. Ask your supplier for a new activation.", result.Serial)),
             LicenseStatus.FileInvalid =>
                 ("The licence file cannot be used", Brushes.Firebrick, result.Detail ?? ""),
-            LicenseStatus.FileOtherComputer =>
+            LicenseStatus.FileWrongComputer =>
                 ("The licence file is for another computer", Brushes.Firebrick, result.Detail ?? ""),
-            LicenseStatus.Expired =>
+            LicenseStatus.FileExpired =>
                 ("The licence has ended", Brushes.Firebrick, result.Detail ?? ""),
-            LicenseStatus.VersionNotCovered =>
+            LicenseStatus.FileDoesNotCoverVersion =>
                 ("The licence does not cover this version", Brushes.Firebrick, result.Detail ?? ""),
             _ => ("Unknown", Brushes.Gray, "")
         };

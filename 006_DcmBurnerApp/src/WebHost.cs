@@ -1,7 +1,6 @@
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using DcmBurner.Core.Security;
-using DcmBurner.Core.Updates;
 using Microsoft.Web.WebView2.Core;
 
 namespace DcmBurner.App;

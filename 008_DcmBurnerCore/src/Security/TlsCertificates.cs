@@ -343,7 +343,7 @@ public sealed class TlsCertificates : IDisposable
     /// has ended, is not valid yet, is an authority's or is not meant for a web
     /// server; a warning when none of this computer's names is in it.
     /// </summary>
-    string? AcceptOwn(X509Certificate2 leaf, X509Certificate2Collection all, string keyPem, out string? warning)
+    public string? AcceptOwn(X509Certificate2 leaf, X509Certificate2Collection all, string keyPem, out string? warning)
     {
         warning = null;
         // An own certificate may start up to one day in the future, as allowance for clock

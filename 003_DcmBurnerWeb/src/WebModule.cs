@@ -915,7 +915,7 @@ public static class WebModule
     private static string? FirstAe(WebModuleServices s, BurnRequest r) =>
         s.Store.GetSourceAes(r.StudyUids).FirstOrDefault();
 
-    private static (BurnRequest? Request, string? Error) ToRequest(BurnBody b)
+    public static (BurnRequest? Request, string? Error) ToRequest(BurnBody b)
     {
         var uids = (b.StudyUids ?? new List<string>()).Distinct().ToList();
         if (uids.Count == 0)

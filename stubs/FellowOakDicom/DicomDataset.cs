@@ -36,10 +36,6 @@ public class DicomDataset : IEnumerable<DicomItem>
                 : typeof(T) == typeof(int) ? DicomVR.SL : typeof(T) == typeof(byte) ? DicomVR.OB
                 : typeof(T) == typeof(DicomDataset) ? DicomVR.SQ : DicomVR.LO;
         }
-        else if (vr == DicomVR.OW && typeof(T) == typeof(byte) && tag == DicomTag.PixelData)
-        {
-            vr = DicomVR.OB;
-        }
         _items[tag] = values is byte[] bytes ? DicomElement.Create(tag, vr, bytes)
             : DicomElement.Create(tag, vr, values.Select(v => v is DicomUID u ? (object)u.UID : v).ToArray());
         return this;

@@ -28,7 +28,7 @@ public sealed class PixelFrame
     /// </summary>
     public byte[] Data { get; init; } = [];
     public string Modality { get; init; } = "";
-    public (double X, double Y)? PixelSpacing { get; init; }
+    public (double RowSpacing, double ColumnSpacing)? PixelSpacing { get; init; }
 }
 
 public sealed class NoPixelDataException(string message) : Exception(message);

@@ -64,7 +64,7 @@ public sealed class ImportReport
 
 	/// <summary>Files that are DICOM but could not be imported, with the reason, so they are
 	///  never a bare count.</summary>
-	public ConcurrentBag<(string Path, string Error)> Failures { get; } = new();
+	public ConcurrentBag<(string File, string Reason)> Failures { get; } = new();
 	/// <summary>
 	/// Counted from the bag, so it always matches the stored failures and needs no separate
 	/// counter.

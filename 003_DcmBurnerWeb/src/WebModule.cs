@@ -862,7 +862,7 @@ public static class WebModule
                 var results = await Task.Run(() => coordinator.Export(request, b.Folder ?? ""));
                 return Results.Ok(results.Select(r => new
                 {
-                    folder = r.Folder, images = r.ImageCount, bytes = r.Bytes, patient = r.Patient
+                    folder = r.Folder, imageCount = r.ImageCount, bytes = r.Bytes, patient = r.Patient
                 }));
             }
             catch (BurnPlanException ex) { return Error(ex.Message, 422); }
@@ -881,7 +881,7 @@ public static class WebModule
             // Remembered before removal, for the log line.
             var status = s.Store.GetSessions(false).FirstOrDefault(x => x.SessionId == id)?.Status;
             var result = coordinator.RemoveJob(id, force ?? false);
-            if (result.Outcome == RemoveJobOutcome.NotFound)
+            if (result.Outcome == RemoveJobOutcome.Unknown)
             {
                 return Error("Unknown job.", 404);
             }
@@ -938,8 +938,8 @@ public static class WebModule
         }
 
         var mode = string.Equals(b.Mode, "separate", StringComparison.OrdinalIgnoreCase)
-            ? PatientMode.SeparateMedia
-            : PatientMode.SinglePatient;
+            ? PatientMode.SeparatePerPatient
+            : PatientMode.Combine;
 
         return (new BurnRequest { StudyUids = uids, Copies = copies, Mode = mode }, null);
     }
@@ -1001,7 +1001,7 @@ public static class WebModule
                 var result = await s.Query.FindStudiesAsync(node, criteria);
                 // The archive may hold studies that were pulled earlier; the list shows that.
                 var local = s.Store.GetStudyImageCounts(
-                    result.Studies.Select(x => x.StudyUid).Where(UidRegex.IsMatch).ToList());
+                    result.Studies.Select(x => x.StudyUid).Where(u => UidRegex.IsMatch(u)).ToList());
                 return Results.Ok(new
                 {
                     truncated = result.Truncated,

@@ -127,7 +127,7 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
     /// moment the runtime started. With a registered licence this is null.
     /// </summary>
     public DemoMode? Demo =>
-        License.Status == DcmBurner.Core.Licensing.LicenseStatus.Registered
+        License.Status == DcmBurner.Core.Licensing.LicenseStatus.Valid
             ? null
             : new DemoMode(_startedUtc + DemoMode.Duration, "DCMburner^Demo");
 
@@ -166,7 +166,7 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
         try
         {
             var settings = AppSettings.Load(Paths.SettingsFile);
-            if (settings.Publisher == PublisherKind.PrimeraBravo && settings.CheckDiscsInBin
+            if (settings.Publisher == PublisherKind.Primera && settings.CheckDiscsInBin
                 && settings.JobFolder.Length > 0 && Directory.Exists(settings.JobFolder)
                 && PrimeraCommands.CheckDiscBin(settings.JobFolder))
                 Log("Primera: the bins are checked for discs");
@@ -451,7 +451,7 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
             {
                 Log = Log,
                 // Only the point bridge can be asked to cancel a job at the publisher.
-                CancelAtPublisher = kind == PublisherKind.PointBridge
+                CancelAtPublisher = kind == PublisherKind.AllProSolutions
                     ? jobId => AskPointToStop(jobId)
                     : null,
             };
@@ -482,26 +482,26 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
             var recovery = Store.Recovery;
 
             return new(
-                ReceiverRunning: _receiver != null,
-                Aet: Scp.AeTitle,
-                Port: Scp.Port,
+                ReceiverListening: _receiver != null,
+                ReceiverAe: Scp.AeTitle,
+                ReceiverPort: Scp.Port,
                 ReceiverError: _receiverError,
                 WebRunning: _web != null,
                 WebUrl: WebUrl,
                 Studies: studies,
-                Jobs: jobs,
+                OpenJobs: jobs,
                 License: License,
-                Publisher: settings.Publisher?.ToString(),
+                PublisherName: settings.Publisher?.ToString(),
                 DemoMinutesLeft: Demo is { } d ? (int)Math.Ceiling(d.Remaining(DateTime.UtcNow).TotalMinutes) : null,
                 AutoMode: settings.AutoBurn,
                 AutoPending: AutoBurn.Snapshot().Pending,
-                AutoStatus: AutoBurn.Snapshot().LastMessage,
-                AutoStatusError: AutoBurn.Snapshot().LastWasError,
-                RecoveryNotice: recovery is { Outcome: not GuardOutcome.Ok } ? recovery.Message : null,
-                Attention: Zeus.Problem ?? Zeus.Attention ?? RimageNotice(settings),
-                TlsNotice: Tls.ExpiryNotice(),
+                AutoMessage: AutoBurn.Snapshot().LastMessage,
+                AutoMessageIsError: AutoBurn.Snapshot().LastWasError,
+                DatabaseNotice: recovery is { Outcome: not GuardOutcome.Fine } ? recovery.Message : null,
+                PublisherNotice: Zeus.Problem ?? Zeus.Attention ?? RimageNotice(settings),
+                CertificateNotice: Tls.ExpiryNotice(),
 
-                Busy: Ingest.IsReceiving());
+                Receiving: Ingest.IsReceiving());
         }
     }
 

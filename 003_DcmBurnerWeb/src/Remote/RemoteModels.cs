@@ -1,5 +1,3 @@
-using DcmBurner.Core.Dicom;
-
 namespace DcmBurner.Web.Remote;
 
 /// <summary>One search result, trimmed to what the maintenance UI shows.</summary>

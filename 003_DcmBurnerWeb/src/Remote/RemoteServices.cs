@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using DcmBurner.Burning.Imaging;
-using DcmBurner.Data.Nodes;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;
 using FellowOakDicom.Network;

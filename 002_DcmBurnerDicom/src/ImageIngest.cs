@@ -1,4 +1,3 @@
-using System.Globalization;
 using DcmBurner.Core.Storage;
 using DcmBurner.Data;
 using FellowOakDicom;
@@ -133,7 +132,7 @@ public sealed class ImageIngest
         ds.TryGetString(tag, out var v) ? v.Trim() : "";
 
     private static int Int(DicomDataset ds, DicomTag tag) =>
-        int.TryParse(Text(ds, tag), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0;
+        ds.TryGetSingleValue(tag, out int n) ? n : 0;
 
     private static double? First(DicomDataset ds, DicomTag tag) =>
         ds.TryGetValues(tag, out double[] values) && values.Length > 0 ? values[0] : null;

@@ -36,9 +36,10 @@ public sealed class ImportTests : IDisposable
         Assert.Contains("series", failure.Reason);
         Assert.Equal(["ALPHA", "BETA"], _f.Store.GetPatients().Select(p => p.PatientId).Order());
 
+        var image = _f.Store.GetImages("1.2.3.1.1").Single(i => i.SopUid == "1.2.3.1.1.2");
+        Assert.Equal((256, 256, 1), (image.Rows, image.Columns, image.Frames));
         // Read without its pixels by the importer, stored with them.
-        var stored = Path.Combine(_f.Paths.ImagesFolder, _f.Store.FindImageFile("1.2.3.1.1.2")!);
-        Assert.Equal(Files.CtPixels(), FrameReader.Read(stored).Data);
+        Assert.Equal(Files.CtPixels(), FrameReader.Read(Path.Combine(_f.Paths.ImagesFolder, image.RelativeFile)).Data);
         Assert.True(File.Exists(_f.In("in", "a", "deeper", "2.dcm")));
     }
 

@@ -37,6 +37,21 @@ done
 MONO_PASSED=0
 MONO_FAILED=0
 MONO_BROKEN=0
+mono_tests=tests/MeltaFen.RimageBridge.Tests
+if dotnet build "$mono_tests" </dev/null >"$results/mono-build.txt" 2>&1; then
+    runner=$(dotnet msbuild "$mono_tests" -getProperty:PkgXunit_runner_console </dev/null)/tools/net48/xunit.console.exe
+    mono "$runner" "$mono_tests/bin/Debug/net48/MeltaFen.RimageBridge.Tests.dll" -parallel none -noshadow \
+        -xml "$results/mono.xml" </dev/null
+    counters=$(grep -o '<assembly [^>]*>' "$results/mono.xml" 2>/dev/null | head -n 1)
+    n() { local v; v=$(sed -n "s/.* $1=\"\([0-9]*\)\".*/\1/p" <<<"$counters"); echo "${v:-0}"; }
+    MONO_PASSED=$(n passed)
+    MONO_FAILED=$(( $(n failed) + $(n errors) ))
+    [ -n "$counters" ] || MONO_BROKEN=1
+    echo "MeltaFen.RimageBridge.Tests (Mono): $MONO_PASSED passed, $MONO_FAILED failed"
+else
+    cat "$results/mono-build.txt"
+    MONO_BROKEN=1
+fi
 # --- end of the Rimage bridge section ---
 passed=$((passed + MONO_PASSED))
 failed=$((failed + MONO_FAILED))

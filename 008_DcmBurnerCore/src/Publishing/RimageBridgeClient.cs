@@ -25,7 +25,7 @@ public sealed class RimageBridgeClient
     /// </summary>
     public const int MaxRetries = 1000;
     public const int MaxPatientSummaryNames = 10;
-    public const string ServiceName = "DCMburnerRimageBridge";
+    public const string ServiceName = "MeltaFenRimageBridge";
 
     public static readonly string[] Folders =
         { "Queue", "Processing", "Cancel", "Status", "Completed", "Failed", "Labels", "Jobs" };

@@ -54,11 +54,9 @@ public sealed class PointBridgeService : IDisposable
             {
                 do
                 {
+                    // One failing pass must not end the loop for good, as in the runtime's job loop.
                     try { await TickAsync(); }
-                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                    {
-                        _log("[zeus] " + ex.Message);
-                    }
+                    catch (Exception ex) { _log("[zeus] " + ex.Message); }
                 }
                 while (await timer.WaitForNextTickAsync(_stop.Token));
             }

@@ -36,6 +36,9 @@ public sealed class ImportTests : IDisposable
         Assert.Contains("series", failure.Reason);
         Assert.Equal(["ALPHA", "BETA"], _f.Store.GetPatients().Select(p => p.PatientId).Order());
 
+        // Free fields by the default settings: manufacturer first, the source AE last.
+        var study = Assert.Single(_f.Store.GetStudyDetails(["1.2.3.1"]));
+        Assert.Equal(("Maker", "IMPORT"), (study.Free1, study.Free5));
         var image = _f.Store.GetImages("1.2.3.1.1").Single(i => i.SopUid == "1.2.3.1.1.2");
         Assert.Equal((256, 256, 1), (image.Rows, image.Columns, image.Frames));
         // Read without its pixels by the importer, stored with them.

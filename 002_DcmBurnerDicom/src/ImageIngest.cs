@@ -20,7 +20,7 @@ public sealed class ImageIngest
     private readonly DcmStore _store;
     private readonly object _dbLock = new();
     private int _received;
-    private long _lastStored = long.MinValue;
+    private long _lastStored;
 
     public ImageIngest(AppPaths paths, DcmStore store)
     {
@@ -39,7 +39,7 @@ public sealed class ImageIngest
 
     /// <summary>True while instances are coming in.</summary>
     public bool IsReceiving() =>
-        Environment.TickCount64 - Interlocked.Read(ref _lastStored) < (long)ActivityWindow.TotalMilliseconds;
+        Received > 0 && Environment.TickCount64 - Interlocked.Read(ref _lastStored) < (long)ActivityWindow.TotalMilliseconds;
 
     public Task<IngestResult> IngestAsync(DicomFile file, string sourceAe, CancellationToken ct = default) =>
         Task.Run(() => Ingest(file, sourceAe), ct);

@@ -28,9 +28,12 @@ public sealed class ImportTests : IDisposable
     [Fact]
     public async Task ImportsAFolderAndCountsEachKind()
     {
-        var report = await _f.Importer.ImportAsync(MakeFolder());
+        var dir = MakeFolder();
+        Assert.False(_f.Ingest.IsReceiving());
+        var report = await _f.Importer.ImportAsync(dir);
 
         Assert.Equal((7, 3, 0, 2, 1), (report.Scanned, report.Imported, report.Duplicates, report.NotDicom, report.DicomDirs));
+        Assert.Equal(3, _f.Ingest.Received);
         var failure = Assert.Single(report.Failures);
         Assert.Equal(_f.In("in", "b", "noseries.dcm"), failure.File);
         Assert.Contains("series", failure.Reason);

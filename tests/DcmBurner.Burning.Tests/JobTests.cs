@@ -164,6 +164,13 @@ public class JobTests
         c.RefreshStatuses();
         Assert.True(site.Session(a)!.Finished);
 
+        // At closing, what the finished job left in the bridge's folders goes; the open job's files stay.
+        File.Move(Path.Combine(site.Queue, "Queue", a + ".job.json"), Path.Combine(site.Queue, "Completed", a + ".job.json"));
+        site.Runtime.RunClosingCleanup(removeStudies: false);
+        Assert.Empty(Directory.GetFiles(Path.Combine(site.Queue, "Completed")));
+        Assert.True(File.Exists(Path.Combine(site.Queue, "Queue", b + ".job.json")));
+        Assert.True(Directory.Exists(Path.GetDirectoryName(discs[1].DataFolder)));
+
         Status("Status", b, "RECORDING");
         Assert.Equal(RemoveJobOutcome.CancelRequested, c.RemoveJob(b).Outcome);
         Assert.True(File.Exists(Path.Combine(site.Queue, "Cancel", b + ".cancel.json")));

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security;
+using System.Text;
 using System.Threading;
 using MeltaFen.RimageBridge.Client;
 using MeltaFen.RimageBridge.Configuration;
@@ -136,6 +137,17 @@ INSERT INTO MediaInstances VALUES ('1.1.1',1), ('1.2.1',1), ('1.1.2',2), ('1.3.1
         /// App.config settings; returns what it printed.</summary>
         public string Run(out int exitCode, string host, string workingDirectory, params string[] args)
         {
+            var output = new StringBuilder();
+            using (Process process = Start(output, host, workingDirectory, "mono", "", args))
+            {
+                process.WaitForExit();
+                exitCode = process.ExitCode;
+                return output.ToString();
+            }
+        }
+
+        public Process Start(StringBuilder output, string host, string workingDirectory, string runner, string options, params string[] args)
+        {
             string app = Path.Combine(Dir, "app");
             if (!Directory.Exists(app))
             {
@@ -150,21 +162,21 @@ INSERT INTO MediaInstances VALUES ('1.1.1',1), ('1.2.1',1), ('1.1.2',2), ('1.3.1
                 { "RimageClientId", "cli" }, { "RimageHost", host }, { "RimageQueueRoot", Root },
                 { "RimageDataRoot", Root }, { "RimageSdkXmlDirectory", Path.Combine(app, "XML") }
             };
-            File.WriteAllText(Path.Combine(app, "MeltaFen.Rimage.exe.config"), "<configuration><appSettings>" +
+            File.WriteAllText(Path.Combine(app, "MeltaFen.Rimage.exe.config"), "<configuration><configSections>" +
+                "<section name=\"dllmap\" type=\"System.Configuration.IgnoreSection, System.Configuration\"/></configSections>" +
+                "<dllmap dll=\"kernel32.dll\" target=\"libkernel32.so\"/><appSettings>" +
                 string.Concat(keys.Select(k => "<add key=\"" + k.Key + "\" value=\"" + SecurityElement.Escape(k.Value) + "\"/>")) +
                 "</appSettings></configuration>");
             // Mono splits the arguments like a shell: single quotes keep backslashes.
-            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(app, "MeltaFen.Rimage.exe") }.Concat(args).Select(a => "'" + a + "'")))
+            var start = new ProcessStartInfo(runner, options + " " + string.Join(" ", new[] { Path.Combine(app, "MeltaFen.Rimage.exe") }.Concat(args).Select(a => "'" + a + "'")))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = workingDirectory ?? app
             };
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                exitCode = process.ExitCode;
-                return output;
-            }
+            var process = new Process { StartInfo = start };
+            process.OutputDataReceived += (s, e) => { lock (output) { output.AppendLine(e.Data); } };
+            process.Start();
+            process.BeginOutputReadLine();
+            return process;
         }
     }
 

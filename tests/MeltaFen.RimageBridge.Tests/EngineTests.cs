@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using MeltaFen.RimageBridge.Queue;
 using Xunit;
 
@@ -108,6 +110,30 @@ namespace MeltaFen.RimageBridge.Tests
             // The order of the first start was taken up again, not submitted anew.
             Assert.Equal(stopped.RimageImageOrderId, done.RimageImageOrderId);
             Assert.Single(Directory.GetFiles(Path.Combine(Root, "Jobs", "Images"), "*.iso"));
+        }
+
+        [Fact]
+        public void RunAndServiceCommandsProcessTheQueue()
+        {
+            var output = new StringBuilder();
+            Queue("run-1", Media());
+            // `run` checks the SDK's native files, the C++ runtime and kernel32 before it starts.
+            using (Process run = Start(output, "localhost", null, "mono", "", "run"))
+            {
+                WaitFor(() => File.Exists(Path.Combine(Root, "Completed", "run-1.status.json")));
+                run.Kill();
+            }
+            Assert.Equal("COMPLETED", Status("Completed", "run-1").State);
+
+            Queue("svc-1", Media());
+            using (Process service = Start(output, "localhost", null, "mono-service", "--no-daemon -l:" + Path.Combine(Dir, "svc.lock"), "service"))
+            {
+                WaitFor(() => File.Exists(Path.Combine(Root, "Completed", "svc-1.status.json")));
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(60000));
+            }
+            Assert.Equal("COMPLETED", Status("Completed", "svc-1").State);
+            Assert.Contains("\"engine\":false", File.ReadAllText(Path.Combine(Root, "Status", "host.json")));
         }
     }
 }

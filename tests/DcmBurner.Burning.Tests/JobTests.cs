@@ -147,7 +147,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Rimage_job_is_tracked_through_the_bridge_files_and_cancelled_there()
+    public async Task Rimage_job_is_tracked_through_the_bridge_files_retried_and_cancelled_there()
     {
         await using var site = await Site.Create("RIMAGE");
         var c = site.Coordinator();
@@ -159,15 +159,24 @@ public class JobTests
         Status("Status", a, "RECORDING");
         c.RefreshStatuses();
         Assert.Equal("In-Process", site.Session(a)!.Status);
-        File.Delete(Path.Combine(site.Queue, "Status", a + ".status.json"));
-        Status("Completed", a, "COMPLETED");
+        Status("Status", a, "FAILED");
+        c.RefreshStatuses();
+        Assert.Equal(("Error", "m"), (site.Session(a)!.Status, site.Session(a)!.Message));
+
+        // A retry is the same request again under the next job id.
+        Assert.True(c.Retry(a));
+        Assert.Contains(discs[0].DataFolder, File.ReadAllText(Path.Combine(site.Queue, "Queue", a + "-R2.job.json")));
+        Assert.Equal("Wait", site.Session(a)!.Status);
+        Status("Completed", a + "-R2", "COMPLETED");
         c.RefreshStatuses();
         Assert.True(site.Session(a)!.Finished);
 
         // At closing, what the finished job left in the bridge's folders goes; the open job's files stay.
-        File.Move(Path.Combine(site.Queue, "Queue", a + ".job.json"), Path.Combine(site.Queue, "Completed", a + ".job.json"));
+        foreach (var id in new[] { a, a + "-R2" })
+            File.Move(Path.Combine(site.Queue, "Queue", id + ".job.json"), Path.Combine(site.Queue, "Completed", id + ".job.json"));
         site.Runtime.RunClosingCleanup(removeStudies: false);
         Assert.Empty(Directory.GetFiles(Path.Combine(site.Queue, "Completed")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(site.Queue, "Status")));
         Assert.True(File.Exists(Path.Combine(site.Queue, "Queue", b + ".job.json")));
         Assert.True(Directory.Exists(Path.GetDirectoryName(discs[1].DataFolder)));
 

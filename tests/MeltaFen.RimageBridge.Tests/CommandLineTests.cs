@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MeltaFen.RimageBridge.Client;
+using MeltaFen.RimageBridge.Client.Listeners;
 using MeltaFen.RimageBridge.Orders;
 using MeltaFen.RimageBridge.Queue;
 using Xunit;
@@ -58,8 +59,11 @@ namespace MeltaFen.RimageBridge.Tests
             Assert.Contains("ProductionOrderState=COMPLETED Media=DVDR Copies=2", status);
             Run(out exit, "localhost", null, "status", "--job=w2");
             Assert.Equal(1, exit);
-            // A production order needs a completed image order of its job.
+            // A production order needs a completed image order of its job, and an order that
+            // fails the DTD is not submitted.
             Run(out exit, "localhost", null, "production-order", "--job=w2");
+            Assert.Equal(2, exit);
+            Assert.Contains("failed DTD validation", Run(out exit, "localhost", null, "production-order", "--job=w1", "--media=BLURAY"));
             Assert.Equal(2, exit);
         }
 
@@ -77,6 +81,21 @@ namespace MeltaFen.RimageBridge.Tests
                 workflow.RecoverPendingOrders(TimeSpan.FromSeconds(60));
                 Assert.Equal("CANCELLED", workflow.GetRecord("one3").ImageOrderState);
                 Assert.False(workflow.CancelJob("one3"));
+            }
+        }
+
+        [Fact]
+        public void OrderTheServerCannotCarryOutFailsWithItsErrorAndAlert()
+        {
+            using (RimageConnectionManager connection = Connection())
+            {
+                connection.Start();
+                var workflow = new RimageOrderWorkflow(new RimageOrderManager(), Settings(), "tests", new NoLog());
+                RimageOrderStatus status = workflow.SubmitImageOrder("bad1", Path.Combine(Dir, "missing"), "BAD");
+                Assert.Equal("FAILED", status.State);
+                Assert.Equal("SOURCE_NOT_FOUND", status.ErrorCode);
+                Assert.Equal("FAILED", workflow.GetRecord("bad1").ImageOrderState);
+                Assert.Contains("Source folder not found", ServerAlertBoard.CurrentFor(status.OrderId));
             }
         }
 

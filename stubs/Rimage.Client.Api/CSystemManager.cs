@@ -133,8 +133,6 @@ namespace Rimage.Client.Api
             return server;
         }
 
-        internal ISystemListener SystemListener { get { return _systemListener; } }
-
         private CDiscoveredSystem Describe()
         {
             var nics = NetworkInterface.GetAllNetworkInterfaces()

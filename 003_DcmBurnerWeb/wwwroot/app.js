@@ -33,9 +33,14 @@
       else if (typeof v !== 'string' && k in e) e[k] = v;
       else e.setAttribute(k, v === true ? '' : v);
     }
-    for (const c of kids.flat(2)) if (c != null && c !== false) e.append(c.nodeType ? c : String(c));
+    for (const c of kidsOf(kids)) e.append(c.nodeType ? c : String(c));
     return e;
   }
+
+  // append and replaceChildren would write null as text
+  const kidsOf = kids => kids.flat(2).filter(c => c != null && c !== false);
+  const add = (e, ...kids) => e.append(...kidsOf(kids));
+  const put = (e, ...kids) => e.replaceChildren(...kidsOf(kids));
 
   const isOp = () => me && ['operator', 'operator-noviewer', 'admin'].includes(me.role);
   const isAdmin = () => me && me.role === 'admin';
@@ -196,7 +201,7 @@
     const lang = choice(f, 'lang', langs.map(l => [l.code, l.name]));
     lang.addEventListener('change', () => run(async () => { await useLanguage(f.lang); login(); }));
     const signIn = async (user, password) => { await api('POST', '/api/login', { user, password }); await start(); };
-    document.getElementById('app').replaceChildren(h('div', { class: 'login' },
+    put(document.getElementById('app'), h('div', { class: 'login' },
       h('h1', null, 'DCMburner'), field('Language', lang),
       first
         ? form(async () => {
@@ -219,6 +224,7 @@
   async function logout() {
     await api('POST', '/api/logout');
     sel.clear();
+    history.replaceState(null, '', location.pathname);
     login();
   }
 
@@ -228,7 +234,7 @@
 
   function shell() {
     const nav = SCREENS.concat(isAdmin() ? [['admin', 'DICOM nodes'], ['users', 'Users']] : [['users', 'My account']]);
-    document.getElementById('app').replaceChildren(
+    put(document.getElementById('app'),
       h('header', null,
         h('b', { class: 'logo' }, 'DCMburner'),
         h('nav', null, nav.map(([k, l]) => h('button', { type: 'button', 'data-screen': k || '', onclick: () => show(k) }, t(l)))),
@@ -249,8 +255,9 @@
       a && a.receiving ? t('Receiving images…') : ''].filter(Boolean).join(' · ');
   }
 
-  // The page as the desktop app names it: null for the patients, "archive", "remote", "jobs".
-  const cur = () => screen === 'study' ? null : screen;
+  // The page as the desktop app names it: null for the patients, "archive", "remote", "jobs"; a study
+  // counts as the page it was opened from.
+  const cur = () => screen === 'study' ? back : screen;
 
   function show(s, arg) {
     if (s !== 'study') back = s;
@@ -288,13 +295,13 @@
     const q = input(browse, 'q', { type: 'search', placeholder: t('Name or patient ID (* and ? allowed)') });
     let timer = 0;
     q.addEventListener('input', () => { clearTimeout(timer); timer = setTimeout(() => run(load), 300); });
-    main.append(h('div', { class: 'cols' },
+    add(main, h('div', { class: 'cols' },
       h('section', { class: 'grow' }, h('h2', null, t('Patients')), q, list, studies),
       h('aside', null, burnPanel())));
 
     async function load() {
       const ps = await api('GET', '/api/patients' + (browse.q ? '?q=' + enc(browse.q) : ''));
-      list.replaceChildren(table([
+      put(list, table([
         ['Name', p => h('span', { title: p.name }, p.nameDisplay || p.name)],
         ['Patient ID', p => p.patientId], ['Birth date', p => d8(p.birthDate)], ['Sex', p => p.sex],
         ['Studies', p => p.burned ? t('{0} ({1} burned)', p.studies, p.burned) : p.studies],
@@ -306,7 +313,7 @@
         click: p => { browse.patient = p; return loadStudies(); }
       }));
       if (browse.patient && !ps.some(p => p.patientId === browse.patient.patientId)) browse.patient = null;
-      if (browse.patient) await loadStudies(); else studies.replaceChildren();
+      if (browse.patient) await loadStudies(); else put(studies);
     }
 
     async function loadStudies() {
@@ -318,7 +325,7 @@
         for (const s of ss) { if (all.checked) sel.set(s.studyUid, label(s)); else sel.delete(s.studyUid); }
         selChanged();
       });
-      studies.replaceChildren(
+      put(studies,
         h('h2', null, p.nameDisplay || p.name, ' ', h('small', { class: 'muted' }, p.patientId)),
         h('div', { class: 'bar' }, check('Select all', all),
           isOp() && button('Delete patient', async () => {
@@ -353,7 +360,7 @@
       ['sourceAe', 'Source AE'], ['modality', 'Modality']];
     const dates = [['dateFrom', 'Study date from'], ['dateTo', 'Study date to'],
       ['receivedFrom', 'Received from'], ['receivedTo', 'Received to']];
-    main.append(h('div', { class: 'cols' },
+    add(main, h('div', { class: 'cols' },
       h('section', { class: 'grow' },
         h('h2', null, t('Search the archive')),
         form(() => { search.skip = 0; return load(); },
@@ -388,7 +395,7 @@
         for (const s of r.items) { if (all.checked) sel.set(s.studyUid, studyLabel(s)); else sel.delete(s.studyUid); }
         selChanged();
       });
-      out.replaceChildren(
+      put(out,
         h('div', { class: 'bar' },
           h('span', null, t('{0}–{1} of {2} studies', r.total ? search.skip + 1 : 0, search.skip + r.items.length, r.total)),
           search.skip > 0 && button('Previous', page(-1)),
@@ -396,7 +403,7 @@
           check('Select all on this page', all)),
         table([
           ['', s => pick(s.studyUid, studyLabel(s))],
-          ['Patient name', s => h('span', { title: s.patientNameAll }, s.patientName), 'patientName'],
+          ['Patient name', s => h('span', { title: s.patientName }, s.patientNameAll || s.patientName), 'patientName'],
           ['Patient ID', s => s.patientId, 'patientId'], ['Birth date', s => d8(s.birthDate)],
           ['Study date', s => d8(s.studyDate), 'studyDate'], ['Description', s => s.description, 'description'],
           ['Accession number', s => s.accession, 'accessionNumber'], ['Modalities', s => s.modalities],
@@ -423,7 +430,7 @@
       ['Referring physician', s.referring], ['Modalities', s.modalities], ['Source AE', s.sourceAe],
       ['Images', s.imageCount], ['Size', size(s.bytes)], ['Burned', s.burned ? t('yes') : t('no')],
       ['Received', when(s.receivedAt)]];
-    main.append(
+    add(main,
       h('div', { class: 'bar' }, button('Back', () => show(back)),
         h('h2', null, s.patientNameAll || s.patientName)),
       h('dl', { class: 'info' }, info.map(([k, v]) => [h('dt', null, t(k)), h('dd', null, v ?? '')])),
@@ -448,10 +455,10 @@
     async function openSeries(se) {
       const list = await api('GET', `/api/series/${se.seriesUid}/images`);
       if (me.hideImages) {
-        thumbs.replaceChildren(h('p', { class: 'muted' }, t('{0} images. Images are not shown for this user.', list.length)));
+        put(thumbs, h('p', { class: 'muted' }, t('{0} images. Images are not shown for this user.', list.length)));
         return;
       }
-      thumbs.replaceChildren(...list.map(i => {
+      put(thumbs, ...list.map(i => {
         const fig = h('figure', { class: 'thumb', tabIndex: 0 },
           h('img', { src: `/api/images/${i.sopUid}/thumb`, alt: '', loading: 'lazy' }),
           h('figcaption', null, '#' + i.instanceNumber,
@@ -475,13 +482,13 @@
   async function openImage(view, i) {
     const src = `/api/images/${i.sopUid}/`;
     if (i.classify === 'pdf') {
-      view.replaceChildren(h('iframe', { src: src + 'document', title: t('PDF') }),
+      put(view, h('iframe', { src: src + 'document', title: t('PDF') }),
         h('a', { href: src + 'document', target: '_blank', rel: 'noopener' }, t('Open the document')));
     } else if (i.classify === 'video') {
-      view.replaceChildren(h('video', { src: src + 'video', controls: true }));
+      put(view, h('video', { src: src + 'video', controls: true }));
     } else if (i.classify === 'report') {
       const rep = await api('GET', src + 'report');
-      view.replaceChildren(h('div', { class: 'report' }, h('h3', null, rep.title),
+      put(view, h('div', { class: 'report' }, h('h3', null, rep.title),
         (rep.lines || []).map(l => {
           const e = h('div', null, l.relationship ? h('span', { class: 'muted' }, l.relationship + ' ') : '',
             l.label ? h('b', null, l.label + (l.value ? ': ' : '')) : '', l.value);
@@ -497,7 +504,7 @@
   // rescale and the windows the headers give.
   async function showPixels(view, i) {
     const canvas = h('canvas'), bar = h('div', { class: 'bar' });
-    view.replaceChildren(bar, canvas);
+    put(view, bar, canvas);
     const st = { frame: 0, win: 0, px: null };
 
     async function fetchFrame() {
@@ -571,14 +578,14 @@
         s.addEventListener('change', () => { st.win = +w.win; draw(); });
         kids.push(field('Window', s));
       }
-      bar.replaceChildren(...kids);
+      put(bar, ...kids);
     }
 
     try {
       await fetchFrame();
       draw();
     } catch (x) {
-      view.replaceChildren(h('p', { class: 'err' }, x.message));
+      put(view, h('p', { class: 'err' }, x.message));
     }
   }
 
@@ -594,7 +601,7 @@
 
   function fillBurn(p) {
     const n = sel.size, e = burn.estimate;
-    p.replaceChildren(
+    put(p,
       h('h2', null, t('Burn')),
       h('p', null, n ? t('{0} studies selected', n) : t('Tick the studies to burn.')),
       n ? h('ul', { class: 'picked' }, [...sel].map(([u, l]) => h('li', null,
@@ -656,15 +663,15 @@
     if (!el) return;
     const p = burn.prep, s = p && p.snap, l = burn.last;
     if (p) {
-      el.replaceChildren(
+      put(el,
         h('p', null, s && s.discs ? t('Preparing disc {0} of {1} ({2}): {3} of {4} files', s.disc, s.discs, s.label, s.done, s.total)
           : t('Preparing…')),
         h('progress', { max: (s && s.total) || 1, value: (s && s.done) || 0 }),
         isOp() ? button('Cancel', () => api('POST', '/api/burn/cancel/' + p.id), 'danger') : null);
     } else if (l && l.state === 'done') {
-      el.replaceChildren(table([['Disc', d => d.label], ['Medium', d => d.media], ['Files', d => d.items],
+      put(el, table([['Disc', d => d.label], ['Medium', d => d.media], ['Files', d => d.items],
         ['Used', d => size(d.usedBytes)]], l.result || []), button('Show the jobs', () => show('jobs')));
-    } else el.replaceChildren();
+    } else put(el);
   }
 
   // ------------------------------------------------------------------ jobs, retrievals, imports
@@ -672,7 +679,7 @@
   function showJobs(main) {
     const jobs = h('div'), rets = h('div'), imps = h('div');
     const imp = { path: '', recursive: true, deleteImported: false };
-    main.append(
+    add(main,
       h('h2', null, t('Burn jobs')), jobs,
       h('h2', null, t('Retrievals')), rets,
       h('h2', null, t('Imports')),
@@ -700,7 +707,7 @@
 
     async function load() {
       const [js, rs, is] = await Promise.all([api('GET', '/api/jobs'), api('GET', '/api/retrievals'), api('GET', '/api/imports')]);
-      jobs.replaceChildren(table([
+      put(jobs, table([
         ['Created', j => when(j.createdAt)],
         ['State', j => h('span', { class: j.status === 'Error' ? 'err' : j.finished ? 'muted' : 'busy' }, t(j.status || ''))],
         ['Studies', j => (j.studies || []).map(s => h('div', null, [s.patientName, d8(s.studyDate), s.studyDescription].filter(Boolean).join(' · ')))],
@@ -713,7 +720,7 @@
         }) : null, button('Remove', () => removeJob(j), 'danger')] : null]
       ], js, { cls: j => j.finished ? 'done' : '' }));
       retrievalList(rets, rs);
-      imps.replaceChildren(table([
+      put(imps, table([
         ['Started', x => when(x.started)], ['Folder', x => x.path], ['State', x => t(x.state)],
         ['Progress', x => `${x.done} / ${x.total}`], ['Imported', x => x.imported], ['Duplicates', x => x.duplicates],
         ['Rejected', x => x.rejected], ['Failed', x => x.failed], ['Message', x => x.message], ['Finished', x => when(x.finished)]
@@ -725,7 +732,7 @@
   }
 
   function retrievalList(el, rs) {
-    el.replaceChildren(table([
+    put(el, table([
       ['Created', x => when(x.created)], ['Node', x => x.node], ['Study', x => x.title || x.studyUid],
       ['Method', x => x.method], ['State', x => t(x.state)],
       ['Received', x => x.expected ? `${x.received} / ${x.expected}` : x.received], ['Failed', x => x.failed],
@@ -742,7 +749,7 @@
     const texts = [['patientName', 'Patient name'], ['patientId', 'Patient ID'], ['accessionNumber', 'Accession number'],
       ['studyId', 'Study ID'], ['description', 'Description'], ['referringPhysician', 'Referring physician'],
       ['modality', 'Modality']];
-    main.append(
+    add(main,
       h('h2', null, t('Query and retrieve')),
       nodes.length ? null : h('p', { class: 'muted' }, t('No DICOM node is set up.')),
       form(find,
@@ -774,12 +781,12 @@
         e.addEventListener('change', () => { if (e.checked) remote.picked.add(s.studyUid); else remote.picked.delete(s.studyUid); });
         return e;
       };
-      out.replaceChildren(
+      put(out,
         h('div', { class: 'bar' }, h('span', null, t('{0} studies found', remote.found.length)),
           field('Method', choice(remote, 'method', [['', t('As set for the node')], ['move', 'C-MOVE'], ['get', 'C-GET']])),
           button('Retrieve the selected studies', retrieve, 'primary')),
         table([
-          ['', box], ['Patient name', s => h('span', { title: s.patientNameAll }, s.patientName)], ['Patient ID', s => s.patientId],
+          ['', box], ['Patient name', s => h('span', { title: s.patientName }, s.patientNameAll || s.patientName)], ['Patient ID', s => s.patientId],
           ['Birth date', s => d8(s.birthDate)], ['Study date', s => d8(s.studyDate)], ['Description', s => s.description],
           ['Accession number', s => s.accession], ['Modalities', s => s.modalities], ['Series', s => s.seriesCount],
           ['Images', s => s.imageCount], ['In the archive', s => s.queued ? t('yes') : s.localImages ? t('{0} images', s.localImages) : '']
@@ -814,10 +821,10 @@
     const blank = () => ({ name: '', aeTitle: '', host: '', port: 104, useTls: false, retrieve: 'move', enabled: true });
     let n = blank();
     const list = h('div'), edit = h('div');
-    main.append(h('h2', null, t('DICOM nodes')), list, edit);
+    add(main, h('h2', null, t('DICOM nodes')), list, edit);
 
     function drawForm() {
-      edit.replaceChildren(form(async () => {
+      put(edit, form(async () => {
         await api('POST', '/api/nodes', Object.assign({}, n, { port: parseInt(n.port, 10) || 0 }));
         note(t('The node was saved.'));
         n = blank();
@@ -837,7 +844,7 @@
 
     async function load() {
       const nodes = await api('GET', '/api/nodes');
-      list.replaceChildren(table([
+      put(list, table([
         ['Name', x => x.name], ['AE title', x => x.aeTitle], ['Host', x => x.host], ['Port', x => x.port],
         ['TLS', x => x.useTls ? t('yes') : ''], ['Retrieve with', x => x.retrieve === 'get' ? 'C-GET' : 'C-MOVE'],
         ['Enabled', x => x.enabled ? t('yes') : t('no')],
@@ -859,7 +866,7 @@
   async function showUsers(main) {
     const langs = await api('GET', '/api/languages');
     const a = { language: me.language || document.documentElement.lang, current: '', new: '', repeat: '' };
-    main.append(h('section', { class: 'box' },
+    add(main, h('section', { class: 'box' },
       h('h2', null, t('My account')),
       h('p', null, me.user, ' · ', t(ROLES[me.role] || me.role)),
       form(async () => {
@@ -885,7 +892,7 @@
     if (!isAdmin()) return;
 
     const list = h('div'), u = { name: '', password: '', role: 'viewer' };
-    main.append(h('section', { class: 'box' }, h('h2', null, t('Users')), list,
+    add(main, h('section', { class: 'box' }, h('h2', null, t('Users')), list,
       form(async () => {
         await api('POST', '/api/users', u);
         note(t('The user {0} was saved.', u.name));
@@ -899,7 +906,7 @@
       h('div', { class: 'bar' }, submit('Add the user')))));
 
     const users = await api('GET', '/api/users');
-    list.replaceChildren(table([
+    put(list, table([
       ['User name', x => x.name], ['Role', x => t(ROLES[x.role] || x.role)],
       ['', x => x.name.toLowerCase() === String(me.user).toLowerCase() ? null : button('Delete', async () => {
         if (!confirm(t('Delete the user {0}?', x.name))) return;

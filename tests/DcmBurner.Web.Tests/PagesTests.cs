@@ -1,0 +1,21 @@
+namespace DcmBurner.Web.Tests;
+
+public class PagesTests
+{
+    [Fact]
+    public async Task Pages_IndexAndItsFilesAreServedFromTheModule()
+    {
+        await using var h = await TestHost.StartAsync(11440, seed: false, admin: false);
+
+        var index = TestHost.Ok(await h.Http.GetAsync("/"));
+        var html = await index.Content.ReadAsStringAsync();
+        Assert.Contains("<script src=\"app.js\"", html);
+        Assert.Contains("href=\"app.css\"", html);
+        Assert.Contains("script-src 'self'", index.Headers.GetValues("Content-Security-Policy").Single());
+
+        var script = TestHost.Ok(await h.Http.GetAsync("/app.js"));
+        Assert.Equal("text/javascript", script.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("window.dcm", await script.Content.ReadAsStringAsync());
+        TestHost.Ok(await h.Http.GetAsync("/app.css"));
+    }
+}

@@ -168,7 +168,7 @@
   }
 
   function applyLook() {
-    document.body.className = 'st-' + (me.style || 'dark');
+    document.documentElement.className = 'st-' + (me.style || 'dark');
     const root = document.documentElement.style, pc = me.panelColors || {};
     for (const k of ['patient', 'study', 'series', 'image', 'select']) {
       if (pc[k]) root.setProperty('--pc-' + k, pc[k]); else root.removeProperty('--pc-' + k);

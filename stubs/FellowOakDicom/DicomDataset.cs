@@ -98,7 +98,7 @@ public class DicomDataset : IEnumerable<DicomItem>
     {
         value = "";
         if (GetDicomItem<DicomElement>(tag) is not { Text: { } text } element) return false;
-        value = element.VR.TrimBoth ? text.Trim(' ', '\0') : text.TrimEnd(' ', '\0');
+        value = element.VR.Trim(text);
         return true;
     }
 

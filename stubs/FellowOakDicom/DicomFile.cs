@@ -39,8 +39,7 @@ public sealed class DicomFile
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         var reader = new DicomReader(fs, option == FileReadOption.SkipLargeTags ? path : null);
         var (meta, syntax) = reader.ReadPreambleAndMeta(path);
-        var dataset = new DicomDataset(syntax);
-        reader.ReadBody(dataset, syntax);
+        var dataset = reader.ReadBody(syntax);
         return new DicomFile(new DicomFileMetaInformation(meta), dataset, new FileReference(Path.GetFullPath(path)));
     }
 
@@ -105,10 +104,8 @@ public sealed class DicomFileMetaInformation : DicomDataset
     }
 }
 
-public class DicomException(string message, Exception? inner = null) : Exception(message, inner);
-
 /// <summary>The file is not a DICOM file.</summary>
-public class DicomFileException(string message, Exception? inner = null) : DicomException(message, inner);
+public class DicomFileException(string message, Exception? inner = null) : Exception(message, inner);
 
 /// <summary>The data is broken or cannot be handled.</summary>
-public class DicomDataException(string message, Exception? inner = null) : DicomException(message, inner);
+public class DicomDataException(string message, Exception? inner = null) : Exception(message, inner);

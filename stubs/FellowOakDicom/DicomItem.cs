@@ -18,8 +18,6 @@ public abstract class DicomItem
 
     public DicomTag Tag { get; }
     internal DicomVR VR { get; }
-
-    public override string ToString() => $"{Tag} {VR}";
 }
 
 /// <summary>An element with a value: strings (decoded with the Specific Character Set) or bytes.</summary>
@@ -61,7 +59,7 @@ public sealed class DicomElement : DicomItem
             return Numbers().Select(n => n.ToString(CultureInfo.InvariantCulture)).ToArray();
         if (_text.Length == 0) return [];
         var parts = VR.MultiValued ? _text.Split('\\') : [_text];
-        return parts.Select(p => VR.TrimBoth ? p.Trim(' ', '\0') : p.TrimEnd(' ', '\0')).ToArray();
+        return parts.Select(VR.Trim).ToArray();
     }
 
     private double[] Numbers()

@@ -14,8 +14,8 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
         Element = element;
     }
 
-    public ushort Group { get; }
-    public ushort Element { get; }
+    internal ushort Group { get; }
+    internal ushort Element { get; }
     public bool IsPrivate => (Group & 1) == 1;
 
     /// <summary>The dictionary VR; private creators are LO, group lengths UL, other unknown tags UN.</summary>

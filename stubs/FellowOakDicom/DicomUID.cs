@@ -3,15 +3,14 @@
 namespace FellowOakDicom;
 
 /// <summary>A unique identifier.</summary>
-public sealed class DicomUID : IEquatable<DicomUID>
+public sealed class DicomUID
 {
-    public DicomUID(string uid) => UID = uid;
+    internal DicomUID(string uid) => UID = uid;
 
     public string UID { get; }
 
-    /// <summary>Root of the UIDs that this program makes itself (a 2.25 UUID-derived root).</summary>
-    internal const string ImplementationRoot = "2.25.18578140450079893409146325931505584348";
-    internal static readonly DicomUID ImplementationClassUID = new(ImplementationRoot + ".1");
+    /// <summary>This library's Implementation Class UID (a 2.25 UUID-derived UID), in file meta information and associations.</summary>
+    internal static readonly DicomUID ImplementationClassUID = new("2.25.18578140450079893409146325931505584348.1");
     internal const string ImplementationVersionName = "DCMBURNER";
 
     public static readonly DicomUID MediaStorageDirectoryStorage = new("1.2.840.10008.1.3.10");
@@ -20,11 +19,6 @@ public sealed class DicomUID : IEquatable<DicomUID>
     public static DicomUID Parse(string uid) =>
         new(uid.Trim().TrimEnd('\0') is { Length: > 0 and <= 64 } s && s.All(c => c is '.' or (>= '0' and <= '9'))
             ? s : throw new DicomDataException($"Not a valid UID: '{uid}'."));
-
-    public bool Equals(DicomUID? other) => other is not null && other.UID == UID;
-    public override bool Equals(object? obj) => Equals(obj as DicomUID);
-    public override int GetHashCode() => UID.GetHashCode();
-    public override string ToString() => UID;
 }
 
 /// <summary>A transfer syntax: byte order, explicit or implicit VR, native or encapsulated pixel data.</summary>
@@ -41,7 +35,7 @@ public sealed class DicomTransferSyntax
     public bool IsEncapsulated { get; }
     internal bool IsExplicitVR { get; }
 
-    public static readonly DicomTransferSyntax ImplicitVRLittleEndian = new("1.2.840.10008.1.2", false, false);
+    internal static readonly DicomTransferSyntax ImplicitVRLittleEndian = new("1.2.840.10008.1.2", false, false);
     public static readonly DicomTransferSyntax ExplicitVRLittleEndian = new("1.2.840.10008.1.2.1", true, false);
     internal static readonly DicomTransferSyntax JPEGProcess1 = new("1.2.840.10008.1.2.4.50", true, true);
     internal static readonly DicomTransferSyntax JPEGProcess2_4 = new("1.2.840.10008.1.2.4.51", true, true);
@@ -58,6 +52,4 @@ public sealed class DicomTransferSyntax
             throw new DicomDataException($"Transfer syntax {uid} (deflated or big endian) is not supported.");
         return new DicomTransferSyntax(uid, true, true);
     }
-
-    public override string ToString() => UID.UID;
 }

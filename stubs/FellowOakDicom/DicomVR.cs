@@ -27,8 +27,9 @@ internal sealed class DicomVR
     /// <summary>Backslash separates values (not in the text VRs).</summary>
     public bool MultiValued { get; }
     public byte PadByte => Code == "UI" || !IsString ? (byte)0 : (byte)' ';
-    /// <summary>Leading spaces are not significant either.</summary>
-    public bool TrimBoth => Code is "AE" or "CS" or "DS" or "IS" or "DA" or "TM" or "DT" or "UI" or "AS";
+    /// <summary>A value without its padding; in these VRs leading spaces are not significant either.</summary>
+    public string Trim(string value) => Code is "AE" or "CS" or "DS" or "IS" or "DA" or "TM" or "DT" or "UI" or "AS"
+        ? value.Trim(' ', '\0') : value.TrimEnd(' ', '\0');
 
     public static DicomVR? Lookup(string code) => All.GetValueOrDefault(code);
 

@@ -64,9 +64,13 @@ internal sealed class DicomReader
         return (meta, DicomTransferSyntax.Lookup(uid));
     }
 
-    /// <summary>Reads elements into the dataset up to the end of the stream.</summary>
-    public void ReadBody(DicomDataset dataset, DicomTransferSyntax syntax) =>
+    /// <summary>Reads a dataset from the stream's position to its end.</summary>
+    public DicomDataset ReadBody(DicomTransferSyntax syntax)
+    {
+        var dataset = new DicomDataset(syntax);
         Guard(() => ReadItems(dataset, _s.Length, syntax.IsExplicitVR, DicomEncoding.Default));
+        return dataset;
+    }
 
     private static void Guard(Action read)
     {
@@ -171,9 +175,7 @@ internal sealed class DicomReader
         var sequence = new DicomSequence(tag);
         while (undefinedLength || Pos < end)
         {
-            var group = ReadUInt16();
-            var element = ReadUInt16();
-            var length = ReadUInt32();
+            var (group, element, length) = ReadItemHeader();
             if (group == 0xFFFE && element == 0xE0DD) break;
             if (group != 0xFFFE || element != 0xE000)
                 throw new DicomDataException($"{tag}: expected an item, found ({group:X4},{element:X4}).");
@@ -192,9 +194,7 @@ internal sealed class DicomReader
         var first = true;
         while (true)
         {
-            var group = ReadUInt16();
-            var element = ReadUInt16();
-            var length = ReadUInt32();
+            var (group, element, length) = ReadItemHeader();
             if (group == 0xFFFE && element == 0xE0DD) break;
             if (group != 0xFFFE || element != 0xE000 || length == Undefined || length > _s.Length - Pos)
                 throw new DicomDataException($"{tag}: broken encapsulated pixel data at byte {Pos - 8}.");
@@ -226,6 +226,8 @@ internal sealed class DicomReader
         _s.ReadExactly(data);
         return new MemoryByteBuffer(data);
     }
+
+    private (ushort Group, ushort Element, uint Length) ReadItemHeader() => (ReadUInt16(), ReadUInt16(), ReadUInt32());
 
     private void ReadExactly(int count) => _s.ReadExactly(_b, 0, count);
 

@@ -23,8 +23,6 @@ public sealed class PhotometricInterpretation
     public string Value { get; }
 
     internal static PhotometricInterpretation Parse(string value) => new(value.Trim());
-
-    public override string ToString() => Value;
 }
 
 /// <summary>The frames of a dataset's pixel data, native or encapsulated, with the image geometry.</summary>
@@ -32,7 +30,7 @@ public abstract class DicomPixelData
 {
     private protected DicomPixelData(DicomDataset dataset) => Dataset = dataset;
 
-    public DicomDataset Dataset { get; }
+    internal DicomDataset Dataset { get; }
 
     public int Width => Dataset.GetSingleValueOrDefault(DicomTag.Columns, 0);
     public int Height => Dataset.GetSingleValueOrDefault(DicomTag.Rows, 0);
@@ -128,7 +126,7 @@ public abstract class DicomPixelData
             if (frames == 1) return Join(list);
             if (fragments.OffsetTable.Count == frames)
             {
-                // Offsets count from the first fragment's item tag; each item adds 8 bytes.
+                // Offsets count from the first fragment's item tag.
                 var start = fragments.OffsetTable[frame];
                 var end = frame + 1 < frames ? fragments.OffsetTable[frame + 1] : uint.MaxValue;
                 var parts = new List<IByteBuffer>();
@@ -136,7 +134,7 @@ public abstract class DicomPixelData
                 foreach (var f in list)
                 {
                     if (position >= start && position < end) parts.Add(f);
-                    position += 8 + f.Data.Length + (f.Data.Length & 1);
+                    position += ItemSize(f);
                 }
                 return Join(parts);
             }
@@ -146,11 +144,13 @@ public abstract class DicomPixelData
 
         public override void AddFrame(IByteBuffer data)
         {
-            long position = fragments.Fragments.Sum(f => 8L + f.Data.Length + (f.Data.Length & 1));
-            fragments.OffsetTable.Add((uint)position);
+            fragments.OffsetTable.Add((uint)fragments.Fragments.Sum(ItemSize));
             fragments.Fragments.Add(data);
             CountFrame(fragments.Fragments.Count);
         }
+
+        /// <summary>A fragment's item: tag and length (8 bytes), then the value padded to even length.</summary>
+        private static long ItemSize(IByteBuffer f) => 8L + f.Data.Length + (f.Data.Length & 1);
 
         private static IByteBuffer Join(List<IByteBuffer> parts) =>
             parts.Count == 1 ? parts[0] : new MemoryByteBuffer(parts.SelectMany(p => p.Data).ToArray());

@@ -2,7 +2,7 @@
 // responses the program sends and receives (PS3.7 chapter 9, query/retrieve of PS3.4 Annex C).
 namespace FellowOakDicom.Network;
 
-public enum DicomQueryRetrieveLevel { Patient, Study, Series, Image }
+public enum DicomQueryRetrieveLevel { Study }
 
 public abstract class DicomRequest
 {
@@ -49,16 +49,10 @@ public sealed class DicomCEchoResponse : DicomResponse;
 
 public sealed class DicomCFindRequest : DicomRequest<DicomCFindRequest, DicomCFindResponse>
 {
-    private readonly DicomQueryRetrieveLevel _level;
-
-    public DicomCFindRequest(DicomQueryRetrieveLevel level)
-    {
-        _level = level;
-        RequestDataset = QueryRetrieve.Identifier(level);
-    }
+    public DicomCFindRequest(DicomQueryRetrieveLevel level) => RequestDataset = QueryRetrieve.Identifier(level);
 
     public DicomDataset Dataset => RequestDataset!;
-    internal override string SopClassUid => QueryRetrieve.Model(_level) + ".1";
+    internal override string SopClassUid => QueryRetrieve.StudyRoot + ".1";
     internal override ushort CommandField => 0x0020;
 }
 
@@ -72,11 +66,10 @@ public sealed class DicomCMoveRequest : DicomRequest<DicomCMoveRequest, DicomCMo
     public DicomCMoveRequest(string destinationAe, string studyInstanceUid)
     {
         _destination = destinationAe;
-        RequestDataset = QueryRetrieve.Identifier(DicomQueryRetrieveLevel.Study);
-        RequestDataset.AddOrUpdate(DicomTag.StudyInstanceUID, studyInstanceUid);
+        RequestDataset = QueryRetrieve.Study(studyInstanceUid);
     }
 
-    internal override string SopClassUid => QueryRetrieve.Model(DicomQueryRetrieveLevel.Study) + ".2";
+    internal override string SopClassUid => QueryRetrieve.StudyRoot + ".2";
     internal override ushort CommandField => 0x0021;
 
     internal override void Fill(DicomCommand command)
@@ -90,31 +83,23 @@ public sealed class DicomCMoveRequest : DicomRequest<DicomCMoveRequest, DicomCMo
 /// same association, which the client hands to its OnCStoreRequest.</summary>
 public sealed class DicomCGetRequest : DicomRequest<DicomCGetRequest, DicomCGetResponse>
 {
-    public DicomCGetRequest(string studyInstanceUid)
-    {
-        RequestDataset = QueryRetrieve.Identifier(DicomQueryRetrieveLevel.Study);
-        RequestDataset.AddOrUpdate(DicomTag.StudyInstanceUID, studyInstanceUid);
-    }
+    public DicomCGetRequest(string studyInstanceUid) => RequestDataset = QueryRetrieve.Study(studyInstanceUid);
 
-    internal override string SopClassUid => QueryRetrieve.Model(DicomQueryRetrieveLevel.Study) + ".3";
+    internal override string SopClassUid => QueryRetrieve.StudyRoot + ".3";
     internal override ushort CommandField => 0x0010;
 }
 
 /// <summary>The progress of the sub-operations of a C-MOVE or C-GET.</summary>
 public abstract class DicomRetrieveResponse : DicomResponse
 {
-    public int Remaining { get; private set; }
     public int Completed { get; private set; }
     public int Failures { get; private set; }
-    public int Warnings { get; private set; }
 
     internal override void Read(DicomCommand command, DicomDataset? dataset)
     {
         base.Read(command, dataset);
-        Remaining = command.Get(DicomCommand.Remaining);
         Completed = command.Get(DicomCommand.Completed);
         Failures = command.Get(DicomCommand.Failed);
-        Warnings = command.Get(DicomCommand.Warning);
     }
 }
 
@@ -137,14 +122,13 @@ public sealed class DicomCStoreResponse : DicomResponse
 
 internal static class QueryRetrieve
 {
-    /// <summary>Patient Root or Study Root Query/Retrieve Information Model; ".1" FIND, ".2" MOVE, ".3" GET.</summary>
-    public static string Model(DicomQueryRetrieveLevel level) =>
-        level == DicomQueryRetrieveLevel.Patient ? "1.2.840.10008.5.1.4.1.2.1" : "1.2.840.10008.5.1.4.1.2.2";
+    /// <summary>Study Root Query/Retrieve Information Model; ".1" FIND, ".2" MOVE, ".3" GET.</summary>
+    public const string StudyRoot = "1.2.840.10008.5.1.4.1.2.2";
 
-    public static DicomDataset Identifier(DicomQueryRetrieveLevel level)
-    {
-        var d = new DicomDataset();
-        d.AddOrUpdate(DicomTag.QueryRetrieveLevel, level.ToString().ToUpperInvariant());
-        return d;
-    }
+    public static DicomDataset Identifier(DicomQueryRetrieveLevel level) =>
+        new DicomDataset().AddOrUpdate(DicomTag.QueryRetrieveLevel, level.ToString().ToUpperInvariant());
+
+    /// <summary>The identifier of one study, for a C-MOVE or C-GET.</summary>
+    public static DicomDataset Study(string studyInstanceUid) =>
+        Identifier(DicomQueryRetrieveLevel.Study).AddOrUpdate(DicomTag.StudyInstanceUID, studyInstanceUid);
 }

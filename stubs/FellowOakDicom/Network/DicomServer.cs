@@ -8,7 +8,7 @@ using System.Net.Sockets;
 namespace FellowOakDicom.Network;
 
 /// <summary>The peer's request as the provider sees it.</summary>
-public sealed record DicomAssociation(string CallingAE, string CalledAE, string RemoteHost, int RemotePort);
+public sealed record DicomAssociation(string CallingAE, string CalledAE, string RemoteHost);
 
 public interface IDicomServiceProvider
 {
@@ -67,7 +67,7 @@ public sealed class DicomServer : IDisposable
             using var _ = tcp;
             var link = new UpperLayer(tcp.GetStream());
             var rq = await link.ReadRequestAsync(ct);
-            var association = new DicomAssociation(rq.CallingAe, rq.CalledAe, peer.Address.ToString(), peer.Port);
+            var association = new DicomAssociation(rq.CallingAe, rq.CalledAe, peer.Address.ToString());
             if (_provider.OnAssociationRequest(association) is { } reason)
             {
                 await link.RejectAsync(reason, ct);

@@ -24,8 +24,8 @@ public sealed class DicomStatus : IEquatable<DicomStatus>
         Description = description;
     }
 
-    public ushort Code { get; }
-    public string Description { get; }
+    internal ushort Code { get; }
+    private string Description { get; }
 
     public DicomState State => Code switch
     {

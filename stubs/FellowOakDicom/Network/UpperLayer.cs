@@ -3,6 +3,8 @@
 // 0000, always Implicit VR Little Endian), written from the standard.
 using System.Buffers.Binary;
 using System.Text;
+using FellowOakDicom.IO;
+using FellowOakDicom.IO.Writer;
 
 namespace FellowOakDicom.Network;
 
@@ -26,7 +28,6 @@ internal sealed class UpperLayer(Stream stream)
 {
     public const string ImplicitLE = "1.2.840.10008.1.2", ExplicitLE = "1.2.840.10008.1.2.1";
     private const string AppContext = "1.2.840.10008.3.1.1.1";
-    private const string ImplementationClass = "2.25.103941979537006448451548228611337833549";
     private const uint OurMaxPdu = 65536;
 
     public uint PeerMaxPdu { get; private set; } = 16384;
@@ -165,7 +166,7 @@ internal sealed class UpperLayer(Stream stream)
         if (data != null)
         {
             var ms = new MemoryStream();
-            DicomDatasetCodec.Write(ms, data, Syntax(Contexts.First(c => c.Id == contextId).Accepted));
+            DicomWriter.WriteDataset(ms, data, Syntax(Contexts.First(c => c.Id == contextId).Accepted));
             bytes = ms.ToArray();
         }
         command.Set(DicomCommand.DataSetType, (ushort)(bytes == null ? 0x0101 : 0x0000));
@@ -175,7 +176,7 @@ internal sealed class UpperLayer(Stream stream)
 
     public DicomDataset? Decode(DimseMessage m) =>
         m.Data == null ? null
-            : DicomDatasetCodec.Read(new MemoryStream(m.Data), Syntax(Contexts.First(c => c.Id == m.ContextId).Accepted));
+            : new DicomReader(new MemoryStream(m.Data), null).ReadBody(Syntax(Contexts.First(c => c.Id == m.ContextId).Accepted));
 
     /// <summary>The next DIMSE message; null when the peer released the association (answered here).</summary>
     public async Task<DimseMessage?> ReceiveAsync(CancellationToken ct)
@@ -276,7 +277,7 @@ internal sealed class UpperLayer(Stream stream)
         var max = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(max, OurMaxPdu);
         Item(user, 0x51, max);
-        Item(user, 0x52, Ascii(ImplementationClass));
+        Item(user, 0x52, Ascii(DicomUID.ImplementationClassUID.UID));
         return user;
     }
 
@@ -312,8 +313,7 @@ internal sealed class DicomCommand
 {
     public const ushort AffectedSopClass = 0x0002, CommandField = 0x0100, MessageId = 0x0110,
         RespondedTo = 0x0120, MoveDestination = 0x0600, Priority = 0x0700, DataSetType = 0x0800,
-        Status = 0x0900, ErrorComment = 0x0902, AffectedSopInstance = 0x1000, Remaining = 0x1020,
-        Completed = 0x1021, Failed = 0x1022, Warning = 0x1023;
+        Status = 0x0900, AffectedSopInstance = 0x1000, Completed = 0x1021, Failed = 0x1022;
 
     private readonly SortedDictionary<ushort, byte[]> _e = new();
 
@@ -332,8 +332,6 @@ internal sealed class DicomCommand
 
     public ushort Get(ushort element) =>
         _e.TryGetValue(element, out var b) && b.Length >= 2 ? BinaryPrimitives.ReadUInt16LittleEndian(b) : (ushort)0;
-
-    public int? GetCount(ushort element) => _e.ContainsKey(element) ? Get(element) : null;
 
     public string GetText(ushort element) =>
         _e.TryGetValue(element, out var b) ? Encoding.ASCII.GetString(b).Trim(' ', '\0') : "";

@@ -20,8 +20,6 @@ internal sealed class FileByteBuffer(string path, long offset, long length) : IB
 {
     private byte[]? _data;
 
-    public long Length => length;
-
     public byte[] Data => _data ??= Load();
 
     private byte[] Load()

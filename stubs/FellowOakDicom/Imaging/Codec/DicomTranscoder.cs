@@ -7,31 +7,22 @@ namespace FellowOakDicom.Imaging.Codec;
 
 /// <summary>Changes the transfer syntax of a file: encapsulated pixel data is decoded to native
 /// pixels where a served package can decode it; other syntaxes throw <see cref="NotSupportedException"/>.</summary>
-public sealed class DicomTranscoder
+public sealed class DicomTranscoder(DicomTransferSyntax inputSyntax, DicomTransferSyntax outputSyntax)
 {
-    public DicomTranscoder(DicomTransferSyntax inputSyntax, DicomTransferSyntax outputSyntax)
-    {
-        InputSyntax = inputSyntax;
-        OutputSyntax = outputSyntax;
-    }
-
-    public DicomTransferSyntax InputSyntax { get; }
-    public DicomTransferSyntax OutputSyntax { get; }
-
     public DicomFile Transcode(DicomFile file)
     {
-        if (OutputSyntax.IsEncapsulated)
-            throw new NotSupportedException($"Encoding to {OutputSyntax.UID.UID} is not supported.");
+        if (outputSyntax.IsEncapsulated)
+            throw new NotSupportedException($"Encoding to {outputSyntax.UID.UID} is not supported.");
         var dataset = file.Dataset.Clone();
-        if (InputSyntax.IsEncapsulated && dataset.Contains(DicomTag.PixelData))
+        if (inputSyntax.IsEncapsulated && dataset.Contains(DicomTag.PixelData))
         {
-            var uid = InputSyntax.UID.UID;
+            var uid = inputSyntax.UID.UID;
             if (uid != DicomTransferSyntax.JPEGProcess1.UID.UID && uid != DicomTransferSyntax.JPEGProcess2_4.UID.UID)
                 throw new NotSupportedException($"Pixel data in transfer syntax {uid} cannot be decoded here.");
             var source = DicomPixelData.Create(file.Dataset);
             var frames = Enumerable.Range(0, source.NumberOfFrames).Select(i => DecodeJpeg(source.GetFrame(i).Data)).ToList();
             var (_, _, components) = frames[0];
-            dataset.InternalTransferSyntax = OutputSyntax;
+            dataset.InternalTransferSyntax = outputSyntax;
             if (components == 3)
             {
                 // The decoder hands out RGB, interleaved.
@@ -43,8 +34,8 @@ public sealed class DicomTranscoder
             foreach (var (data, _, _) in frames) target.AddFrame(new MemoryByteBuffer(data));
             if (source.NumberOfFrames > 1) dataset.AddOrUpdate(DicomTag.NumberOfFrames, source.NumberOfFrames.ToString());
         }
-        dataset.InternalTransferSyntax = OutputSyntax;
-        var meta = new DicomFileMetaInformation(file.FileMetaInfo) { TransferSyntax = OutputSyntax };
+        dataset.InternalTransferSyntax = outputSyntax;
+        var meta = new DicomFileMetaInformation(file.FileMetaInfo) { TransferSyntax = outputSyntax };
         return DicomFile.Create(meta, dataset);
     }
 

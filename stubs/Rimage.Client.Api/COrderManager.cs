@@ -5,6 +5,8 @@ namespace Rimage.Client.Api
     {
         private static readonly COrderManager Instance = new COrderManager();
 
+        private COrderManager() { }
+
         public static COrderManager GetInstance()
         {
             return Instance;

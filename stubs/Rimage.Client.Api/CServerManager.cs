@@ -11,6 +11,8 @@ namespace Rimage.Client.Api
         private static int _dialogs;
         private IServerEventListener _listener;
 
+        private CServerManager() { }
+
         public static CServerManager GetInstance()
         {
             return Instance;

@@ -19,6 +19,8 @@ namespace Rimage.Client.Api
         private ISystemListener _systemListener;
         private volatile bool _discovering;
 
+        private CSystemManager() { }
+
         internal MessagingServer Server { get; private set; }
 
         public static void Initialize()

@@ -4,6 +4,8 @@ namespace Rimage.Client.Api
     /// <summary>Names a submitted order: the order id and the client that owns it.</summary>
     public class COrderDescription
     {
+        internal COrderDescription() { }
+
         public string OrderId { get; set; }
         public string ClientId { get; set; }
     }
@@ -23,6 +25,8 @@ namespace Rimage.Client.Api
     /// <summary>A system found by discovery; here always this machine, which runs every server.</summary>
     public class CDiscoveredSystem
     {
+        internal CDiscoveredSystem() { }
+
         public string Hostname { get; internal set; }
         public string IPAddress { get; internal set; }
         public string SuiteVersion { get; internal set; }

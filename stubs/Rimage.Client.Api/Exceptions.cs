@@ -3,12 +3,12 @@ namespace Rimage.Client.Api.Exception
 {
     public class CBaseException : global::System.Exception
     {
-        public CBaseException(string message) : base(message) { }
+        internal CBaseException(string message) : base(message) { }
     }
 
     /// <summary>An asynchronous fault of the connection, or a call the connection cannot serve.</summary>
     public class CSystemException : CBaseException
     {
-        public CSystemException(string message) : base(message) { }
+        internal CSystemException(string message) : base(message) { }
     }
 }

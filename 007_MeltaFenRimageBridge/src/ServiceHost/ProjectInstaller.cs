@@ -21,7 +21,7 @@ namespace MeltaFen.RimageBridge.ServiceHost
 
             ServiceInstaller serviceInstaller = new ServiceInstaller
             {
-                ServiceName = RimageBridgeService.WindowsServiceName,
+                ServiceName = "MeltaFenRimageBridge",
                 DisplayName = "MeltaFen Rimage Bridge",
                 Description = "Maintains the persistent connection to the Rimage Messaging Server and processes MeltaFen disc-publishing jobs from the filesystem queue.",
                 StartType = ServiceStartMode.Automatic

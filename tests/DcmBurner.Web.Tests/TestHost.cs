@@ -86,7 +86,8 @@ public sealed class TestHost : IAsyncDisposable
 
     public static HttpResponseMessage Ok(HttpResponseMessage res)
     {
-        Assert.True(res.IsSuccessStatusCode, $"{res.RequestMessage?.RequestUri}: {(int)res.StatusCode} {res.Content.ReadAsStringAsync().Result}");
+        if (!res.IsSuccessStatusCode)
+            Assert.Fail($"{res.RequestMessage?.RequestUri}: {(int)res.StatusCode} {res.Content.ReadAsStringAsync().Result}");
         return res;
     }
 

@@ -32,10 +32,10 @@ public static class RimageHousekeeping
                 continue;
             foreach (var file in Directory.EnumerateFiles(bridge.Sub(folder)))
             {
-                // <job id>.job.json, .status.json or .cancel.json
+                // <job id>.job.json, .status.json or .cancel.json; the bridge's own files in Status stay
                 var name = Path.GetFileName(file);
                 int dot = name.IndexOf('.');
-                if (dot <= 0 || Keep(BaseOf(name[..dot])))
+                if (dot <= 0 || name[dot..] is not (".job.json" or ".status.json" or ".cancel.json") || Keep(BaseOf(name[..dot])))
                     continue;
                 try { File.Delete(file); removed++; }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { log?.Invoke("[rimage] " + ex.Message); }

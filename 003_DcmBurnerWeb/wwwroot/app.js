@@ -146,6 +146,16 @@
     return e;
   }
 
+  // The tick box of all studies of a list.
+  function pickAll(list, label) {
+    const e = h('input', { type: 'checkbox', checked: list.length > 0 && list.every(s => sel.has(s.studyUid)) });
+    e.addEventListener('change', () => {
+      for (const s of list) { if (e.checked) sel.set(s.studyUid, label(s)); else sel.delete(s.studyUid); }
+      selChanged();
+    });
+    return e;
+  }
+
   const studyLabel = s => [s.patientNameAll || s.patientName || s.nameDisplay, d8(s.studyDate), s.description]
     .filter(Boolean).join(' · ');
 
@@ -320,14 +330,9 @@
       const p = browse.patient;
       const ss = await api('GET', '/api/patients/studies?id=' + enc(p.patientId));
       const label = s => studyLabel(Object.assign({ nameDisplay: p.nameDisplay || p.name }, s));
-      const all = h('input', { type: 'checkbox', checked: ss.length > 0 && ss.every(s => sel.has(s.studyUid)) });
-      all.addEventListener('change', () => {
-        for (const s of ss) { if (all.checked) sel.set(s.studyUid, label(s)); else sel.delete(s.studyUid); }
-        selChanged();
-      });
       put(studies,
         h('h2', null, p.nameDisplay || p.name, ' ', h('small', { class: 'muted' }, p.patientId)),
-        h('div', { class: 'bar' }, check('Select all', all),
+        h('div', { class: 'bar' }, check('Select all', pickAll(ss, label)),
           isOp() && button('Delete patient', async () => {
             if (!confirm(t('Delete all {0} studies of this patient from the archive?', ss.length))) return;
             await api('DELETE', '/api/patients?id=' + enc(p.patientId));
@@ -390,17 +395,12 @@
         run(load);
       };
       const page = d => () => { search.skip = Math.max(0, search.skip + d * search.take); return load(); };
-      const all = h('input', { type: 'checkbox', checked: r.items.length > 0 && r.items.every(s => sel.has(s.studyUid)) });
-      all.addEventListener('change', () => {
-        for (const s of r.items) { if (all.checked) sel.set(s.studyUid, studyLabel(s)); else sel.delete(s.studyUid); }
-        selChanged();
-      });
       put(out,
         h('div', { class: 'bar' },
           h('span', null, t('{0}–{1} of {2} studies', r.total ? search.skip + 1 : 0, search.skip + r.items.length, r.total)),
           search.skip > 0 && button('Previous', page(-1)),
           search.skip + r.items.length < r.total && button('Next', page(1)),
-          check('Select all on this page', all)),
+          check('Select all on this page', pickAll(r.items, studyLabel))),
         table([
           ['', s => pick(s.studyUid, studyLabel(s))],
           ['Patient name', s => h('span', { title: s.patientName }, s.patientNameAll || s.patientName), 'patientName'],
@@ -489,7 +489,7 @@
     } else if (i.classify === 'report') {
       const rep = await api('GET', src + 'report');
       put(view, h('div', { class: 'report' }, h('h3', null, rep.title),
-        (rep.lines || []).map(l => {
+        rep.lines.map(l => {
           const e = h('div', null, l.relationship ? h('span', { class: 'muted' }, l.relationship + ' ') : '',
             l.label ? h('b', null, l.label + (l.value ? ': ' : '')) : '', l.value);
           e.style.paddingInlineStart = (l.depth || 0) * 1.2 + 'em';
@@ -615,12 +615,12 @@
         n && isOp() && !burn.prep ? button('Burn', startBurn, 'primary') : null),
       e ? h('div', { class: 'estimate' },
         h('p', null, t('{0} patients, {1} studies, {2} images: {3} on {4} disc(s)',
-          e.patientCount, e.studyCount, e.imageCount, size(e.totalBytes), e.discCount ?? (e.discs || []).length)),
-        (e.discs || []).length ? table([['Disc', d => d.label], ['Medium', d => d.media], ['Images', d => d.imageCount],
+          e.patientCount, e.studyCount, e.imageCount, size(e.totalBytes), e.discCount)),
+        e.discs.length ? table([['Disc', d => d.label], ['Medium', d => d.media], ['Images', d => d.imageCount],
           ['Used', d => `${size(d.usedBytes)} / ${size(d.capacityBytes)}`]], e.discs) : null,
-        (e.media || []).filter(m => m.supported).map(m => h('div', { class: 'muted' },
+        e.media.filter(m => m.supported).map(m => h('div', { class: 'muted' },
           t('{0}: {1} disc(s)', m.media, m.discsNeeded))),
-        (e.warnings || []).map(w => h('p', { class: 'err' }, t(w)))) : null,
+        e.warnings.map(w => h('p', { class: 'err' }, t(w)))) : null,
       h('div', { id: 'prog' }));
     drawProgress();
   }
@@ -710,7 +710,7 @@
       put(jobs, table([
         ['Created', j => when(j.createdAt)],
         ['State', j => h('span', { class: j.status === 'Error' ? 'err' : j.finished ? 'muted' : 'busy' }, t(j.status || ''))],
-        ['Studies', j => (j.studies || []).map(s => h('div', null, [s.patientName, d8(s.studyDate), s.studyDescription].filter(Boolean).join(' · ')))],
+        ['Studies', j => j.studies.map(s => h('div', null, [s.patientName, d8(s.studyDate), s.studyDescription].filter(Boolean).join(' · ')))],
         ['Copies', j => j.copies], ['Medium', j => j.media], ['Images', j => j.images], ['Size', j => size(j.bytes)],
         ['Message', j => j.message],
         ['', j => isOp() ? [j.status === 'Error' ? button('Retry', async () => {

@@ -7,14 +7,12 @@ namespace DcmBurner.App;
 /// <summary>Asks for an administrator's name and password before the settings open.</summary>
 internal sealed class AdminLoginWindow : Window
 {
-    private readonly Func<string, string, Task<bool>> _verify;
     private readonly TextBox _name = new() { Text = "admin", Width = 220, Padding = new Thickness(3) };
     private readonly PasswordBox _password = new() { Width = 220, Padding = new Thickness(3) };
     private readonly TextBlock _error = new() { Foreground = Brushes.Firebrick, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
 
     public AdminLoginWindow(Func<string, string, Task<bool>> verify, string hint)
     {
-        _verify = verify;
         Theme.Attach(this);
         Title = "DCMburner - Settings";
         SizeToContent = SizeToContent.WidthAndHeight;
@@ -28,7 +26,7 @@ internal sealed class AdminLoginWindow : Window
             ok.IsEnabled = false;
             try
             {
-                if (await _verify(_name.Text.Trim(), _password.Password))
+                if (await verify(_name.Text.Trim(), _password.Password))
                 {
                     DialogResult = true;
                     return;

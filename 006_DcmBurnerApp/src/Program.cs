@@ -21,7 +21,6 @@ internal static class Program
     private static int Main()
     {
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        app.DispatcherUnhandledException += (_, e) => StartupLog.Write("unhandled error", e.Exception);
         UiLanguage.Init();
 
         var paths = new AppPaths();

@@ -759,7 +759,7 @@ internal sealed class SettingsWindow : Window
         {
             // Reading Status of a service that is not installed throws InvalidOperationException,
             // which is reported as "not installed".
-            using var service = new System.ServiceProcess.ServiceController(DcmBurner.Core.Publishing.RimageBridgeClient.ServiceName);
+            using var service = new System.ServiceProcess.ServiceController(RimageBridgeClient.ServiceName);
             return service.Status == System.ServiceProcess.ServiceControllerStatus.Running
                 ? T("The Rimage bridge service is running.")
                 : T("The Rimage bridge service is installed but not running ({0}). Start it, or run Run-Console.cmd of the bridge.", service.Status.ToString());

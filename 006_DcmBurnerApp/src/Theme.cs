@@ -25,7 +25,6 @@ internal static class Theme
     /// <summary>Sets the window's colours and its direction and language.</summary>
     public static void Attach(Window w)
     {
-        if (Application.Current is { } app && !app.Resources.Contains("Text")) Apply("dark");
         w.SetResourceReference(Control.BackgroundProperty, "Back");
         w.SetResourceReference(Control.ForegroundProperty, "Text");
         UiLanguage.Prepare(w);

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Builds the solution and runs every test project in it, then the Rimage bridge's tests
-# under Mono. The last line is "N passed, N failed"; the exit code is non-zero when a test
-# failed or a test run could not run.
+# Builds the native stand-ins and the solution and runs every test project in it, then the
+# Rimage bridge's tests under Mono. The last line is "N passed, N failed"; the exit code is
+# non-zero when a test failed or a test run could not run.
 set -uo pipefail
 cd "$(dirname "$0")/.."
 
@@ -10,6 +10,10 @@ failed=0
 broken=0
 results=$(mktemp -d)
 trap 'rm -rf "$results"' EXIT
+
+# Native stand-ins, each built by its own script, before the projects that copy them.
+for s in stubs/*/build.sh; do bash "$s" || broken=1; done
+dotnet build DcmBurner.slnx </dev/null || broken=1
 
 # --- .NET tests: every test project of DcmBurner.slnx ---
 dotnet test DcmBurner.slnx --logger trx --results-directory "$results" </dev/null 2>&1 | tee "$results/console.txt"

@@ -515,7 +515,7 @@ public sealed partial class BurnCoordinator
             LabelFile = printedLabel,
             MergeFile = _writer.Kind == PublisherKind.Rimage ? "" : Path.Combine(build.PrintFolder, MergeFiles.FileName(_writer.Kind)),
 
-            // The input bin is only chosen for Primera, and only when the publisher's standard settings
+            // The input bin is only chosen for PrimeraPro, and only when the publisher's standard settings
             // are not used.
             Verify = _settings.Verify,
             Publisher = _settings.PublisherName,
@@ -976,7 +976,7 @@ public sealed partial class BurnCoordinator
     }
 
     /// <summary>
-    /// For how long a Primera job's completed file must have been unchanged before the job is reported
+    /// For how long a PrimeraPro job's completed file must have been unchanged before the job is reported
     /// as completed while its batch is not yet over.
     /// </summary>
     public static readonly TimeSpan PrimeraStatusWait = TimeSpan.FromSeconds(30);

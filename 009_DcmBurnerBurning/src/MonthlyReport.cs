@@ -17,13 +17,11 @@ public static class MonthlyReport
     };
 
     /// <summary>Appends a burned disc's lines, one per patient and study, to the month's file.</summary>
-    public static string Append(AppPaths paths, DcmStore store, string sessionId, DateTime when)
+    public static void Append(AppPaths paths, DcmStore store, string sessionId, DateTime when)
     {
-        var file = FileFor(paths, when);
         Directory.CreateDirectory(paths.ReportFolder);
         foreach (var row in store.GetReportRows(sessionId))
-            AppendFor(paths, Path.GetFileName(file), row);
-        return file;
+            AppendFor(paths, Path.GetFileName(FileFor(paths, when)), row);
     }
 
     public static string FileFor(AppPaths paths, DateTime when) => Path.Combine(paths.ReportFolder, when.ToString("yyyy_MM") + ".csv");

@@ -29,7 +29,7 @@ public sealed record PrimeraStatus(
     public sealed record Cartridge(string Type, int Level, string Hex, string Long, string Short);
 
     /// <summary>Below this level a cartridge counts as nearly empty.</summary>
-    public const int LowInk = 10;
+    private const int LowInk = 10;
 
     public bool IsLow(Cartridge c) => c.Level < LowInk;
 

@@ -9,8 +9,7 @@ namespace DcmBurner.Core.Publishing;
 /// </summary>
 public static class RimageHousekeeping
 {
-    /// <summary>Returns the number of files and folders removed.</summary>
-    public static int Clean(string queueRoot, string jobFolder, IReadOnlyCollection<string> openIds, Action<string>? log)
+    public static void Clean(string queueRoot, string jobFolder, IReadOnlyCollection<string> openIds, Action<string>? log)
     {
         var bridge = new RimageBridgeClient(queueRoot);
         var open = new HashSet<string>(openIds, StringComparer.OrdinalIgnoreCase);
@@ -56,6 +55,5 @@ public static class RimageHousekeeping
 
         if (removed > 0)
             log?.Invoke($"[rimage] cleaned: {removed} file(s) and folder(s) of finished jobs removed");
-        return removed;
     }
 }

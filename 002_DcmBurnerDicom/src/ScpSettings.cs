@@ -14,7 +14,7 @@ namespace DcmBurner.Dicom;
 public sealed class ScpSettings
 {
     /// <summary>Free field value that stands for the AE title an instance was received from.</summary>
-    public const string SourceAeField = "SourceAeTitle";
+    internal const string SourceAeField = "SourceAeTitle";
 
     private static readonly JsonSerializerOptions Json = new()
     {
@@ -86,7 +86,7 @@ public sealed class ScpSettings
         new(AeTitle.Trim(), Port, RequireCalledAe, AllowedCallingAe.Select(a => a.Trim()).Where(a => a.Length > 0).ToList());
 
     /// <summary>"gggg,eeee" in hexadecimal (brackets allowed) or an attribute keyword.</summary>
-    public static bool TryParseTag(string text, out DicomTag tag)
+    internal static bool TryParseTag(string text, out DicomTag tag)
     {
         var t = text.Trim().Trim('(', ')');
         var parts = t.Split(',');

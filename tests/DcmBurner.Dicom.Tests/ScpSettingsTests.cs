@@ -15,7 +15,7 @@ public sealed class ScpSettingsTests : IDisposable
         Assert.Empty(s.Validate());
         var o = s.ToOptions();
         Assert.Equal(("DCMBURNER", 4006, true, "CT1"), (o.AeTitle, o.Port, o.RequireCalledAe, Assert.Single(o.AllowedCallingAe)));
-        Assert.Equal(["Manufacturer", "0010,0010", "SeriesDescription", "BodyPartExamined", ScpSettings.SourceAeField], s.FreeFieldMap());
+        Assert.Equal(["Manufacturer", "0010,0010", "SeriesDescription", "BodyPartExamined", "SourceAeTitle"], s.FreeFieldMap());
 
         s.AeTitle = "MUCH_TOO_LONG_AE_TITLE";
         s.Port = 0;

@@ -2,8 +2,12 @@
    machines that have no Windows. build.sh builds it to libkernel32.so. Errors are reported
    through errno, which the runtimes read as the last Win32 error. */
 #include <errno.h>
+#include <fcntl.h>
+#include <libgen.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 #include <sys/stat.h>
 #include <unistd.h>
 
@@ -52,10 +56,6 @@ uint32_t SetErrorMode(uint32_t mode)
    MOVEFILE_WRITE_THROUGH (8) the file and its folder are synced before it returns. A failure
    leaves the errno of the rename (EEXIST for a target that is there), which .NET reads as the
    last error here. */
-#include <fcntl.h>
-#include <libgen.h>
-#include <stdio.h>
-#include <string.h>
 
 static void sync_path(const char *path, int folder)
 {
@@ -65,7 +65,7 @@ static void sync_path(const char *path, int folder)
     free(copy);
 }
 
-int MoveFileExW(const uint16_t *existing, const uint16_t *target, uint32_t flags)
+int MoveFileEx(const uint16_t *existing, const uint16_t *target, uint32_t flags)
 {
     char *from = utf8(existing), *to = utf8(target);
     struct stat st;
@@ -77,9 +77,4 @@ int MoveFileExW(const uint16_t *existing, const uint16_t *target, uint32_t flags
     free(from); free(to);
     errno = saved;
     return ok;
-}
-
-int MoveFileEx(const uint16_t *existing, const uint16_t *target, uint32_t flags)
-{
-    return MoveFileExW(existing, target, flags);
 }

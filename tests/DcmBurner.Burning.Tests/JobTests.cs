@@ -171,12 +171,14 @@ public class JobTests
         c.RefreshStatuses();
         Assert.True(site.Session(a)!.Finished);
 
-        // At closing, what the finished job left in the bridge's folders goes; the open job's files stay.
+        // At closing, what the finished job left in the bridge's folders goes; the open job's files and
+        // the bridge's own heartbeat stay.
+        Site.Write(Path.Combine(site.Queue, "Status", "host.json"), "{}");
         foreach (var id in new[] { a, a + "-R2" })
             File.Move(Path.Combine(site.Queue, "Queue", id + ".job.json"), Path.Combine(site.Queue, "Completed", id + ".job.json"));
         site.Runtime.RunClosingCleanup(removeStudies: false);
         Assert.Empty(Directory.GetFiles(Path.Combine(site.Queue, "Completed")));
-        Assert.Empty(Directory.GetFiles(Path.Combine(site.Queue, "Status")));
+        Assert.Equal(["host.json"], Directory.GetFiles(Path.Combine(site.Queue, "Status")).Select(Path.GetFileName));
         Assert.True(File.Exists(Path.Combine(site.Queue, "Queue", b + ".job.json")));
         Assert.True(Directory.Exists(Path.GetDirectoryName(discs[1].DataFolder)));
 

@@ -79,7 +79,10 @@ public sealed class RetrievalManager : IAsyncDisposable
                     client.OnCStoreRequest = async rq =>
                     {
                         var result = await _ingest.IngestAsync(new DicomFile(rq.Dataset), node.AeTitle, _stop.Token);
-                        if (result.Success) Interlocked.Increment(ref job.Received);
+                        if (result.Success)
+                        {
+                            Interlocked.Increment(ref job.Received);
+                        }
                         else
                         {
                             Interlocked.Increment(ref job.Failed);
@@ -113,8 +116,14 @@ public sealed class RetrievalManager : IAsyncDisposable
                     DicomState.Cancel => RetrievalState.Cancelled,
                     _ => RetrievalState.Failed,
                 };
-                if (final is null) job.Message = "No final response from the node.";
-                else if (final.State != DicomState.Success) job.Message = $"{node.Name}: {final}";
+                if (final is null)
+                {
+                    job.Message = "No final response from the node.";
+                }
+                else if (final.State != DicomState.Success)
+                {
+                    job.Message = $"{node.Name}: {final}";
+                }
             }
             catch (OperationCanceledException) when (_stop.IsCancellationRequested)
             {

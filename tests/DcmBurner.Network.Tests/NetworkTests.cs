@@ -11,11 +11,10 @@ using Xunit;
 
 namespace DcmBurner.Network.Tests;
 
-/// <summary>dcmtk's dcmqrscp as the remote archive: it holds the two test studies and knows our
-/// receiver as DCMB.</summary>
+/// <summary>dcmtk's dcmqrscp as the remote archive: it holds the two test studies.</summary>
 public sealed class Archive : IDisposable
 {
-    public const int Port = 11102, ReceiverPort = 11103;
+    public const int Port = 11102;
     private readonly string _dir = Directory.CreateTempSubdirectory("dcmnet-qr-").FullName;
     private readonly Process _qr;
 
@@ -28,7 +27,6 @@ public sealed class Archive : IDisposable
             MaxPDUSize = 16384
             MaxAssociations = 4
             HostTable BEGIN
-            dcmb = (DCMB, 127.0.0.1, {ReceiverPort})
             HostTable END
             VendorTable BEGIN
             VendorTable END
@@ -124,8 +122,8 @@ public sealed class NetworkTests : IClassFixture<Archive>, IDisposable
         Directory.Delete(_paths.Root, true);
     }
 
-    private static RemoteNode Node(string ae, int port, string retrieve = "move") =>
-        new() { Name = "peer", AeTitle = ae, Host = "127.0.0.1", Port = port, Retrieve = retrieve };
+    private static RemoteNode Node(string ae, int port) =>
+        new() { Name = "peer", AeTitle = ae, Host = "127.0.0.1", Port = port };
 
     private static DicomReceiverOptions Options(int port, bool requireCalled = true, params string[] allowed) =>
         new("DCMB", port, requireCalled, allowed);
@@ -171,25 +169,5 @@ public sealed class NetworkTests : IClassFixture<Archive>, IDisposable
         Assert.Equal(Dcm.Instances.Select(i => (i.Study, i.Name)).Order(),
             found.Studies.Select(s => (s.StudyUid, s.PatientName)).Order());
         await Assert.ThrowsAsync<RemoteException>(() => query.EchoAsync(Node("QRSCP", 11105)));
-    }
-
-    [Fact]
-    public async Task Retrieval_ByMoveAndByGet_StoresTheStudies()
-    {
-        using var receiver = new DicomReceiver(_ingest, Options(Archive.ReceiverPort), _ => { });
-        var nodes = new RemoteNodeStore(Path.Combine(_paths.SettingsFolder, "nodes.json"));
-        nodes.Save(Node("QRSCP", Archive.Port, "move"));
-        await using var manager = new RetrievalManager(nodes, new RemoteQuery(() => "DCMB"), _ingest, () => "DCMB");
-
-        Assert.Throws<RemoteException>(() => manager.Enqueue(new RetrievalRequest("nobody", Dcm.Instances[0].Study, "", null, 1)));
-        // Without a method the node's own applies.
-        var move = manager.Enqueue(new RetrievalRequest("peer", Dcm.Instances[0].Study, "", null, 1));
-        var get = manager.Enqueue(new RetrievalRequest("peer", Dcm.Instances[1].Study, "get", null, 1));
-        for (var i = 0; i < 300 && manager.Jobs.Any(j => j.Finished is null); i++) await Task.Delay(100);
-
-        Assert.Equal(("move", RetrievalState.Done, 1, ""), (move.Method, move.State, move.Received, move.Message));
-        Assert.Equal(("get", RetrievalState.Done, 1, ""), (get.Method, get.State, get.Received, get.Message));
-        var counts = _store.GetStudyImageCounts([.. Dcm.Instances.Select(i => i.Study)]);
-        Assert.All(Dcm.Instances, i => Assert.Equal(1, counts.GetValueOrDefault(i.Study)));
     }
 }

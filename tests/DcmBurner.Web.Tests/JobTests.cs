@@ -186,6 +186,7 @@ public sealed class JobTests
             var found = await TestHost.Ok(await h.Http.PostAsJsonAsync("/api/remote/find", new { node = "qr", criteria = new { } })).Content.ReadFromJsonAsync<JsonElement>();
             Assert.Equal(8, found.GetProperty("studies").GetArrayLength());
 
+            Assert.Equal(HttpStatusCode.BadRequest, (await h.Http.PostAsJsonAsync("/api/remote/retrieve", new { node = "nobody", studies = new[] { new { studyUid = TestHost.Study1 } } })).StatusCode);
             TestHost.Ok(await h.Http.PostAsJsonAsync("/api/remote/retrieve", new { node = "qr", studies = new[] { new { studyUid = TestHost.Study1, expected = 6 } } }));
             TestHost.Ok(await h.Http.PostAsJsonAsync("/api/remote/retrieve", new { node = "qr", method = "get", studies = new[] { new { studyUid = Study2, expected = 4 } } }));
             var deadline = DateTime.UtcNow.AddSeconds(60);

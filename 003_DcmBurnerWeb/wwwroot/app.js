@@ -644,7 +644,7 @@
         burn.last = s;
         if (s.state === 'done') {
           sel.clear();
-          note(t('{0} disc(s) prepared. The job is in the jobs list.', (s.result || []).length));
+          note(t('{0} disc(s) prepared. The job is in the jobs list.', s.result.length));
         } else if (s.state === 'cancelled') note(t('The preparation was cancelled.'));
         else note(t('The preparation failed: {0}', t(s.error || '')), true);
         selChanged();
@@ -670,7 +670,7 @@
         isOp() ? button('Cancel', () => api('POST', '/api/burn/cancel/' + p.id), 'danger') : null);
     } else if (l && l.state === 'done') {
       put(el, table([['Disc', d => d.label], ['Medium', d => d.media], ['Files', d => d.items],
-        ['Used', d => size(d.usedBytes)]], l.result || []), button('Show the jobs', () => show('jobs')));
+        ['Used', d => size(d.usedBytes)]], l.result), button('Show the jobs', () => show('jobs')));
     } else put(el);
   }
 

@@ -5,7 +5,7 @@ public class PagesTests
     [Fact]
     public async Task Pages_IndexAndItsFilesAreServedFromTheModule()
     {
-        await using var h = await TestHost.StartAsync(11440, seed: false, admin: false);
+        await using var h = await TestHost.StartAsync(11310, seed: false, admin: false);
 
         var index = TestHost.Ok(await h.Http.GetAsync("/"));
         var html = await index.Content.ReadAsStringAsync();

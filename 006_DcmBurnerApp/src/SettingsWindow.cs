@@ -1498,7 +1498,7 @@ internal sealed class SettingsWindow : Window
             {
                 // Read is called before anything is copied. An InvalidDataException from it ends
                 // the handler, so a file that cannot be used is never put in the import folder.
-                LicenseFile.Read(File.ReadAllText(dialog.FileName), "DCMburner", "<licence-public-key>");
+                LicenseFile.Read(File.ReadAllText(dialog.FileName));
                 Directory.CreateDirectory(_host.Paths.LicenseFolder);
                 var folder = LicenseChecker.ImportFolder(_host.Paths);
                 Directory.CreateDirectory(folder);

@@ -30,6 +30,7 @@ public class LicenseTests
         Assert.Equal(LicenseStatus.FileInvalid, r.Status);
         Assert.True(r.IsDemo);
         Assert.Contains("signature", r.Detail);
+        Assert.Contains("signature", Assert.Throws<InvalidDataException>(() => LicenseFile.Read(forged)).Message);
 
         File.WriteAllText(Path.Combine(t.Paths.LicenseFolder, LicenseFile.FileName), "-----BEGIN DCMROUTER LICENSE-----\nAAAA\n");
         Assert.Equal(LicenseStatus.FileInvalid, LicenseChecker.Check(t.Paths, BuildInfo.UpgradeCutoff).Status);

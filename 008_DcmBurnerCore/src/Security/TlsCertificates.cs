@@ -581,7 +581,7 @@ public sealed class TlsCertificates : IDisposable
             // already ended.
             var days = (int)Math.Floor((end.ToUniversalTime() - DateTime.UtcNow).TotalDays);
             if (days > NoticeDays) return null;
-            var ask = " Ask for a new certificate: Setup > Additional > Secure connection > Make a certificate request.";
+            var ask = " Ask for a new certificate: Setup > Web access > Secure connection > Make a certificate request.";
             return days < 0 ? Translator.T("The certificate of the web pages ended on {0:dd/MM/yyyy}: browsers refuse the pages.{1}", end, ask)
                 : days == 0 ? Translator.T("The certificate of the web pages ends within one day ({0:dd/MM/yyyy}).{1}", end, ask)
                 : Translator.T("The certificate of the web pages ends in {0} ({1:dd/MM/yyyy}).{2}",

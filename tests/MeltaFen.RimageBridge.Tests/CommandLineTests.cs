@@ -115,6 +115,7 @@ namespace MeltaFen.RimageBridge.Tests
             Assert.Equal(2, paths["required"]["LayoutVersion"]);
 
             Assert.Contains("Usage: MeltaFen.Rimage.exe <command>", Run(out exit, "localhost", null, "help"));
+            Assert.Contains("Usage: MeltaFen.Rimage.exe <command>", Run(out exit, "localhost", null, "--help"));
             Assert.Equal(0, exit);
             Run(out exit, "localhost", null, "burn");
             Assert.Equal(64, exit);

@@ -15,9 +15,9 @@ namespace MeltaFen.RimageBridge.Diagnostics
             var options = new CommandLineOptions();
 
             int start = 0;
-            // Only a first argument without the "--" prefix counts as the command. With no
-            // arguments, or with an option first, the command stays "diagnostic".
-            if (args.Length > 0 && !args[0].StartsWith("--", StringComparison.Ordinal))
+            // Only a first argument without the "--" prefix, or "--help", counts as the command.
+            // With no arguments, or with an option first, the command stays "diagnostic".
+            if (args.Length > 0 && (!args[0].StartsWith("--", StringComparison.Ordinal) || args[0] == "--help"))
             {
                 options.Command = args[0];
                 start = 1;

@@ -103,6 +103,7 @@ public sealed partial class BurnCoordinator
             SpanPlan span = SpanPlanner.Plan(group.Select(i => new SpanItem(i.SopUid, i.FileSize)), options);
             if (!span.IsValid)
                 throw new BurnPlanException("The selection cannot be burned: " + string.Join(" ", span.Warnings));
+            RefuseSpanWhenOff(span);
             result.Add((group, span));
         }
         return result;
@@ -218,8 +219,16 @@ public sealed partial class BurnCoordinator
         {
             SpanPlan span = SpanPlanner.Plan(group.Select(i => new SpanItem(i.SopUid, i.FileSize)), options);
             warnings.AddRange(span.Warnings);
+            RefuseSpanWhenOff(span);
             yield return (group, span);
         }
+    }
+
+    /// <summary>With "Spread over several discs" off, a group that needs more than one disc is not burned.</summary>
+    private void RefuseSpanWhenOff(SpanPlan span)
+    {
+        if (!_settings.SpanMedia && span.Discs.Count > 1)
+            throw new BurnPlanException(Translator.T("The selection needs {0} discs, and spreading over several discs is off in the settings.", span.Discs.Count));
     }
 
     /// <summary>

@@ -31,6 +31,16 @@ public class RuleTests
         Assert.Equal(2, perPatient.Select(p => p.Images[0].PatientId).Distinct().Count());
     }
 
+    [Fact]
+    public async Task With_spreading_off_a_selection_that_needs_two_discs_is_refused_by_estimate_and_burn()
+    {
+        await using var site = await Site.Create("EPSON_PP100", "CD_Disc_Size=3\nSpanMaxMedia=CD\nSpanOnlyThisMedia=1\nSpanMedia=0", side: 512);
+        var c = site.Coordinator();
+
+        Assert.Contains("spreading over several discs is off", Assert.Throws<BurnPlanException>(() => c.Estimate(site.Request())).Message);
+        Assert.Contains("spreading over several discs is off", Assert.Throws<BurnPlanException>(() => c.Prepare(site.Request())).Message);
+    }
+
     [Theory]
     [InlineData("EPSON_PP100", "VOLUME_LABEL=MYDISC", "Studycount=2")]
     [InlineData("PRIMERA_BRAVO", "VolumeName=DCMburner", "\"PID0\",")]

@@ -18,4 +18,14 @@ public class PagesTests
         Assert.Contains("window.dcm", await script.Content.ReadAsStringAsync());
         TestHost.Ok(await h.Http.GetAsync("/app.css"));
     }
+
+    [Fact]
+    public async Task Pages_AreShownInTheLanguageChosen()
+    {
+        await using var h = await TestHost.StartAsync(11315, seed: false, admin: false);
+
+        var german = (await h.GetJsonAsync("/api/lang/de")).GetProperty("table");
+        Assert.True(german.EnumerateObject().Count() > 300);
+        Assert.Equal("Brennen", german.GetProperty("Burn").GetString());
+    }
 }

@@ -1,5 +1,3 @@
-using DcmBurner.Core.Config;
-
 namespace DcmBurner.Core.Publishing;
 
 /// <summary>
@@ -19,20 +17,9 @@ public sealed record PrimeraJobStatus(int JobState, int State, int BadDiscs, str
     /// <summary>The job's status, or null when it has no readable .PJL (yet).</summary>
     public static PrimeraJobStatus? Read(string jobFolder, string sessionId)
     {
-        var path = Path.Combine(jobFolder, sessionId + ".PJL");
-        if (jobFolder.Length == 0 || !File.Exists(path))
+        var ini = jobFolder.Length == 0 ? null : PrimeraStatus.ReadIni(Path.Combine(jobFolder, sessionId + ".PJL"));
+        if (ini is null)
             return null;
-
-        IniFile ini;
-        try
-        {
-            ini = IniFile.Load(path);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // The job server may be rewriting the file; the next pass reads it.
-            return null;
-        }
 
         return new PrimeraJobStatus(
             ini.GetInt("JobStatus", "JobState", 0),

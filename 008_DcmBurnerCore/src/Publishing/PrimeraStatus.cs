@@ -48,20 +48,9 @@ public sealed record PrimeraStatus(
     {
         if (string.IsNullOrWhiteSpace(jobFolder))
             return null;
-        var path = Path.Combine(jobFolder, "SystemStatus.txt");
-        if (!File.Exists(path))
+        var ini = ReadIni(Path.Combine(jobFolder, "SystemStatus.txt"));
+        if (ini is null)
             return null;
-
-        IniFile ini;
-        try
-        {
-            ini = IniFile.Load(path);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // A read that loses the race with the job server is no status this time.
-            return null;
-        }
 
         var cartridges = new List<Cartridge>();
         for (int i = 1; ini.Has("Robot", "Cartridge" + i); i++)
@@ -81,5 +70,21 @@ public sealed record PrimeraStatus(
             cartridges,
             ini.GetInt("Robot", "LeftBin", -1),
             ini.GetInt("Robot", "RightBin", -1));
+    }
+
+    /// <summary>A file the job server writes, or null when it is not there or cannot be read now.</summary>
+    internal static IniFile? ReadIni(string path)
+    {
+        if (!File.Exists(path))
+            return null;
+        try
+        {
+            return IniFile.Load(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A read that loses the race with the job server is no status this time; the next pass reads it.
+            return null;
+        }
     }
 }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Text;
+using MeltaFen.RimageBridge.Queue;
 
 namespace MeltaFen.RimageBridge.Persistence
 {
@@ -69,16 +71,19 @@ namespace MeltaFen.RimageBridge.Persistence
         /// </summary>
         public void Save(DurableJobRecord record)
         {
-            // FileMode.Create truncates the file before writing, so a crash mid-write leaves a
-            // partial record, which LoadAll later skips.
+            // The record is written under a temp name and renamed into place, so a crash mid-write
+            // leaves the earlier record whole.
             lock (_sync)
             {
                 // The jobId becomes the file name as is; saving the same id twice overwrites the
                 // earlier record.
                 var path = PathFor(record.JobId);
                 var ser = new DataContractJsonSerializer(typeof(DurableJobRecord));
-                using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write))
-                    ser.WriteObject(fs, record);
+                using (var ms = new MemoryStream())
+                {
+                    ser.WriteObject(ms, record);
+                    AtomicFileIO.WriteAtomic(path, Encoding.UTF8.GetString(ms.ToArray()));
+                }
             }
         }
 
@@ -90,11 +95,9 @@ namespace MeltaFen.RimageBridge.Persistence
             return LoadFile(path);
         }
 
-        private static DurableJobRecord LoadFile(string path)
+        private DurableJobRecord LoadFile(string path)
         {
-            // This lock is on the type, not on _sync, so a read does not wait for a Save on the
-            // same instance.
-            lock (typeof(DurableOrderStore))
+            lock (_sync)
             {
                 var ser = new DataContractJsonSerializer(typeof(DurableJobRecord));
                 using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))

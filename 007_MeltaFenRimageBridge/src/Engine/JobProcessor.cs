@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using Rimage.Client.Api;
@@ -969,7 +970,7 @@ namespace MeltaFen.RimageBridge.Engine
         {
             // The timestamp keeps every colliding submission as separate evidence.
             string archivePath = Path.Combine(_paths.FailedDir, jobId + ".duplicate." +
-                DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + ".job.json");
+                DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture) + ".job.json");
             // The copy comes before the delete. If the copy fails, the Processing file is not
             // deleted and the request is kept.
             try { File.Copy(processingFilePath, archivePath, true); File.Delete(processingFilePath); }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -128,7 +129,7 @@ namespace MeltaFen.RimageBridge.Persistence
         {
             // For example, "2024-03-05 14:07:09"; the value carries no zone marker, so readers
             // must treat it as UTC.
-            return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+            return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
     }
 }

@@ -33,20 +33,20 @@ namespace MeltaFen.RimageBridge.Queue
             // The temp file sits beside the target, on the same volume, so the rename is not a
             // cross-volume copy; the GUID keeps concurrent writers from colliding.
             string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            // CreateNew fails instead of overwriting if a temp file with this name somehow already
-            // exists.
-            using (FileStream fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            using (StreamWriter writer = new StreamWriter(fs, encoding))
-            {
-                writer.Write(content);
-                writer.Flush();
-                // Flush(true) pushes data to disk before the rename, so a crash cannot publish a
-                // name whose content was never written.
-                fs.Flush(true);
-            }
-
             try
             {
+                // CreateNew fails instead of overwriting if a temp file with this name somehow already
+                // exists.
+                using (FileStream fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (StreamWriter writer = new StreamWriter(fs, encoding))
+                {
+                    writer.Write(content);
+                    writer.Flush();
+                    // Flush(true) pushes data to disk before the rename, so a crash cannot publish a
+                    // name whose content was never written.
+                    fs.Flush(true);
+                }
+
                 if (File.Exists(path))
                 {
                     // File.Replace is an atomic same-volume overwrite - never leaves a half-written
@@ -60,8 +60,8 @@ namespace MeltaFen.RimageBridge.Queue
             }
             catch
             {
-                // Best-effort temp cleanup so a failed rename doesn't leave stray .tmp files behind for
-                // the engine's directory scan to trip over on its next pass.
+                // Best-effort temp cleanup so a failed write or rename doesn't leave stray .tmp files
+                // behind for the engine's directory scan to trip over on its next pass.
                 try
                 {
                     File.Delete(temp);
@@ -73,8 +73,8 @@ namespace MeltaFen.RimageBridge.Queue
                 {
                 }
 
-                // The original rename error is always rethrown after cleanup; cleanup failures are
-                // swallowed so they do not mask it.
+                // The original write or rename error is always rethrown after cleanup; cleanup
+                // failures are swallowed so they do not mask it.
                 throw;
             }
         }

@@ -681,7 +681,7 @@ namespace MeltaFen.RimageBridge.Engine
             // Detach order matters. Clearing active first stops callbacks before listening ends,
             // and the signal is disposed last, so a callback that is still running under the gate
             // cannot Set a disposed event.
-            handle.Detach = () => { lock (gate) { active = false; } _orderManager.StopListeningForOrder(desc); signal.Dispose(); };
+            handle.Detach = () => { lock (gate) { active = false; } SafeStopListening(jobId, desc, "recovery"); signal.Dispose(); };
             try { _orderManager.RecoverOrder(desc, listener); }
             catch (Exception ex)
             {

@@ -401,7 +401,7 @@ namespace MeltaFen.RimageBridge.Engine
                 if (request.LabelFields != null && request.LabelFields.Count > 0)
                 {
                     // The merge file is written atomically before the XML references it. The SDK
-                    // deletes it when the order completes.
+                    // deletes it when the order completes; a failed check or submission deletes it here.
                     string mergePath = _dataSettings.LabelMergeFilePath(jobId);
                     // One record per copy: each disc's copy prints the same
                     // label, so the merge file has request.Copies records.
@@ -450,6 +450,7 @@ namespace MeltaFen.RimageBridge.Engine
 
             if (!prodDtdResult.IsValid)
             {
+                DeleteMergeFile(jobId, label);
                 Finalize(jobId, processingFilePath, status, "FAILED",
                     "Generated ProductionOrder XML failed DTD validation.",
                     "INTERNAL_DTD_INVALID", string.Join("; ", prodDtdResult.Messages));
@@ -479,6 +480,7 @@ namespace MeltaFen.RimageBridge.Engine
             {
                 _log.Error("JobId=" + jobId + ": SubmitDurableOrder (ProductionOrder) failed: " + ex.Message);
                 CloseLiveOrder(jobId, live);
+                DeleteMergeFile(jobId, label);
                 Finalize(jobId, processingFilePath, status, "FAILED",
                     "Failed to submit ProductionOrder.", "SUBMIT_FAILED", ex.Message);
                 return;
@@ -948,6 +950,13 @@ namespace MeltaFen.RimageBridge.Engine
         {
             try { _orderManager.StopListeningForOrder(orderDesc); }
             catch (Exception ex) { _log.Warn("JobId=" + jobId + ": StopListeningForOrder (" + what + ") failed: " + ex.Message); }
+        }
+
+        void DeleteMergeFile(string jobId, LabelRequest label)
+        {
+            if (label == null || string.IsNullOrEmpty(label.MergeFilePath)) return;
+            try { File.Delete(label.MergeFilePath); }
+            catch (Exception ex) { _log.Warn("JobId=" + jobId + ": failed to remove label merge file: " + ex.Message); }
         }
 
         void FailWithoutRequest(string jobId, string processingFilePath, string errorMessage)

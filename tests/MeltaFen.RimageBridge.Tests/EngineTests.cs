@@ -1,7 +1,9 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using MeltaFen.RimageBridge.Orders;
 using MeltaFen.RimageBridge.Queue;
 using Xunit;
 
@@ -110,6 +112,18 @@ namespace MeltaFen.RimageBridge.Tests
             // The order of the first start was taken up again, not submitted anew.
             Assert.Equal(stopped.RimageImageOrderId, done.RimageImageOrderId);
             Assert.Single(Directory.GetFiles(Path.Combine(Root, "Jobs", "Images"), "*.iso"));
+        }
+
+        [Fact]
+        public void ImageOrderTakesADtdPathRelativeToTheWorkingDirectory()
+        {
+            Environment.CurrentDirectory = Bin;
+            string xml = ImageOrderBuilder.Build(new ImageOrderRequest
+            {
+                OrderId = "IMG-1", ClientId = "tests", DtdPath = Path.Combine("XML", "ImageOrder_1.17.dtd"), ImageCluster = "Images",
+                SourceDirectory = Media(), OutputImagePath = Path.Combine(Dir, "1.iso"), VolumeLabel = "DCMBURNER"
+            });
+            Assert.True(DtdValidator.Validate(xml).IsValid);
         }
 
         [Fact]

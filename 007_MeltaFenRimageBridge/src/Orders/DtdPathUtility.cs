@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace MeltaFen.RimageBridge.Orders
 {
@@ -10,7 +11,7 @@ namespace MeltaFen.RimageBridge.Orders
     {
         public static string ToSystemUri(string path)
         {
-            return new Uri(path).AbsoluteUri;
+            return new Uri(Path.GetFullPath(path)).AbsoluteUri;
         }
     }
 }

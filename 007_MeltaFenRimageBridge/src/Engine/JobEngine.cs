@@ -322,6 +322,7 @@ namespace MeltaFen.RimageBridge.Engine
                             // finish is retried on the next due tick.
                             try { _processor.CompleteRecovery(handle, TimeSpan.Zero, token); }
                             finally { if (handle.Ended) entry.Handle = null; }
+                            if (entry.Handle != null) continue;
                             entry.Due = now;
                         }
                         else
@@ -333,8 +334,8 @@ namespace MeltaFen.RimageBridge.Engine
                             ScheduleRetry(id, entry, now); continue;
                         }
                     }
-                    // Everything below runs only when the entry is due; a reconcile above sets Due
-                    // to now, so that entry is checked again in the same pass.
+                    // Everything below runs only when the entry is due; a reconcile above that ended
+                    // its handle sets Due to now, so that entry is checked again in the same pass.
                     if (now < entry.Due) continue;
                     // A status file that exists but yields null, or names a different job id, is
                     // never guessed at; the id goes to _uncertain and is not rescanned until the

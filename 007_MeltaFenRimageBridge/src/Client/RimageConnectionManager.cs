@@ -119,6 +119,7 @@ namespace MeltaFen.RimageBridge.Client
                     // The delay comes before each attempt, so even the first retry waits 5
                     // seconds.
                     Thread.Sleep(ReconnectRetryDelay);
+                    if (_disposed) { return; }
                     try
                     {
                         _log.Info(string.Format("Reconnect attempt #{0} ...", attempt));

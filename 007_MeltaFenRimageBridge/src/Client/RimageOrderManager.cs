@@ -38,12 +38,9 @@ namespace MeltaFen.RimageBridge.Client
 
         }
 
-        /// <summary>
-        /// Unlike the other calls here, this one does not take SdkGate.
-        /// </summary>
         public void RemoveOrderListener()
         {
-            CSystemManager.GetInstance().RemoveOrderListener();
+            lock (SdkGate) { CSystemManager.GetInstance().RemoveOrderListener(); }
         }
 
         /// <summary>Submits an XML order with a status listener.</summary>

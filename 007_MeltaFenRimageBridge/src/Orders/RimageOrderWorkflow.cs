@@ -290,7 +290,8 @@ namespace MeltaFen.RimageBridge.Orders
                     _log.Info($"Recovering ImageOrder JobId={record.JobId}, OrderId={record.ImageOrderId} (last known state: {record.ImageOrderState}) ...");
                     // Every order is registered before ReceiveRecoveredStatuses is called once, so
                     // all listeners are in place before statuses are delivered.
-                    _orderManager.RecoverOrder(desc, adapter);
+                    try { _orderManager.RecoverOrder(desc, adapter); }
+                    catch (CBaseException ex) { _log.Warn($"RecoverOrder failed for JobId={record.JobId}: {ex.Message}"); continue; }
                     recovering.Add((record, false, desc, done));
                 }
                 else if (!string.IsNullOrEmpty(record.ProductionOrderId) && !IsTerminalState(record.ProductionOrderState))
@@ -313,7 +314,8 @@ namespace MeltaFen.RimageBridge.Orders
                         if (s.IsTerminal) done.Set();
                     };
                     _log.Info($"Recovering ProductionOrder JobId={record.JobId}, OrderId={record.ProductionOrderId} (last known state: {record.ProductionOrderState}) ...");
-                    _orderManager.RecoverOrder(desc, adapter);
+                    try { _orderManager.RecoverOrder(desc, adapter); }
+                    catch (CBaseException ex) { _log.Warn($"RecoverOrder failed for JobId={record.JobId}: {ex.Message}"); continue; }
                     recovering.Add((record, true, desc, done));
                 }
             }

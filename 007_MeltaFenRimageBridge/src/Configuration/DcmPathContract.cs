@@ -31,15 +31,16 @@ namespace MeltaFen.RimageBridge.Configuration {
             // The casts to int? throw if a key's value is not numeric, and indexing throws on a
             // missing key. Both reject the manifest.
             if ((int?)values["ContractVersion"] != 1 || (int?)values["LayoutVersion"] != 2) throw new ArgumentException("Invalid runtime manifest");
-            Active = Future((string)values["InstallRoot"], (string)values["DataRoot"]);
+            DcmPathContract contract = Future((string)values["InstallRoot"], (string)values["DataRoot"]);
             // A trailing separator is added to both roots so that, for example, "C:\App" versus
             // "C:\AppData" is not taken as nesting, while "C:\App\Data" is.
-            if ((Active.DataRoot + "\\").StartsWith(Active.InstallRoot + "\\", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("DataRoot overlaps installation");
+            if ((contract.DataRoot + "\\").StartsWith(contract.InstallRoot + "\\", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("DataRoot overlaps installation");
             // The Rimage Queue folder must already exist. It is not created here.
-            if (!Directory.Exists(Path.Combine(Active.PublisherRoot("Rimage"), "Queue"))) throw new IOException("Rimage has not been provisioned");
+            if (!Directory.Exists(Path.Combine(contract.PublisherRoot("Rimage"), "Queue"))) throw new IOException("Rimage has not been provisioned");
             // The "--paths" flag and its value are removed so that later option parsing does not
             // see them.
             args = args.Where((_, n) => n != index && n != index + 1).ToArray();
+            Active = contract;
         }
         public int ContractVersion { get { return 1; } }
         public int LayoutVersion { get; }

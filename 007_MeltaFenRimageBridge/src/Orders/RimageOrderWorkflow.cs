@@ -291,7 +291,7 @@ namespace MeltaFen.RimageBridge.Orders
                     // Every order is registered before ReceiveRecoveredStatuses is called once, so
                     // all listeners are in place before statuses are delivered.
                     try { _orderManager.RecoverOrder(desc, adapter); }
-                    catch (CBaseException ex) { _log.Warn($"RecoverOrder failed for JobId={record.JobId}: {ex.Message}"); continue; }
+                    catch { StopListening(recovering); throw; }
                     recovering.Add((record, false, desc, done));
                 }
                 else if (!string.IsNullOrEmpty(record.ProductionOrderId) && !IsTerminalState(record.ProductionOrderState))
@@ -315,7 +315,7 @@ namespace MeltaFen.RimageBridge.Orders
                     };
                     _log.Info($"Recovering ProductionOrder JobId={record.JobId}, OrderId={record.ProductionOrderId} (last known state: {record.ProductionOrderState}) ...");
                     try { _orderManager.RecoverOrder(desc, adapter); }
-                    catch (CBaseException ex) { _log.Warn($"RecoverOrder failed for JobId={record.JobId}: {ex.Message}"); continue; }
+                    catch { StopListening(recovering); throw; }
                     recovering.Add((record, true, desc, done));
                 }
             }
@@ -356,6 +356,16 @@ namespace MeltaFen.RimageBridge.Orders
             }
 
             return summary;
+        }
+
+        // A pass that fails part-way stops listening for the orders it had already reattached.
+        void StopListening(List<(DurableJobRecord Record, bool IsProduction, COrderDescription Desc, ManualResetEventSlim Done)> recovering)
+        {
+            foreach (var entry in recovering)
+            {
+                try { _orderManager.StopListeningForOrder(entry.Desc); }
+                catch (Exception ex) { _log.Warn($"StopListeningForOrder failed during recovery for JobId={entry.Record.JobId}: {ex.Message}"); }
+            }
         }
 
         /// <summary>

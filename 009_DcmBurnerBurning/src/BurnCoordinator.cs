@@ -1190,9 +1190,8 @@ public sealed partial class BurnCoordinator
     /// </remarks>
     public RemoveJobResult RemoveJob(string sessionId, bool force = false)
     {
-        // Only jobs that are not finished are looked up, so a finished job's id comes back as
-        // Unknown.
-        BurnSessionRow? session = _store.GetSessions(openOnly: true)
+        // Finished jobs are looked up too, so they can be taken out of the list as well.
+        BurnSessionRow? session = _store.GetSessions(openOnly: false)
             .FirstOrDefault(s => s.SessionId == sessionId);
         if (session == null)
             return new RemoveJobResult(RemoveJobOutcome.Unknown);

@@ -90,6 +90,10 @@ public class JobTests
         var report = Directory.GetFiles(site.Runtime.Paths.ReportFolder, "*.csv").Single();
         Assert.Equal(1 + 4, File.ReadAllLines(report).Count(l => l.Length > 0));
         Assert.Contains(id, File.ReadAllText(report));
+
+        // A finished job can still be taken out of the list.
+        Assert.Equal(RemoveJobOutcome.Removed, c.RemoveJob(id).Outcome);
+        Assert.Null(site.Session(id));
     }
 
     [Fact]

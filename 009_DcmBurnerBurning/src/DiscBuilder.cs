@@ -229,8 +229,8 @@ public sealed class DiscBuilder(AppPaths paths)
                         $"PAT{patient}",
                         $"STUDY{study}",
                         $"SERIES{series}",
-                        $"IM{counter}");
-                    var target = Path.Combine(data, relative.Replace('\\', Path.DirectorySeparatorChar)) + (o.AddDcmExtension ? ".DCM" : "");
+                        $"IM{counter}") + (o.AddDcmExtension ? ".DCM" : "");
+                    var target = Path.Combine(data, relative.Replace('\\', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
 
                     var source = Path.Combine(paths.ImagesFolder, img.RelativeFile);

@@ -199,7 +199,7 @@ public class JobTests
     [Fact]
     public async Task Export_writes_one_folder_per_disc_with_and_without_anonymisation()
     {
-        await using var site = await Site.Create("EPSON_PP100");
+        await using var site = await Site.Create("EPSON_PP100", "AddDCMextention=1");
         var c = site.Coordinator();
         string target = Path.Combine(site.Root, "export");
 
@@ -208,7 +208,9 @@ public class JobTests
 
         Assert.Equal(["DEMO_VERSION", "DEMO_VERSION (2)"], plain.Select(r => Path.GetFileName(r.Folder)));
         Assert.Equal([6, 6], plain.Select(r => r.ImageCount));
-        Site.Dcmdump(Path.Combine(plain[0].Folder, "DICOMDIR"));
+        // The DICOMDIR names the files with the extension they were written with.
+        Assert.Contains(@"[DICOM\PAT0\STUDY0\SERIES0\IM0.DCM]", Site.Dcmdump(Path.Combine(plain[0].Folder, "DICOMDIR")));
+        Assert.True(File.Exists(Path.Combine(plain[0].Folder, "DICOM", "PAT0", "STUDY0", "SERIES0", "IM0.DCM")));
         Assert.Equal("DEMO_VERSION (3)", Path.GetFileName(anonymous.Folder));
         var ds = DicomFile.Open(Directory.GetFiles(Path.Combine(anonymous.Folder, "DICOM"), "*", SearchOption.AllDirectories)[0]).Dataset;
         Assert.Equal(DicomDeidentifier.PatientName, ds.GetSingleValueOrDefault(DicomTag.PatientName, ""));

@@ -41,10 +41,6 @@ public static class DiscEncryptor
         if (toolFolder is { Length: > 0 } && !Directory.Exists(toolFolder))
             throw new EncryptionException(Translator.T("The unpack tool folder was not found: {0}", toolFolder));
 
-        // The starter goes in before zipping, so it is packed into the archive along with the
-        // patient files.
-        EnsureStarter(dataFolder);
-
         Directory.CreateDirectory(tempFolder);
         // A fresh GUID name keeps two jobs sharing the temp folder from writing to the same
         // archive.
@@ -59,9 +55,11 @@ public static class DiscEncryptor
             // The move happens after the folder is emptied, so the archive is never packed into
             // itself or deleted with the rest.
             File.Move(zip, Path.Combine(dataFolder, ArchiveName));
+            // The starter goes in after the archive, so it stays at the top level beside it.
+            EnsureStarter(dataFolder);
 
-            // With no tool folder the disc holds only the archive, and no unpack texts are
-            // written.
+            // With no tool folder the disc holds only the archive and the starter, and no unpack
+            // texts are written.
             if (!string.IsNullOrEmpty(toolFolder))
             {
                 DiscBuilder.CopyDirectory(toolFolder, dataFolder);

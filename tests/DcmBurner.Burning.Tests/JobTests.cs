@@ -226,10 +226,10 @@ public class JobTests
         var disc = Assert.Single(site.Coordinator().Prepare(site.Request()));
 
         Assert.True(File.Exists(Path.Combine(disc.DataFolder, "unpack.exe")));
+        Assert.True(File.Exists(Path.Combine(disc.DataFolder, "start.exe")));
         Assert.False(Directory.Exists(Path.Combine(disc.DataFolder, "DICOM")));
         using var zip = new ZipFile(Path.Combine(disc.DataFolder, DiscEncryptor.ArchiveName)) { Password = "wrong" };
         var entry = zip.GetEntry("DICOMDIR");
-        Assert.NotNull(zip.GetEntry("start.exe"));
         Assert.Throws<ZipException>(() => zip.GetInputStream(entry).ReadByte());
         zip.Password = "Secret-42";
         using var dicomdir = new MemoryStream();

@@ -52,6 +52,20 @@ public sealed class ImagingTests : IDisposable
     }
 
     [Fact]
+    public void Ybr422PixelPairsShareTheirChroma()
+    {
+        var file = _f.Make(_f.In("ybr.dcm"), [.. Head,
+            "(0008,0016) UI 1.2.840.10008.5.1.4.1.1.6.1", "(0028,0002) US 3", "(0028,0004) CS [YBR_FULL_422]", "(0028,0006) US 0",
+            "(0028,0010) US 1", "(0028,0011) US 2", "(0028,0100) US 8", "(0028,0101) US 8", "(0028,0102) US 7", "(0028,0103) US 0",
+            "(7fe0,0010) OB 64\\c8\\80\\e4"]);
+
+        var frame = FrameReader.Read(file);
+
+        Assert.Equal((3, "RGB"), (frame.Samples, frame.Photometric));
+        Assert.Equal(new byte[] { 240, 29, 100, 255, 129, 200 }, frame.Data);
+    }
+
+    [Fact]
     public void NoPixelsGivesThePlaceholder()
     {
         var file = _f.Make(_f.In("none.dcm"), [.. Head, "(0008,0016) UI 1.2.840.10008.5.1.4.1.1.2"]);

@@ -201,6 +201,16 @@ public static class FrameReader
                 rgb[i * 3 + 2] = raw[2 * count + i];
             }
         }
+        else if (photometric == "YBR_FULL_422")
+        {
+            // Each pair of pixels is stored as Y1, Y2, Cb, Cr and shares the one chroma pair.
+            for (var i = 0; i < count && i / 2 * 4 + 3 < raw.Length; i++)
+            {
+                rgb[i * 3] = raw[i / 2 * 4 + i % 2];
+                rgb[i * 3 + 1] = raw[i / 2 * 4 + 2];
+                rgb[i * 3 + 2] = raw[i / 2 * 4 + 3];
+            }
+        }
         else Array.Copy(raw, rgb, Math.Min(rgb.Length, raw.Length));
 
         // Covers YBR_FULL and YBR_FULL_422 only; other colour spaces are passed through as they

@@ -50,9 +50,10 @@ public abstract class DicomPixelData
 
     public int NumberOfFrames => Math.Max(1, Dataset.GetSingleValueOrDefault(DicomTag.NumberOfFrames, 1));
 
-    /// <summary>Bytes of one uncompressed frame.</summary>
+    /// <summary>Bytes of one uncompressed frame; 4:2:2 colour stores two samples per pixel (C.7.6.3.1.2).</summary>
     internal int UncompressedFrameSize =>
-        BitsAllocated == 1 ? (Width * Height * SamplesPerPixel + 7) / 8 : Width * Height * SamplesPerPixel * (BitsAllocated / 8);
+        BitsAllocated == 1 ? (Width * Height * SamplesPerPixel + 7) / 8
+            : Width * Height * (PhotometricInterpretation.Value.EndsWith("_422", StringComparison.Ordinal) ? 2 : SamplesPerPixel) * (BitsAllocated / 8);
 
     public abstract IByteBuffer GetFrame(int frame);
 

@@ -117,6 +117,9 @@ public sealed class WatchFolderService : IAsyncDisposable
 						case ImportOutcome.DicomDir: Interlocked.Increment(ref total._dicomDirs); break;
 						case ImportOutcome.Failed: total.Failures.Add((path, r.Error)); break;
 					}
+					// Read before HandleSourceFile deletes the source.
+					if (r.Outcome is ImportOutcome.Imported or ImportOutcome.Duplicate)
+						Interlocked.Add(ref total._bytes, new FileInfo(path).Length);
 					FolderImporter.HandleSourceFile(path, r, options);
 				}
 
@@ -177,7 +180,8 @@ public sealed class WatchFolderService : IAsyncDisposable
 	{
 		// Longest paths first so children are removed before their parents, letting a whole
 		// emptied tree go in one pass.
-		foreach (var dir in Directory.EnumerateDirectories(root, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
+		foreach (var dir in Directory.EnumerateDirectories(root, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
+			.OrderByDescending(d => d.Length))
 		{
 			if (dir.Equals(failed, StringComparison.OrdinalIgnoreCase)
 				|| dir.StartsWith(failed + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))

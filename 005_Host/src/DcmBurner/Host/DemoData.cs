@@ -50,7 +50,15 @@ internal static class DemoData
             {
                 var ds = new DicomDataset(DicomTransferSyntax.ExplicitVRLittleEndian);
                 ds.Add(DicomTag.SpecificCharacterSet, p.Charset);
-                ds.Add(DicomTag.SOPClassUID, DicomUID.CTImageStorage);
+                // MR, US, CR and DX (for presentation) image storage; CT for the rest.
+                ds.Add(DicomTag.SOPClassUID, p.Modality switch
+                {
+                    "MR" => DicomUID.Parse("1.2.840.10008.5.1.4.1.1.4"),
+                    "US" => DicomUID.Parse("1.2.840.10008.5.1.4.1.1.6.1"),
+                    "CR" => DicomUID.Parse("1.2.840.10008.5.1.4.1.1.1"),
+                    "DX" => DicomUID.Parse("1.2.840.10008.5.1.4.1.1.1.1"),
+                    _ => DicomUID.CTImageStorage,
+                });
                 // UIDs are fixed per study and slice, so seeding twice produces the same
                 // instances, e.g. study 3 slice 2 gives ...7777.3.1.2.
                 ds.Add(DicomTag.SOPInstanceUID, $"1.2.826.0.1.3680043.9.7777.{study}.1.{i}");

@@ -478,7 +478,7 @@ public sealed class DcmStore
             JOIN studies s ON s.study_uid = se.study_uid
             JOIN patients p ON p.id = s.patient_key
             WHERE s.study_uid IN ({string.Join(",", names)})
-            ORDER BY p.patient_id, s.study_time, se.number, i.instance_number, i.sop_uid;
+            ORDER BY p.patient_id, s.study_date, s.study_time, s.study_uid, se.number, i.instance_number, i.sop_uid;
             """, r => new BurnImageRow(r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3),
                 r.GetString(4), r.GetInt64(5)), [.. studyUids.Select((u, i) => (names[i], (object?)u))]);
     }

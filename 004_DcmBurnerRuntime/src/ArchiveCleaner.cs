@@ -185,8 +185,7 @@ public sealed class ArchiveCleaner
                         File.Move(orderFile, pending, overwrite: true);
                         File.Delete(pending);
                     }
-                    else if (orderFolder is not null
-                             || Directory.EnumerateFiles(jobFolder, job.SessionId + ".*").Any())
+                    else if (Directory.EnumerateFiles(jobFolder, job.SessionId + ".*").Any())
                     {
                         // The job still has files of its own in the job folder: leave it alone.
                         continue;

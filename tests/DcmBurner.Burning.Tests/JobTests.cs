@@ -194,6 +194,13 @@ public class JobTests
         Status("Status", b, "CANCELLED");
         c.RefreshStatuses();
         Assert.Null(site.Session(b));
+
+        // A waiting job whose order the queue no longer holds is deleted with its staging.
+        var gone = Assert.Single(c.Prepare(site.Request()));
+        File.Delete(gone.OrderFile);
+        Assert.Equal(1, site.Runtime.DeleteWaitingJobs());
+        Assert.Null(site.Session(gone.SessionId));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(gone.DataFolder)));
     }
 
     [Fact]

@@ -130,8 +130,21 @@ public sealed class AutoBurnService : IDisposable
             var results = new List<AutoBurnOutcome>();
             foreach (var burst in due)
             {
-                ct.ThrowIfCancellationRequested();
-                var outcome = await BurnAsync(burst, settings, ct);
+                AutoBurnOutcome outcome;
+                try
+                {
+                    ct.ThrowIfCancellationRequested();
+                    outcome = await BurnAsync(burst, settings, ct);
+                }
+                catch
+                {
+                    // This patient and those after it go back to pending, joined with what arrived since.
+                    lock (_lock)
+                        foreach (var back in due.SkipWhile(b => b != burst))
+                            if (_bursts.TryGetValue(back.PatientId, out var fresh)) fresh.Studies.UnionWith(back.Studies);
+                            else _bursts[back.PatientId] = back;
+                    throw;
+                }
                 results.Add(outcome);
                 // Results that only report a profile without auto burning do not replace the last
                 // shown message.

@@ -1,4 +1,6 @@
+using DcmBurner.Core.Config;
 using DcmBurner.Core.Publishing;
+using DcmBurner.Runtime;
 
 namespace DcmBurner.Burning.Tests;
 
@@ -132,5 +134,27 @@ public class RuleTests
         Assert.Equal("Wait", kept.Status);
         Assert.Equal([kept.SessionId + ".JDF"], Directory.GetFiles(site.Jobs, "*.JDF").Select(Path.GetFileName));
         Assert.Equal([kept.SessionId], Directory.GetDirectories(Path.Combine(site.Jobs, "TempCD")).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public async Task A_cancelled_auto_burn_tick_keeps_its_due_patients_for_the_next()
+    {
+        await using var site = await Site.Create("EPSON_PP100", "autoburn=1");
+        var r = site.Runtime;
+        var profiles = new ProfileStore(r.Paths.ProfilesFolder);
+        var profile = profiles.Load(ProfileStore.DefaultName);
+        profile.AutoBurn = true;
+        profiles.Save(profile);
+        using var cts = new CancellationTokenSource();
+        var now = DateTime.UtcNow;
+        using var auto = new AutoBurnService(r.Ingest, profiles, src => { cts.Cancel(); return r.CreateCoordinator(src); },
+            () => AppSettings.Load(r.Paths.SettingsFile), () => now);
+        r.Cleaner.RemoveStudies(site.Studies);
+        await r.Importer.ImportAsync(Path.Combine(site.Root, "in"));
+        now = now.AddMinutes(1);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => auto.TickAsync(cts.Token));
+        Assert.Equal(2, auto.Snapshot().Pending);
+        Assert.Equal(2, (await auto.TickAsync()).Count(o => o.Started));
     }
 }

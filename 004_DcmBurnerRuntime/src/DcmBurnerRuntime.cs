@@ -38,6 +38,7 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
     private DicomReceiver? _receiver;
     private WatchFolderService? _watch;
     private WebApplication? _web;
+    private CancellationTokenRegistration _webStopping;
     private PeriodicTimer? _timer;
     private Task? _jobLoop;
     private string? _receiverError;
@@ -182,8 +183,6 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
         if (url != null)
         {
             await StartWebAsync(url);
-            // The server's own lifetime: fires from any way it is asked to stop.
-            _web!.Lifetime.ApplicationStopping.Register(() => _webStopped.TrySetResult());
         }
 
         _timer = new(TimeSpan.FromSeconds(5));
@@ -228,7 +227,7 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
 
     private async Task StartWebAsync(string url)
     {
-        _web = WebModule.Create(new()
+        var web = WebModule.Create(new()
         {
             Paths = Paths,
             Store = Store,
@@ -259,7 +258,12 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
                 ? (int)Math.Ceiling(d.Remaining(DateTime.UtcNow).TotalMinutes)
                 : null,
         }, url, _o.ConfigureWeb);
-        await _web.StartAsync();
+        // A server that could not start is released here; _web keeps only one that runs.
+        try { await web.StartAsync(); }
+        catch { await web.DisposeAsync(); throw; }
+        _web = web;
+        // The server's own lifetime: fires from any way it is asked to stop.
+        _webStopping = web.Lifetime.ApplicationStopping.Register(() => _webStopped.TrySetResult());
         _webAddress = url;
         Log($"Web module: {url}");
     }
@@ -284,7 +288,9 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
         try
         {
             // The old server is stopped before the new one starts, so the same port can be reused;
-            // a failure here is only logged and the new start is still tried.
+            // a failure here is only logged and the new start is still tried. Its stop is not the
+            // web module's stop, so it is not reported.
+            _webStopping.Dispose();
             await old.StopAsync();
             await old.DisposeAsync();
         }
@@ -302,7 +308,7 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
             Log($"Web module: {ex.Message}");
 
             // Try the old address back: best effort, errors only logged.
-            try { await StartWebAsync(before!); } catch (Exception ex2) { Log($"Web module: {ex2.Message}"); _web = null; }
+            try { await StartWebAsync(before!); } catch (Exception ex2) { Log($"Web module: {ex2.Message}"); _web = null; _webStopped.TrySetResult(); }
             return ex.Message;
         }
     }

@@ -272,6 +272,7 @@ public sealed class JobTests
         try { Assert.NotNull(await rt.RestartWebAsync("https://127.0.0.1:11321")); }
         finally { busy.Stop(); }
         using (var back = TestHost.Client(11320)) TestHost.Ok(await back.GetAsync("/api/health"));
+        Assert.False(rt.WebStopped.IsCompleted);
 
         Assert.Equal(1, rt.DeleteWaitingJobs());
         Assert.Empty(rt.OpenJobs());

@@ -104,8 +104,8 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
 
     /// <summary>
     /// The web module's address actually in use, taken from the running server's own
-    /// addresses; the configured address when the server reports none. Null when the web
-    /// module is not running at all.
+    /// addresses; the address it was last started on when the server reports none. Null when
+    /// the web module is not running at all.
     /// </summary>
     public string? WebUrl
     {
@@ -116,7 +116,7 @@ public sealed class DcmBurnerRuntime : IAsyncDisposable
             // Addresses lists what the server actually bound, which can differ from the configured
             // URL when a port of 0 or a wildcard host is used.
             return features?.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault()
-                ?? _o.WebUrl;
+                ?? _webAddress;
         }
     }
 

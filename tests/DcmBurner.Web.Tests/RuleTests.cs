@@ -44,6 +44,12 @@ public sealed class RuleTests
         Assert.Equal(HttpStatusCode.TooManyRequests, (await h.Http.PostAsJsonAsync("/api/login", new { user = "admin", password = TestHost.AdminPassword })).StatusCode);
         // Per user and address: another name is not blocked.
         Assert.Equal(HttpStatusCode.Unauthorized, (await h.Http.PostAsJsonAsync("/api/login", new { user = "vera", password = "wrong-password" })).StatusCode);
+
+        // Failures under more than 5000 other names leave the blocked pair blocked.
+        var throttle = new DcmBurner.Web.Security.LoginThrottle();
+        for (var i = 0; i < 5; i++) throttle.Failed("admin", "192.0.2.10");
+        for (var i = 0; i < 5001; i++) throttle.Failed("user" + i, "192.0.2.10");
+        Assert.True(throttle.IsBlocked("admin", "192.0.2.10"));
     }
 
     [Fact]

@@ -45,7 +45,13 @@ public sealed class LoginThrottle
     {
         var list = _failures.GetOrAdd(Key(user, address), _ => new List<DateTime>());
         lock (list) list.Add(_clock());
-        if (_failures.Count > 5000) _failures.Clear();   // crude cap against memory use
+        // Cap against memory use: past 5000 keys, those whose failures have all left the window go.
+        if (_failures.Count > 5000)
+        {
+            var cutoff = _clock() - _window;
+            foreach (var (key, old) in _failures)
+                lock (old) if (old.TrueForAll(t => t < cutoff)) _failures.TryRemove(key, out _);
+        }
     }
 
     /// <summary>

@@ -39,6 +39,9 @@ public sealed class JobTests
 
         var vera = await h.UserAsync("vera", "viewer");
         Assert.Contains((await h.GetJsonAsync("/api/users")).EnumerateArray(), u => u.GetProperty("name").GetString() == "vera");
+        // The same name with outer spaces saves that user again, not a second one.
+        TestHost.Ok(await h.Http.PostAsJsonAsync("/api/users", new { name = " vera ", password = "user-password-1", role = "viewer" }));
+        Assert.Single((await h.GetJsonAsync("/api/users")).EnumerateArray(), u => u.GetProperty("name").GetString() == "vera");
         TestHost.Ok(await vera.PostAsJsonAsync("/api/account/password", new { current = "user-password-1", @new = "user-password-2" }));
         TestHost.Ok(await vera.PostAsJsonAsync("/api/account/language", new { language = "de" }));
         var me = await vera.GetFromJsonAsync<JsonElement>("/api/me");

@@ -112,6 +112,7 @@ public sealed class WebUserStore
     public string? Save(string name, string? password, string role)
     {
         if (string.IsNullOrWhiteSpace(name) || name.Length > 64 || name.Any(char.IsControl)) return "Invalid user name.";
+        name = name.Trim();
         if (ServiceAccount.IsServiceName(name)) return "This user name is reserved.";
         if (!Roles.IsValid(role)) return "Unknown role.";
         // An empty password on an existing user changes only the role; for a new user it fails,
@@ -144,9 +145,7 @@ public sealed class WebUserStore
             // The user is rebuilt instead of edited, which gives a fresh salt and the current
             // iteration count; the language is carried over.
             _users = _users.Where(u => !u.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
-            // The name is trimmed only when the user is created, so stored names never carry outer
-            // whitespace.
-            var replacement = Create(name.Trim(), password, role);
+            var replacement = Create(name, password, role);
             replacement.Language = language;
             _users.Add(replacement);
             Persist();

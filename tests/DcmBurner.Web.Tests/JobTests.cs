@@ -275,6 +275,9 @@ public sealed class JobTests
         try { Assert.NotNull(await rt.RestartWebAsync("https://127.0.0.1:11321")); }
         finally { busy.Stop(); }
         using (var back = TestHost.Client(11320)) TestHost.Ok(await back.GetAsync("/api/health"));
+        // A host name is an address too: localhost listens on the loopback.
+        Assert.Null(await rt.RestartWebAsync("https://localhost:11322"));
+        using (var named = TestHost.Client(11322)) TestHost.Ok(await named.GetAsync("/api/health"));
         Assert.False(rt.WebStopped.IsCompleted);
 
         Assert.Equal(1, rt.DeleteWaitingJobs());

@@ -1050,15 +1050,15 @@ public static class WebModule
             {
                 return Error("Too many studies at once (maximum 200).", 400);
             }
+            if (b.Studies.Any(st => !UidRegex.IsMatch(st.StudyUid ?? "")))
+            {
+                return Error("Invalid study UID.", 400);
+            }
             var created = new List<object>();
             try
             {
                 foreach (var st in b.Studies)
                 {
-                    if (!UidRegex.IsMatch(st.StudyUid ?? ""))
-                    {
-                        return Error("Invalid study UID.", 400);
-                    }
                     var job = s.Retrievals.Enqueue(new RetrievalRequest(b.Node ?? "", st.StudyUid!,
                         b.Method, st.Title, st.Expected));
                     created.Add(new { id = job.Id, studyUid = job.StudyUid });

@@ -74,7 +74,7 @@ public sealed class RemoteQuery(Func<string> callingAeTitle, TimeSpan? timeout =
             {
                 finalStatus = response.Status;
             }
-            if (response.Status != DicomStatus.Pending || response.Dataset is null)
+            if (response.Status.State != DicomState.Pending || response.Dataset is null)
             {
                 return;
             }

@@ -42,16 +42,18 @@ public sealed class RemoteQuery(Func<string> callingAeTitle, TimeSpan? timeout =
         {
             OnResponseReceived = (_, r) => ok = r.Status == DicomStatus.Success,
         });
+        var token = Linked(ct, out var cts);
         try
         {
-            await client.SendAsync(Linked(ct, out var cts), DicomClientCancellationMode.ImmediatelyReleaseAssociation);
-            // The source is disposed only on the success path; when SendAsync throws, it is left
-            // for the garbage collector.
-            cts.Dispose();
+            await client.SendAsync(token, DicomClientCancellationMode.ImmediatelyReleaseAssociation);
         }
         catch (Exception e)
         {
             throw new RemoteException($"{node.Name}: {Explain(e)}", e);
+        }
+        finally
+        {
+            cts.Dispose();
         }
         return ok;
     }
@@ -90,14 +92,18 @@ public sealed class RemoteQuery(Func<string> callingAeTitle, TimeSpan? timeout =
 
         var client = CreateClient(node);
         await client.AddRequestAsync(request);
+        var token = Linked(ct, out var cts);
         try
         {
-            await client.SendAsync(Linked(ct, out var cts), DicomClientCancellationMode.ImmediatelyReleaseAssociation);
-            cts.Dispose();
+            await client.SendAsync(token, DicomClientCancellationMode.ImmediatelyReleaseAssociation);
         }
         catch (Exception e)
         {
             throw new RemoteException($"{node.Name}: {Explain(e)}", e);
+        }
+        finally
+        {
+            cts.Dispose();
         }
 
         // A non-success final status is a real failure, not an empty result.

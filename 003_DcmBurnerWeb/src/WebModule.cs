@@ -51,12 +51,12 @@ public static class WebModule
         {
             var tls = s.Tls ?? throw new InvalidOperationException("HTTPS needs the certificate service.");
             var uri = new Uri(url.Replace("//0.0.0.0", "//[::]").Replace("//+", "//[::]").Replace("//*", "//[::]"));
-            // A host name is listened on as Kestrel does for one: localhost on the loopback, any
-            // other on every address.
+            // A host name is listened on at its address: localhost on the loopback, any other as
+            // it resolves.
             var address = uri.Host == "[::]"
                 ? System.Net.IPAddress.Any
                 : System.Net.IPAddress.TryParse(uri.Host, out var ip) ? ip
-                : uri.IsLoopback ? System.Net.IPAddress.Loopback : System.Net.IPAddress.Any;
+                : uri.IsLoopback ? System.Net.IPAddress.Loopback : System.Net.Dns.GetHostAddresses(uri.Host)[0];
 
             builder.WebHost.ConfigureKestrel(k => k.Listen(address, uri.Port, listen =>
             {

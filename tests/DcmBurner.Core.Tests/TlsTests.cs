@@ -40,7 +40,7 @@ public class TlsTests
     }
 
     [Fact]
-    public void ACertificateNearItsEndIsRenewed()
+    public void ACertificateNearItsEndOrOfAnEarlierAuthorityIsRenewed()
     {
         using var t = new TempDir();
         string[] names = ["dcmburner.local"];
@@ -57,9 +57,18 @@ public class TlsTests
             File.WriteAllText(Path.Combine(t.Path, "server.key.pem"), key.ExportPkcs8PrivateKeyPem());
         }
 
-        using var renewed = new TlsCertificates(t.Path, () => names);
-        Assert.True(renewed.Current.NotAfter > DateTime.Now.AddDays(700));
-        Assert.Equal(renewed.Thumbprint, Load(t.Path, "server.crt.pem").Thumbprint);
+        string thumbprint;
+        using (var renewed = new TlsCertificates(t.Path, () => names))
+        {
+            Assert.True(renewed.Current.NotAfter > DateTime.Now.AddDays(700));
+            thumbprint = renewed.Thumbprint;
+            Assert.Equal(thumbprint, Load(t.Path, "server.crt.pem").Thumbprint);
+        }
+
+        // A broken authority is made again under the same name: the server certificate follows it.
+        File.WriteAllText(Path.Combine(t.Path, "ca.key.pem"), "broken");
+        using var remade = new TlsCertificates(t.Path, () => names);
+        Assert.NotEqual(thumbprint, remade.Thumbprint);
     }
 
     [Fact]

@@ -132,9 +132,10 @@ public sealed class TlsCertificates : IDisposable
                 // in the same sorted, trimmed form that WantedNames returns.
                 var sameNames = File.Exists(ServerNames)
                                 && File.ReadAllText(ServerNames).Trim() == string.Join("|", names);
-                // Comparing issuer with subject catches a remade authority, because that always
-                // leaves earlier server certificates pointing to another issuer.
-                var signedByCurrentAuthority = existing.Issuer == authority.Subject;
+                // A remade authority keeps the same subject but has a new key, so the authority
+                // key identifier the certificate names must also be the one of the current key.
+                var signedByCurrentAuthority = existing.Issuer == authority.Subject
+                    && existing.Extensions["2.5.29.35"]?.RawData.AsSpan().SequenceEqual(AuthorityKeyIdentifier(authority).RawData) == true;
                 // Healthy means more than 30 days left, already valid, at most 825 days in all,
                 // and carrying an authority key identifier; one failing test is enough to make a
                 // new certificate.
@@ -182,7 +183,7 @@ public sealed class TlsCertificates : IDisposable
                 // through its using.
                 var existing = X509Certificate2.CreateFromPemFile(CaCert, CaKey);
                 // An authority with 30 days or less left is made again, and the server certificate
-                // follows because its issuer no longer matches.
+                // follows because the key it names as its authority no longer matches.
                 if (existing.NotAfter.ToUniversalTime() > DateTime.UtcNow.AddDays(RenewDaysBefore))
                     return existing;
                 existing.Dispose();

@@ -87,6 +87,16 @@ public class RuleTests
     }
 
     [Fact]
+    public void Zeus_job_list_takes_the_media_number_and_speed_of_each_disc_type()
+    {
+        var settings = new PointSettings("", new Dictionary<int, string> { [32] = "6x", [64] = "4x" }, false, false, false);
+        string List(string type) => PointJobList.Build(PointOrder.Parse($"JOB_ID=7\nDATA=/d\nDISC_TYPE={type}"), settings);
+
+        Assert.Contains("MediaType 32\r\nMaxSpeed 6x", List("BD"));
+        Assert.Contains("MediaType 64\r\nMaxSpeed 4x", List("BD_DL"));
+    }
+
+    [Fact]
     public async Task Primera_completion_waits_for_the_batch_and_reports_rejected_discs()
     {
         await using var site = await Site.Create("PRIMERA_BRAVO", patients: 1);

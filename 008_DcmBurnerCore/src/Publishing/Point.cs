@@ -86,7 +86,7 @@ public static class PointJobList
             MediaType.DVD => 2,
             MediaType.DVD_DL => 8,
             MediaType.BD => 32,
-            MediaType.BD_DL => 32,
+            MediaType.BD_DL => 64,
             _ => (int?)null,
         } : null;
 

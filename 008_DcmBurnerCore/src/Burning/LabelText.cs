@@ -28,14 +28,13 @@ public static class LabelText
     }
 
     /// <summary>
-    /// Turns "DOE^JOHN" into "JOHN DOE". A name with no caret is returned unchanged and is not
-    /// cleaned.
+    /// Turns "DOE^JOHN" into "JOHN DOE". A name with no caret is only cleaned.
     /// </summary>
     public static string SwapName(string? dicomName)
     {
         if (string.IsNullOrEmpty(dicomName)) return "";
         int i = dicomName.IndexOf('^');
-        return i < 0 ? dicomName : (Clean(dicomName[(i + 1)..]).Trim() + " " + Clean(dicomName[..i])).TrimEnd();
+        return i < 0 ? Clean(dicomName) : (Clean(dicomName[(i + 1)..]).Trim() + " " + Clean(dicomName[..i])).TrimEnd();
     }
 
     public static string PersonName(string? dicomName, LabelFormat f) =>
@@ -44,8 +43,9 @@ public static class LabelText
     public static string Date(string? dicomDate, LabelFormat f)
     {
         string d = dicomDate ?? "";
-        // Pads short or empty dates so the substrings below cannot throw. "2020" becomes "2020" +
-        // "0101", which prints as 2020-01-01.
+        // An empty date stays blank. Short dates are padded so the substrings below cannot throw:
+        // "2020" becomes "2020" + "0101", which prints as 2020-01-01.
+        if (d.Length == 0) return "";
         if (d.Length < 8) d += "01010101";
         string y = d[..4], m = d.Substring(4, 2), day = d.Substring(6, 2), sep = f.DateSeparator;
         // 1 gives y-m-d, 2 gives m-d-y, and any other value gives d-m-y.

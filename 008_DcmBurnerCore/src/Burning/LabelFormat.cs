@@ -3,11 +3,11 @@ namespace DcmBurner.Core.Burning;
 /// <summary>How the studies of a medium are written to the label.</summary>
 public sealed class LabelFormat
 {
-    /// <summary>0: YYYYMMDD, 1: DD&lt;sep&gt;MM&lt;sep&gt;YYYY, 2: MM&lt;sep&gt;DD&lt;sep&gt;YYYY.</summary>
+    /// <summary>0: DD&lt;sep&gt;MM&lt;sep&gt;YYYY, 1: YYYY&lt;sep&gt;MM&lt;sep&gt;DD, 2: MM&lt;sep&gt;DD&lt;sep&gt;YYYY.</summary>
     public int DateFormat { get; init; }
 
     /// <summary>
-    /// Placed between the day, month and year parts in date layouts 1 and 2; layout 0 uses none.
+    /// Placed between the day, month and year parts in every date layout.
     /// </summary>
     public string DateSeparator { get; init; } = "/";
 

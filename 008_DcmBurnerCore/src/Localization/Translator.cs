@@ -236,8 +236,8 @@ public static class Translator
             // but a value may.
             var separator = line.IndexOf(" = \"", StringComparison.Ordinal);
             // A line without a closing quote is skipped; a value of "" leaves length equal to
-            // separator + 4 and is skipped too.
-            if (separator <= 0 || !line.EndsWith('"') || line.Length <= separator + 4)
+            // separator + 5 and is skipped too.
+            if (separator <= 0 || !line.EndsWith('"') || line.Length <= separator + 5)
             {
                 continue;
             }

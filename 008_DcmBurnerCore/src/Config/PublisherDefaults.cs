@@ -92,7 +92,7 @@ public static partial class PublisherDefaults
                 }
             }
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException)
         {
             // A corrupt overlay just leaves the built-in values in place.
         }

@@ -157,9 +157,9 @@ internal sealed class PreparationJob
     }
 
     // IProgress reports may arrive on thread-pool threads; handlers must be thread-safe
-    private sealed class ProgressSink(Action<PrepareProgress> action) : IProgress<PrepareProgress>
+    internal sealed class ProgressSink<T>(Action<T> action) : IProgress<T>
     {
-        public void Report(PrepareProgress value) => action(value);
+        public void Report(T value) => action(value);
     }
 
     private void Run()
@@ -172,7 +172,7 @@ internal sealed class PreparationJob
             // The progress callback only swaps the reference under the lock; Snapshot reads Disc,
             // Discs, Label, Done and Total from that one object, so they always belong to the same
             // report.
-            var plans = _coordinator.Prepare(_request, new ProgressSink(p => { lock (_lock) _last = p; }), _cts.Token);
+            var plans = _coordinator.Prepare(_request, new ProgressSink<PrepareProgress>(p => { lock (_lock) _last = p; }), _cts.Token);
             // The plans are reduced to plain values here, so Snapshot hands out no reference into
             // the coordinator's plans.
             result = plans.Select(d => new { d.SessionId, label = d.Plan.Label, media = d.Plan.Media.ToString(),

@@ -56,7 +56,8 @@ public sealed class ImportManager
         {
             try
             {
-                var progress = new Sink(p => { job.Done = p.Done; job.Total = p.Total; });
+                // Reports run on the importing threads, so none can land after the final totals.
+                var progress = new PreparationJob.ProgressSink<DcmBurner.Dicom.Import.ImportProgress>(p => { job.Done = p.Done; job.Total = p.Total; });
                 var report = await _importer.ImportAsync(full,
                     new DcmBurner.Dicom.Import.ImportOptions { Recursive = recursive, DeleteImported = deleteImported, SourceAe = "IMPORT" }, progress);
                 // The final totals replace the progress values, so Done equals Total after
@@ -76,12 +77,6 @@ public sealed class ImportManager
             finally { job.Finished = DateTime.UtcNow; }
         });
         return job;
-    }
-
-    // Reports run on the importing threads, so none can land after the final totals.
-    private sealed class Sink(Action<DcmBurner.Dicom.Import.ImportProgress> report) : IProgress<DcmBurner.Dicom.Import.ImportProgress>
-    {
-        public void Report(DcmBurner.Dicom.Import.ImportProgress value) => report(value);
     }
 }
 

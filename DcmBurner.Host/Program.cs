@@ -67,10 +67,10 @@ static async Task<int> Run(string[] args)
     return 0;
 }
 
-static string? Arg(string[] a, string name)
+static string? Arg(string[] args, string name)
 {
     // A flag given as the last argument has no value and yields null, as if absent; only the first
     // occurrence is read.
-    var i = Array.IndexOf(a, name);
-    return i >= 0 && i + 1 < a.Length ? a[i + 1] : null;
+    var i = Array.IndexOf(args, name);
+    return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
 }

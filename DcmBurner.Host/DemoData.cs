@@ -118,7 +118,7 @@ internal static class DemoData
         }
         ds.AddOrUpdate(DicomTag.PixelSpacing, "0.8", "0.8");
 
-        var pd = DicomPixelData.Create(ds, true);
+        var pixelData = DicomPixelData.Create(ds, true);
         // String.GetHashCode is randomised per process in .NET, so the noise differs between runs
         // even for the same slice.
         var rnd = new Random(slice * 31 + modality.GetHashCode() % 97);
@@ -137,11 +137,11 @@ internal static class DemoData
                 var inside = dx * dx / 0.72 + dy * dy / 0.50 < 1;
                 if (inside) hu = 40;
                 // two ventricles and surrounding brain tissue
-                var a = Math.Pow((dx + 0.38) / (0.27 + 0.10 * Math.Sin(t * 3)), 2) + Math.Pow(dy / 0.32, 2);
-                var b = Math.Pow((dx - 0.38) / (0.27 + 0.10 * Math.Sin(t * 3)), 2) + Math.Pow(dy / 0.32, 2);
+                var leftVentricle = Math.Pow((dx + 0.38) / (0.27 + 0.10 * Math.Sin(t * 3)), 2) + Math.Pow(dy / 0.32, 2);
+                var rightVentricle = Math.Pow((dx - 0.38) / (0.27 + 0.10 * Math.Sin(t * 3)), 2) + Math.Pow(dy / 0.32, 2);
                 // Checking hu > -500 limits the inner shapes to the body; later shapes overwrite
                 // earlier ones.
-                if (hu > -500 && (a < 1 || b < 1)) hu = -820;
+                if (hu > -500 && (leftVentricle < 1 || rightVentricle < 1)) hu = -820;
                 // bright lesion
                 if (hu > -500 && Math.Pow(dx, 2) / 0.012 + Math.Pow(dy - 0.30 - 0.05 * t, 2) / 0.020 < 1) hu = 700;
                 // This central region grows with t, from radius about 0.11 on the first slice to
@@ -171,6 +171,6 @@ internal static class DemoData
                     buf[k + 1] = (byte)(v >> 8);
                 }
             }
-        pd.AddFrame(new FellowOakDicom.IO.Buffer.MemoryByteBuffer(buf));
+        pixelData.AddFrame(new FellowOakDicom.IO.Buffer.MemoryByteBuffer(buf));
     }
 }

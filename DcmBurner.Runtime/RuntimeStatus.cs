@@ -1,7 +1,7 @@
 namespace DcmBurner.Runtime;
 
 /// <summary>
-/// Eine anzeigbare Laufzeit-Momentaufnahme des Empfängers und des Web-Dienstes.
+/// A snapshot of the receiver and the web service at run time, for display.
 /// </summary>
 public sealed record RuntimeStatus(
 	bool ReceiverListening,

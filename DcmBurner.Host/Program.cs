@@ -7,7 +7,7 @@ using DcmBurner.Runtime;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
 
-// --- Бесголовый режим: DCMburner.Host.exe --data <папка> --import <папка/медиа> [--delete] ---
+// --- Headless mode: DCMburner.Host.exe --data <folder> --import <folder/media> [--delete] ---
 return await Run(args);
 
 static async Task<int> Run(string[] args)

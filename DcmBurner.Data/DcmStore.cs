@@ -75,12 +75,12 @@ public sealed class DcmStore
         int version = Convert.ToInt32(Scalar(c, "PRAGMA user_version;"));
         // Refuses a file written by a newer schema rather than risk reading tables it does not
         // understand.
-        if (version > 2)
-            throw new InvalidOperationException($"Database version {version} is newer than this program supports (2).");
+        if (version > Schema.Version)
+            throw new InvalidOperationException($"Database version {version} is newer than this program supports ({Schema.Version}).");
         // Each step and its version bump commit together, so a failure part way leaves
         // user_version at the last step that finished and the next start retries only the rest.
         // Example: version 1 runs only Steps[1], then sets version 2.
-        for (int v = version; v < 2; v++)
+        for (int v = version; v < Schema.Version; v++)
         {
             using var tx = c.BeginTransaction();
             Exec(c, Schema.Steps[v], tx);

@@ -140,7 +140,7 @@ public sealed class DcmStore
     /// <summary>Inserts or refreshes one stored instance. Empty patient values never overwrite
     /// filled-in ones; UIDs are unique, so re-filing the same object does not duplicate it.
     /// Returns whether the image was new (callers use it for byte accounting).</summary>
-    public bool Upsert(InstanceRecord i)
+    public bool Upsert(InstanceRecord instance)
     {
         using var c = Connect();
         using var tx = c.BeginTransaction();
@@ -150,10 +150,10 @@ public sealed class DcmStore
                 name       = CASE WHEN excluded.name       <> '' THEN excluded.name       ELSE name       END,
                 birth_date = CASE WHEN excluded.birth_date <> '' THEN excluded.birth_date ELSE birth_date END,
                 sex        = CASE WHEN excluded.sex        <> '' THEN excluded.sex        ELSE sex        END;
-            """, tx, ("$pid", i.PatientId), ("$name", i.PatientName), ("$bd", i.PatientBirthDate), ("$sex", i.PatientSex));
+            """, tx, ("$pid", instance.PatientId), ("$name", instance.PatientName), ("$bd", instance.PatientBirthDate), ("$sex", instance.PatientSex));
         // Looked up after the upsert rather than taken from the last insert row id, because the
         // conflict path updates an existing patient and yields no fresh id.
-        long patientKey = Convert.ToInt64(Scalar(c, "SELECT id FROM patients WHERE patient_id = $pid;", ("$pid", i.PatientId)));
+        long patientKey = Convert.ToInt64(Scalar(c, "SELECT id FROM patients WHERE patient_id = $pid;", ("$pid", instance.PatientId)));
         // DO NOTHING keeps the first-received study metadata and its received_at; later images of
         // the same study never change them, and a study already filed under another patient stays
         // there.
@@ -162,34 +162,34 @@ public sealed class DcmStore
                                  referring_physician, manufacturer, free_1, free_2, free_3, free_4, free_5, source_ae, received_at)
             VALUES ($uid, $pk, $sid, $sd, $st, $desc, $acc, $ref, $man, $f1, $f2, $f3, $f4, $f5, $ae, $now)
             ON CONFLICT(study_uid) DO NOTHING;
-            """, tx, ("$uid", i.StudyUid), ("$pk", patientKey), ("$sid", i.StudyId), ("$sd", i.StudyDate),
-            ("$st", i.StudyTime), ("$desc", i.StudyDescription), ("$acc", i.AccessionNumber),
-            ("$ref", i.ReferringPhysician), ("$man", i.Manufacturer),
-            ("$f1", i.Free1), ("$f2", i.Free2), ("$f3", i.Free3), ("$f4", i.Free4), ("$f5", i.Free5),
-            ("$ae", i.SourceAeTitle), ("$now", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")));
+            """, tx, ("$uid", instance.StudyUid), ("$pk", patientKey), ("$sid", instance.StudyId), ("$sd", instance.StudyDate),
+            ("$st", instance.StudyTime), ("$desc", instance.StudyDescription), ("$acc", instance.AccessionNumber),
+            ("$ref", instance.ReferringPhysician), ("$man", instance.Manufacturer),
+            ("$f1", instance.Free1), ("$f2", instance.Free2), ("$f3", instance.Free3), ("$f4", instance.Free4), ("$f5", instance.Free5),
+            ("$ae", instance.SourceAeTitle), ("$now", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")));
         // A series keeps the study it was first filed under; a later image naming the same series
         // UID with another study does not move it.
         Exec(c, """
             INSERT INTO series (series_uid, study_uid, number, modality, description) VALUES ($s, $st, $n, $m, $d)
             ON CONFLICT(series_uid) DO NOTHING;
-            """, tx, ("$s", i.SeriesUid), ("$st", i.StudyUid), ("$n", i.SeriesNumber),
-            ("$m", i.Modality), ("$d", i.SeriesDescription));
+            """, tx, ("$s", instance.SeriesUid), ("$st", instance.StudyUid), ("$n", instance.SeriesNumber),
+            ("$m", instance.Modality), ("$d", instance.SeriesDescription));
         // Checked before the INSERT OR REPLACE below, because after it the row always exists and
         // every image would look old; only a truly new SOP UID clears the burned flag and counts
         // toward byte accounting.
-        bool isNew = Convert.ToInt32(Scalar(c, "SELECT COUNT(*) FROM images WHERE sop_uid = $u;", ("$u", i.SopUid))) == 0;
+        bool isNew = Convert.ToInt32(Scalar(c, "SELECT COUNT(*) FROM images WHERE sop_uid = $u;", ("$u", instance.SopUid))) == 0;
         // INSERT OR REPLACE deletes and reinserts a conflicting row, so a re-filed image takes the
         // new file path, size and pixel values instead of keeping the old ones.
         Exec(c, """
             INSERT OR REPLACE INTO images (sop_uid, series_uid, instance_number, sop_class_uid, transfer_syntax_uid,
                                            rows, columns, frames, window_center, window_width, file, file_size)
             VALUES ($sop, $ser, $in, $cls, $ts, $r, $c, $f, $wc, $ww, $file, $size);
-            """, tx, ("$sop", i.SopUid), ("$ser", i.SeriesUid), ("$in", i.InstanceNumber),
-            ("$cls", i.SopClassUid), ("$ts", i.TransferSyntaxUid),
-            ("$r", i.Rows), ("$c", i.Columns), ("$f", i.Frames), ("$wc", i.WindowCenter), ("$ww", i.WindowWidth),
-            ("$file", i.RelativeFile), ("$size", i.FileSize));
+            """, tx, ("$sop", instance.SopUid), ("$ser", instance.SeriesUid), ("$in", instance.InstanceNumber),
+            ("$cls", instance.SopClassUid), ("$ts", instance.TransferSyntaxUid),
+            ("$r", instance.Rows), ("$c", instance.Columns), ("$f", instance.Frames), ("$wc", instance.WindowCenter), ("$ww", instance.WindowWidth),
+            ("$file", instance.RelativeFile), ("$size", instance.FileSize));
         // New content arrived for this study → it counts as not-yet-burned again.
-        if (isNew) Exec(c, "UPDATE studies SET burned = 0 WHERE study_uid = $u;", tx, ("$u", i.StudyUid));
+        if (isNew) Exec(c, "UPDATE studies SET burned = 0 WHERE study_uid = $u;", tx, ("$u", instance.StudyUid));
         tx.Commit();
         return isNew;
     }

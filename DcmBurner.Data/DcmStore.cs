@@ -305,7 +305,7 @@ public sealed class DcmStore
     // One WHERE clause built from the criteria, shared by the count and the page. The study UID
     // closes every ordering so paging is stable.
 
-    public StudySearchResult SearchStudies(StudyCriteria c)
+    public StudySearchResult SearchStudies(StudyCriteria criteria)
     {
         var where = new List<string>();
         var p = new List<(string, object?)>();
@@ -317,41 +317,41 @@ public sealed class DcmStore
             where.Add($"uni_like({column}, {name})");
             p.Add((name, value.Trim()));
         }
-        Wild("p.name", c.PatientName, "$pn");
-        Wild("p.patient_id", c.PatientId, "$pi");
-        Wild("s.accession_number", c.AccessionNumber, "$ac");
-        Wild("s.study_id", c.StudyId, "$si");
-        Wild("s.description", c.Description, "$de");
-        Wild("s.referring_physician", c.ReferringPhysician, "$rp");
-        Wild("s.source_ae", c.SourceAe, "$ae");
+        Wild("p.name", criteria.PatientName, "$pn");
+        Wild("p.patient_id", criteria.PatientId, "$pi");
+        Wild("s.accession_number", criteria.AccessionNumber, "$ac");
+        Wild("s.study_id", criteria.StudyId, "$si");
+        Wild("s.description", criteria.Description, "$de");
+        Wild("s.referring_physician", criteria.ReferringPhysician, "$rp");
+        Wild("s.source_ae", criteria.SourceAe, "$ae");
         // A study may carry several modality values; any of them matching is enough.
-        if (!string.IsNullOrWhiteSpace(c.Modality))
+        if (!string.IsNullOrWhiteSpace(criteria.Modality))
         {
             where.Add("EXISTS (SELECT 1 FROM series m WHERE m.study_uid = s.study_uid AND uni_like(m.modality, $mo))");
-            p.Add(("$mo", c.Modality.Trim()));
+            p.Add(("$mo", criteria.Modality.Trim()));
         }
         // Ranges over the opaque DICOM date/timestamp strings — zero-padded fixed width, so
         // lexicographic order is chronological order.
-        if (!string.IsNullOrWhiteSpace(c.DateFrom))     { where.Add("s.study_date >= $df");  p.Add(("$df", c.DateFrom.Trim())); }
-        if (!string.IsNullOrWhiteSpace(c.DateTo))       { where.Add("s.study_date <= $dt");  p.Add(("$dt", c.DateTo.Trim())); }
+        if (!string.IsNullOrWhiteSpace(criteria.DateFrom))     { where.Add("s.study_date >= $df");  p.Add(("$df", criteria.DateFrom.Trim())); }
+        if (!string.IsNullOrWhiteSpace(criteria.DateTo))       { where.Add("s.study_date <= $dt");  p.Add(("$dt", criteria.DateTo.Trim())); }
         // received_at is stored as UTC "yyyy-MM-dd HH:mm:ss", so these bounds must use that format
         // and UTC.
-        if (!string.IsNullOrWhiteSpace(c.ReceivedFrom)) { where.Add("s.received_at >= $rf"); p.Add(("$rf", c.ReceivedFrom.Trim())); }
-        if (!string.IsNullOrWhiteSpace(c.ReceivedTo))   { where.Add("s.received_at <= $rt"); p.Add(("$rt", c.ReceivedTo.Trim())); }
-        if (c.Burned is { } b) { where.Add("s.burned = $bu"); p.Add(("$bu", b ? 1 : 0)); }
-        if (c.IncludeUids.Count > 0)
+        if (!string.IsNullOrWhiteSpace(criteria.ReceivedFrom)) { where.Add("s.received_at >= $rf"); p.Add(("$rf", criteria.ReceivedFrom.Trim())); }
+        if (!string.IsNullOrWhiteSpace(criteria.ReceivedTo))   { where.Add("s.received_at <= $rt"); p.Add(("$rt", criteria.ReceivedTo.Trim())); }
+        if (criteria.Burned is { } b) { where.Add("s.burned = $bu"); p.Add(("$bu", b ? 1 : 0)); }
+        if (criteria.IncludeUids.Count > 0)
         {
-            string[] names = [.. c.IncludeUids.Select((_, i) => "$iu" + i)];
+            string[] names = [.. criteria.IncludeUids.Select((_, i) => "$iu" + i)];
             where.Add($"s.study_uid IN ({string.Join(",", names)})");
-            p.AddRange(c.IncludeUids.Select((u, i) => (names[i], (object?)u)));
+            p.AddRange(criteria.IncludeUids.Select((u, i) => (names[i], (object?)u)));
         }
-        if (c.Queries.Any(q => q.Mode == QueryMode.Pending))
+        if (criteria.Queries.Any(q => q.Mode == QueryMode.Pending))
             where.Add("s.study_uid IN (SELECT x.study_uid FROM burn_session_studies x JOIN burn_sessions b ON b.session_id = x.session_id WHERE b.finished = 0)");
 
         string whereSql = where.Count == 0 ? "" : "WHERE " + string.Join(" AND ", where);
         // Only these whitelisted columns are pasted into ORDER BY; any other sort name falls back
         // to study date, so user input never reaches the SQL text.
-        string column = c.Sort.ToLowerInvariant() switch
+        string column = criteria.Sort.ToLowerInvariant() switch
         {
             "patientname" => "p.name",
             "patientid" => "p.patient_id",
@@ -362,14 +362,14 @@ public sealed class DcmStore
             "imagecount" or "images" => "(SELECT COUNT(*) FROM images i JOIN series se ON se.series_uid = i.series_uid WHERE se.study_uid = s.study_uid)",
             _ => "s.study_date",
         };
-        string dir = c.Descending ? "DESC" : "ASC";
+        string dir = criteria.Descending ? "DESC" : "ASC";
         // The study UID closes the ordering so rows with equal sort keys keep one order across
         // pages, and skip/take never repeat or miss a study.
         string order = $"{column} {dir}, s.study_time {dir}, s.study_uid";
 
         // take is held to 1..1000 and skip to zero or more; both are ints, so pasting them into
         // LIMIT/OFFSET cannot inject text. Example: Take 0 becomes 1, Skip -5 becomes 0.
-        int take = Math.Clamp(c.Take, 1, 1000), skip = Math.Max(0, c.Skip);
+        int take = Math.Clamp(criteria.Take, 1, 1000), skip = Math.Max(0, criteria.Skip);
         using var conn = Connect();
         // The count uses the same WHERE and parameters as the page, so total matches what paging
         // can reach; the two run on separate connections and can differ if a write lands between

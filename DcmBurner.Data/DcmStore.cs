@@ -207,9 +207,9 @@ public sealed class DcmStore
                    IFNULL((SELECT x.source_ae FROM studies x WHERE x.patient_key = p.id ORDER BY x.received_at DESC LIMIT 1), '')
             FROM patients p LEFT JOIN studies s ON s.patient_key = p.id
             """ + "\n" + (string.IsNullOrWhiteSpace(nameOrIdFilter) ? "" : "WHERE uni_like(p.name, $f) OR uni_like(p.patient_id, $f)") +
-            "\n" + ("""
+            "\n" + """
             GROUP BY p.id ORDER BY IFNULL(MAX(s.received_at), '') DESC, p.name, p.patient_id;
-            """);
+            """;
         return Query(sql,
             r => new PatientRow(r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetString(4),
                                 r.GetInt32(5), r.GetInt32(6), r.GetString(7)),

@@ -3,8 +3,8 @@ using Microsoft.Data.Sqlite;
 namespace DcmBurner.Data;
 
 /// <summary>
-/// Инициализация: библиотека SQLite сама выбирает платформенную сборку.
-/// Вызывается при первом обращении к типам из этой сборки, поэтому достаточно ссылки на сборку данных.
+/// Initialisation: the SQLite library picks the build for the platform by itself.
+/// Runs on the first use of a type of this assembly, so a reference to the data assembly is enough.
 /// </summary>
 internal static class SqliteInit
 {
@@ -17,9 +17,9 @@ internal static class SqliteInit
 }
 
 /// <summary>
-/// Схема SQLite. Миграции — в массиве <see cref="Steps"/>, по одному шагу на версию.
-/// Новые шаги дописываются в конец; исторический шаг менять нельзя,
-/// уже выполненный на чьей-то базе.
+/// The SQLite schema. Migrations are in the array <see cref="Steps"/>, one step per version.
+/// New steps are added at the end; a step already made must not change,
+/// as it has already run on someone's database.
 /// </summary>
 internal static class Schema
 {
@@ -35,7 +35,7 @@ internal static class Schema
     /// </summary>
     public static readonly string[] Steps =
     [
-        // 1: начальная схема
+        // 1: the initial schema
         """
         CREATE TABLE patients (
             id           INTEGER PRIMARY KEY,
@@ -112,7 +112,7 @@ internal static class Schema
         );
         """,
 
-        // 2: сведения о пациенте/исследовании — для журнальных таблиц
+        // 2: patient/study details, for the log tables
         """
         ALTER TABLE burn_session_studies ADD COLUMN patient_name TEXT NOT NULL DEFAULT '';
         ALTER TABLE burn_session_studies ADD COLUMN study_description TEXT NOT NULL DEFAULT '';

@@ -1,14 +1,14 @@
 namespace DcmBurner.Data;
 
-/// <summary>Исход восстановления рабочей базы при запуске.</summary>
+/// <summary>The outcome of the recovery of the working database at start-up.</summary>
 public enum GuardOutcome
 {
-    /// <summary>База цела, открыта обычным образом.</summary>
+    /// <summary>The database is intact and was opened as usual.</summary>
     Fine,
 
-    /// <summary>База была повреждена, работа продолжена из резервной копии.</summary>
+    /// <summary>The database was damaged; work goes on from the backup.</summary>
     Restored,
 
-    /// <summary>База повреждена, резервной копии нет — начали с чистого листа.</summary>
+    /// <summary>The database is damaged and there is no backup: started from scratch.</summary>
     StartedEmpty
 }

@@ -5,8 +5,8 @@ using System.Text.RegularExpressions;
 namespace DcmBurner.Data;
 
 /// <summary>
-/// Поиск по подстроке или маске. Маска — как в списках обследований: «*» любая последовательность,
-/// «?» один символ; маска должна совпасть со всей строкой.
+/// Search by substring or mask. The mask is as in the study lists: "*" any sequence,
+/// "?" one character; the mask must match the whole string.
 /// </summary>
 internal static class TextMatch
 {
@@ -22,7 +22,7 @@ internal static class TextMatch
         if (string.IsNullOrEmpty(pattern)) return true;
 
         text ??= "";
-        // «^» — разделитель частей имени в DICOM, сравнивается как пробел
+        // "^" separates the parts of a DICOM name and compares as a space
         text = text.Replace('^', ' ');
         // Trimming the mask lets stray spaces around typed text still match; after replacing "^",
         // "IVANOV^PETR" and "IVANOV PETR" compare equal.
@@ -41,7 +41,7 @@ internal static class TextMatch
         {
             // Clearing inside the factory drops every cached mask once more than 500 exist; the
             // next lookups simply rebuild them.
-            if (Cache.Count > 500) Cache.Clear();   // кеш не должен пухнуть
+            if (Cache.Count > 500) Cache.Clear();   // the cache must not grow without bound
             return new Regex("^" + Regex.Escape(p).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
         });

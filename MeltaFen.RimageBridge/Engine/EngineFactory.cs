@@ -13,14 +13,14 @@ namespace MeltaFen.RimageBridge.Engine
     {
         public static JobEngine Create(ILogger log)
         {
-            var conn = RimageConnectionSettings.LoadFromConfig();
-            var work = RimageWorkflowSettings.LoadFromConfig();
+            var connectionSettings = RimageConnectionSettings.LoadFromConfig();
+            var workflowSettings = RimageWorkflowSettings.LoadFromConfig();
             var queues = QueuePaths.LoadFromConfig();
             // A single connection manager and order manager are built per engine and passed in, so
             // every host wires the engine the same way.
-            var conn0 = new RimageConnectionManager(conn, log);
+            var connectionManager = new RimageConnectionManager(connectionSettings, log);
             var orders = new RimageOrderManager();
-            return new JobEngine(conn0, orders, queues, work, conn.ClientId, log);
+            return new JobEngine(connectionManager, orders, queues, workflowSettings, connectionSettings.ClientId, log);
         }
     }
 }

@@ -42,8 +42,8 @@ namespace MeltaFen.RimageBridge.Client.Listeners
             string title = null, device = null, message = null, orderId = null, dialogId = null;
             // DTDs are ignored and no resolver is set, so the alert text cannot pull in external
             // content.
-            var doc = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-            using (var reader = XmlReader.Create(new StringReader(xml), doc))
+            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
+            using (var reader = XmlReader.Create(new StringReader(xml), settings))
             {
                 while (reader.Read())
                 {

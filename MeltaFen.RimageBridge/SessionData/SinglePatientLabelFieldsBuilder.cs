@@ -69,7 +69,7 @@ namespace MeltaFen.RimageBridge.SessionData
                     ("@media", mediaNumber));
 
                 // An empty medium is an error here, unlike the multi-patient builder, because
-                // patientTriples[0] needs at least one row.
+                // distinctPatients[0] needs at least one row.
                 if (studyRows.Rows.Count == 0)
                 {
                     throw new InvalidOperationException(
@@ -77,20 +77,20 @@ namespace MeltaFen.RimageBridge.SessionData
                 }
 
                 // SinglePatient contract: exactly one patient on this medium.
-                var patientTriples = studyRows.Rows.Cast<DataRow>()
+                var distinctPatients = studyRows.Rows.Cast<DataRow>()
                     .Select(r => (PatientID: Convert.ToString(r["PatientID"]) ?? "", PatientName: Convert.ToString(r["PatientName"]) ?? ""))
                     .Distinct()
                     .ToList();
                 // Patients are told apart by the (PatientID, PatientName) pair, so one ID with two
                 // name spellings counts as two patients and throws.
-                if (patientTriples.Count > 1)
+                if (distinctPatients.Count > 1)
                 {
                     throw new InvalidOperationException(
                         $"LabelMode=SinglePatient requires exactly one patient on MediaNumber {mediaNumber}, " +
-                        $"but {patientTriples.Count} distinct patients were found. Use LabelMode=MultiPatient for this medium, " +
+                        $"but {distinctPatients.Count} distinct patients were found. Use LabelMode=MultiPatient for this medium, " +
                         "or supply LabelFields explicitly.");
                 }
-                var (patientId, patientName) = patientTriples[0];
+                var (patientId, patientName) = distinctPatients[0];
 
                 var composition = new SingleMediaComposition
                 {

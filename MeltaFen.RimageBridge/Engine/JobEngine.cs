@@ -44,7 +44,7 @@ namespace MeltaFen.RimageBridge.Engine
         private readonly object _healthLock = new object();
         private System.IO.FileStream _runtimeOwner;
 
-        // §10: bounded concurrency — never more than MaxConcurrentJobs in flight.
+        // Bounded concurrency — never more than MaxConcurrentJobs in flight.
         private readonly object _activeLock = new object();
         private readonly HashSet<string> _active = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly List<Thread> _workers = new List<Thread>();
@@ -150,7 +150,7 @@ namespace MeltaFen.RimageBridge.Engine
                     }
                     catch (Exception ex)
                     {
-                        // Never let one bad job kill the whole loop (§6/§7: errors are reported,
+                        // Never let one bad job kill the whole loop (errors are reported,
                         // not fatal, and not an infinite tight loop).
                         _log.Error("JobEngine: loop operation deferred: " + ex.GetType().Name);
                     }
@@ -162,7 +162,7 @@ namespace MeltaFen.RimageBridge.Engine
             }
             finally
             {
-                // §10: let any worker still running release its own listener before we tear
+                // Let any worker still running release its own listener before we tear
                 // down the shared connection.
                 JoinWorkers(TimeSpan.FromSeconds(20));
                 // Under _healthLock the timer is disposed and _healthActive cleared, so the final
@@ -188,7 +188,7 @@ namespace MeltaFen.RimageBridge.Engine
             {
                 if (token.IsCancellationRequested)
                     break;
-                // §10 bounded concurrency: up to MaxConcurrentJobs jobs run at once, each on its
+                // Bounded concurrency: up to MaxConcurrentJobs jobs run at once, each on its
                 // own worker. Claiming is atomic, so another peer never takes the same request.
                 if (ActiveCount >= _dataSettings.MaxConcurrentJobs)
                     break;

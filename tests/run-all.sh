@@ -35,9 +35,7 @@ done
 # Every test assembly that ran must have left its results.
 [ "$(grep -c '^Test run for ' "$results/console.txt")" -eq ${#trx[@]} ] || broken=1
 
-# --- Rimage bridge tests under Mono (issue 10) ---
-# Run the bridge's tests here and set MONO_PASSED and MONO_FAILED to their counts; set
-# MONO_BROKEN=1 when the run could not run at all.
+# --- Rimage bridge tests under Mono ---
 MONO_PASSED=0
 MONO_FAILED=0
 MONO_BROKEN=0

@@ -9,7 +9,7 @@ using FellowOakDicom;
 
 namespace DcmBurner.Web.Tests;
 
-/// <summary>One test per job of the host (issue 7, jobs 1-8).</summary>
+/// <summary>One test per job of the host.</summary>
 public sealed class JobTests
 {
     private const string Study2 = "1.2.826.0.1.3680043.9.7777.2";

@@ -322,7 +322,7 @@ internal sealed class SettingsWindow : Window
         // ---- Epson
 
         _epsonUnit = page.Text("Publisher unit name", "PublisherName", () => _model.PublisherName, v => _model.PublisherName = v.Trim(),
-            "As shown by the Epson software; empty = the default unit.").Item1;
+            "As shown by the Epson software; empty = the default unit.").Row;
         var job = page.Path("Job folder", "JobFolder", () => _model.JobFolder, v => _model.JobFolder = v.Trim(), false,
             "The folder the publisher software watches for new jobs (for example C:\\PTBurnJobs or C:\\EPSON\\TDBridge\\Orders).");
         page.AddElement(page.Button("Check this folder", () => CheckJobFolder(job.Box.Text)));
@@ -339,19 +339,19 @@ internal sealed class SettingsWindow : Window
         // A stored stacker that is not 2, 3 or 4 shows as 4, so the combo never starts out empty.
         _epsonStacker = page.Combo("Output stacker", "OutputStacker", stackers, () => stackers.Any(s => s.Item2 == _model.OutputStacker) ? _model.OutputStacker : "4",
             v => _model.OutputStacker = v,
-            "Epson: where the finished discs are put (see the picture).", 80).Item1;
+            "Epson: where the finished discs are put (see the picture).", 80).Row;
         _epsonImage = new Image { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/stackers.png")), Width = 100, Height = 100, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(210, 2, 0, 6) };
         page.AddElement(_epsonImage);
 
         // ---- Primera
 
         _primeraBins0 = page.Check("Check discs in the bins", "CheckDiscsInBin", () => _model.CheckDiscsInBin, v => _model.CheckDiscsInBin = v,
-            "At startup: the publisher checks whether there are discs in its bins.").Item1;
+            "At startup: the publisher checks whether there are discs in its bins.").Row;
         // The check box shows the inverse of UseSpecificBins: checked means the publisher chooses
         // the bin itself, and unchecked means the two bin combos below are used.
         var standard = page.Check("Use standard settings", "UseSpecificBins", () => !_model.UseSpecificBins, v => _model.UseSpecificBins = !v,
             "Use only CDs or DVDs: the publisher chooses the bin itself. Off: the bins below are used.");
-        _primeraBins1 = standard.Item1;
+        _primeraBins1 = standard.Row;
         // Any stored value other than 2 shows as the left bin here, while for DVDs any value other
         // than 1 shows as the right bin. With unset values the two bins therefore start out
         // different.
@@ -359,8 +359,8 @@ internal sealed class SettingsWindow : Window
             v => _model.PickCdFrom = v, "To the front kiosk area.", 160);
         var dvdBin = page.Combo("DVDs are picked from", "PickDvdFrom", [("Left Bin", 1), ("Right Bin", 2)], () => _model.PickDvdFrom == 1 ? 1 : 2,
             v => _model.PickDvdFrom = v, "To the front kiosk area.", 160);
-        _primeraBins2 = cdBin.Item1;
-        _primeraBins3 = dvdBin.Item1;
+        _primeraBins2 = cdBin.Row;
+        _primeraBins3 = dvdBin.Row;
         // The two bin combos always point to different bins. Choosing the left bin (index 0) for
         // CDs sets DVDs to 1 - 0 = 1, the right bin, and the other way round. The linking flag
         // stops the second handler from bouncing the change back.
@@ -390,8 +390,8 @@ internal sealed class SettingsWindow : Window
         standard.Box.Checked += (_, _) => SetBinControls();
         standard.Box.Unchecked += (_, _) => SetBinControls();
         SetBinControls();
-        _primeraSpeed1 = page.Number("Burn speed CD", "BurnSpeedCd", () => _model.BurnSpeedCd, v => _model.BurnSpeedCd = v, "0 = automatic", "x").Item1;
-        _primeraSpeed2 = page.Number("Burn speed DVD", "BurnSpeedDvd", () => _model.BurnSpeedDvd, v => _model.BurnSpeedDvd = v, "0 = automatic", "x").Item1;
+        _primeraSpeed1 = page.Number("Burn speed CD", "BurnSpeedCd", () => _model.BurnSpeedCd, v => _model.BurnSpeedCd = v, "0 = automatic", "x").Row;
+        _primeraSpeed2 = page.Number("Burn speed DVD", "BurnSpeedDvd", () => _model.BurnSpeedDvd, v => _model.BurnSpeedDvd = v, "0 = automatic", "x").Row;
         _primeraButtons.Add(page.Button("Check disc bin", () => SendPrimeraCommand(job.Box.Text, PrimeraCommands.CheckDiscBin,
             "The command to check the disc bin was sent to the publisher.")));
         _primeraButtons.Add(page.Button("Clean ink cartridge", () => SendPrimeraCommand(job.Box.Text, PrimeraCommands.CleanCartridges,
@@ -405,18 +405,18 @@ internal sealed class SettingsWindow : Window
 
         _apsPath = page.Path("Location CDsdk.exe", "CdSdkFile", () => _model.CdSdkFile, v => _model.CdSdkFile = v.Trim(), true,
             "Zeus: the PoINT Publisher software that burns the discs. DCMburner passes the jobs to it by itself.",
-            "CDsdk.exe|CDsdk.exe|Programs|*.exe").Item1;
+            "CDsdk.exe|CDsdk.exe|Programs|*.exe").Row;
         _apsSpeed1 = page.Text("Highest speed for CD", "PointSpeedCd", () => _model.PointSpeedCd, v => _model.PointSpeedCd = v.Trim(),
-            "Zeus: Maximum, or a speed as the PoINT software knows it.", 120).Item1;
+            "Zeus: Maximum, or a speed as the PoINT software knows it.", 120).Row;
         _apsSpeed2 = page.Text("Highest speed for DVD", "PointSpeedDvd", () => _model.PointSpeedDvd, v => _model.PointSpeedDvd = v.Trim(),
-            "Zeus: Maximum, or a speed as the PoINT software knows it.", 120).Item1;
+            "Zeus: Maximum, or a speed as the PoINT software knows it.", 120).Row;
         _apsHeading = page.Heading("Zeus labels");
         _apsNote = page.Note("The Zeus prints a label on the disc from a list of the studies on it. These limits keep that list on the label: how many studies, how many characters in all and per field. Studies that do not fit are left off the label (they are still on the disc).");
-        _apsLimits1 = page.Number("Studies on a label", "PointLabelCountStudy", () => _model.PointLabelCountStudy, v => _model.PointLabelCountStudy = v).Item1;
-        _apsLimits2 = page.Number("Characters on a label", "PointLabelCountChar", () => _model.PointLabelCountChar, v => _model.PointLabelCountChar = v).Item1;
-        _apsLimits3 = page.Number("Characters per field", "PointMaxFieldLength", () => _model.PointMaxFieldLength, v => _model.PointMaxFieldLength = v).Item1;
+        _apsLimits1 = page.Number("Studies on a label", "PointLabelCountStudy", () => _model.PointLabelCountStudy, v => _model.PointLabelCountStudy = v).Row;
+        _apsLimits2 = page.Number("Characters on a label", "PointLabelCountChar", () => _model.PointLabelCountChar, v => _model.PointLabelCountChar = v).Row;
+        _apsLimits3 = page.Number("Characters per field", "PointMaxFieldLength", () => _model.PointMaxFieldLength, v => _model.PointMaxFieldLength = v).Row;
         _apsLimits4 = page.Text("Allowed characters", "PointLabelAllowed", () => _model.PointLabelAllowed, v => _model.PointLabelAllowed = v,
-            "Other characters are replaced by a space.", 420).Item1;
+            "Other characters are replaced by a space.", 420).Row;
 
         // ---- Rimage
 
@@ -424,16 +424,16 @@ internal sealed class SettingsWindow : Window
         _rimageNote = page.Note("Rimage discs go through the Rimage bridge (MeltaFen.Rimage.exe), a program that is installed next to the Rimage Software Suite. DCMburner and the bridge meet in the queue folder below: DCMburner puts a job there, the bridge makes the disc with Rimage and writes the state back. The job folder above holds the disc content: the Rimage services must be able to read it, and it holds patient data.");
         var rimage = page.Path("Rimage queue folder", "RimageQueueRoot", () => _model.RimageQueueRoot, v => _model.RimageQueueRoot = v.Trim(), false,
             "The same folder as RimageQueueRoot in the configuration of the bridge. The label templates (.btw) are copied to its Labels folder.");
-        _rimageRoot = rimage.Item1;
+        _rimageRoot = rimage.Row;
         _rimageInstitution = page.Text("Institution on the label", "RimageInstitution", () => _model.RimageInstitution, v => _model.RimageInstitution = v.Trim(),
-            "Rimage: the name printed on the label for several patients (optional).", 300).Item1;
+            "Rimage: the name printed on the label for several patients (optional).", 300).Row;
         _rimageClean = page.Check("Clean up when the program closes", "RimageCleanOnExit", () => _model.RimageCleanOnExit, v => _model.RimageCleanOnExit = v,
-            "Rimage: when DCMburner is closed, everything that belongs to finished jobs is removed: the working folders and the images of the bridge, the job and status files and the staged disc content. Jobs that are still open stay.").Item1;
+            "Rimage: when DCMburner is closed, everything that belongs to finished jobs is removed: the working folders and the images of the bridge, the job and status files and the staged disc content. Jobs that are still open stay.").Row;
         _rimageStart = page.Check("Start the Rimage bridge with DCMburner", "RimageStartBridge", () => _model.RimageStartBridge, v => _model.RimageStartBridge = v,
-            "Rimage: DCMburner starts the bridge by itself when it is not running (and the Windows service of the bridge is not installed). The bridge keeps running when DCMburner is closed. Switch it off when you start the bridge by hand, for example with a simulator.").Item1;
+            "Rimage: DCMburner starts the bridge by itself when it is not running (and the Windows service of the bridge is not installed). The bridge keeps running when DCMburner is closed. Switch it off when you start the bridge by hand, for example with a simulator.").Row;
         _rimageProgram = page.Path("Rimage bridge program", "RimageBridgeProgram", () => _model.RimageBridgeProgram, v => _model.RimageBridgeProgram = v.Trim(), true,
             "The program of the bridge. Empty = the one that comes with DCMburner (MeltaFen.Rimage.exe in the folder rimage-bridge of the program).",
-            "Programs|*.exe|All files|*.*").Item1;
+            "Programs|*.exe|All files|*.*").Row;
         _rimageButtons.Add(page.Button("Prepare the Rimage folders and check the bridge", () => CheckRimage(rimage.Box.Text)));
         foreach (var b in _rimageButtons)
         {
@@ -832,7 +832,7 @@ internal sealed class SettingsWindow : Window
             [("Birth date for one patient, master password for several", false), ("Always the master password", true)],
             () => _model.UseMasterPassword, v => _model.UseMasterPassword = v, null, 390);
         _passwordBox = page.Password("Master password", "EncryptPassword", () => _model.EncryptPassword, v => _model.EncryptPassword = v,
-            "Letters, digits and common symbols (no accents or other scripts). Tell the patient or the receiving doctor this password separately.").Item2;
+            "Letters, digits and common symbols (no accents or other scripts). Tell the patient or the receiving doctor this password separately.").Box;
 
         page.Heading("Unpack program");
         var languages = new[] { ("The language of the program", "") }
@@ -912,7 +912,7 @@ internal sealed class SettingsWindow : Window
         page.Path("Label for several patients", "LabelMultiPatient", () => _cur.LabelMultiPatient, v => _cur.LabelMultiPatient = v.Trim(), true,
             null, "Label files|*.tdd;*.std;*.plf;*.lbl;*.btw|All files|*.*");
         _profileSeparator = page.Text("Field separator in the label data", "PrintSeparator", () => _cur.PrintSeparator, v => _cur.PrintSeparator = v,
-            "Usually , or ;", 50).Item1;
+            "Usually , or ;", 50).Row;
 
         void FillList()
         {
@@ -928,13 +928,13 @@ internal sealed class SettingsWindow : Window
         void ShowProfile()
         {
             title.Text = _cur.Name;
-            ae.Item2.IsEnabled = !IsDefault();
+            ae.Box.IsEnabled = !IsDefault();
             page.RefreshAll();
         }
 
         FillList();
         title.Text = _cur.Name;
-        ae.Item2.IsEnabled = !IsDefault();
+        ae.Box.IsEnabled = !IsDefault();
         UpdatePublisherDependentFields();
         bool switching = false;
         list.SelectionChanged += (_, _) =>
@@ -986,7 +986,7 @@ internal sealed class SettingsWindow : Window
             FillList();
             switching = false;
             ShowProfile();
-            ae.Item2.Focus();
+            ae.Box.Focus();
         };
         delete.Click += (_, _) =>
         {
@@ -1014,7 +1014,7 @@ internal sealed class SettingsWindow : Window
         };
         // When the AE title box loses focus, the list is rebuilt so that its row text shows the
         // new AE title at once.
-        ae.Item2.LostKeyboardFocus += (_, _) =>
+        ae.Box.LostKeyboardFocus += (_, _) =>
         {
             page.Commit();
             switching = true;
@@ -1060,7 +1060,7 @@ internal sealed class SettingsWindow : Window
         page.Number("Restart minute (0-59)", "RestartWindowsMin", () => _model.RestartWindowsMin, v => _model.RestartWindowsMin = v, null, "min");
 
         page.Heading("Colour style");
-        var styles = UiStyles.All.Select(s => (s.Item2, s.Item1)).ToArray();
+        var styles = UiStyles.All.Select(s => (s.Label, s.Id)).ToArray();
         page.Combo("Style", "Style", styles, () => UiStyles.Normalize(_model.Style), v => _model.Style = v,
             "The whole program: toolbar, menus, setup and the browse, search and jobs screens. It is applied as soon as you save.", 260);
 

@@ -32,9 +32,9 @@ internal sealed class SettingsWindow : Window
     private readonly ProfileStore _profileStore;
     private ProfileModel _cur;
     private Image? _epsonImage;
-    private Grid? _apsPath, _apsSpeed1, _apsSpeed2, _profileSeparator, _primeraBins0, _epsonUnit, _epsonStacker,
-        _primeraBins1, _primeraBins2, _primeraBins3, _primeraSpeed1, _primeraSpeed2,
-        _apsLimits1, _apsLimits2, _apsLimits3, _apsLimits4;
+    private Grid? _apsPath, _apsSpeedCd, _apsSpeedDvd, _profileSeparator, _primeraCheckBins, _epsonUnit, _epsonStacker,
+        _primeraStandardBins, _primeraCdBin, _primeraDvdBin, _primeraSpeedCd, _primeraSpeedDvd,
+        _apsLabelStudies, _apsLabelChars, _apsFieldLength, _apsAllowedChars;
     private ComboBox? _publisherBox, _discTypeBox;
     private TextBlock? _apsHeading;
     private Grid? _rimageRoot, _rimageInstitution, _rimageClean, _rimageStart, _rimageProgram;
@@ -345,13 +345,13 @@ internal sealed class SettingsWindow : Window
 
         // ---- Primera
 
-        _primeraBins0 = page.Check("Check discs in the bins", "CheckDiscsInBin", () => _model.CheckDiscsInBin, v => _model.CheckDiscsInBin = v,
+        _primeraCheckBins = page.Check("Check discs in the bins", "CheckDiscsInBin", () => _model.CheckDiscsInBin, v => _model.CheckDiscsInBin = v,
             "At startup: the publisher checks whether there are discs in its bins.").Row;
         // The check box shows the inverse of UseSpecificBins: checked means the publisher chooses
         // the bin itself, and unchecked means the two bin combos below are used.
         var standard = page.Check("Use standard settings", "UseSpecificBins", () => !_model.UseSpecificBins, v => _model.UseSpecificBins = !v,
             "Use only CDs or DVDs: the publisher chooses the bin itself. Off: the bins below are used.");
-        _primeraBins1 = standard.Row;
+        _primeraStandardBins = standard.Row;
         // Any stored value other than 2 shows as the left bin here, while for DVDs any value other
         // than 1 shows as the right bin. With unset values the two bins therefore start out
         // different.
@@ -359,8 +359,8 @@ internal sealed class SettingsWindow : Window
             v => _model.PickCdFrom = v, "To the front kiosk area.", 160);
         var dvdBin = page.Combo("DVDs are picked from", "PickDvdFrom", [("Left Bin", 1), ("Right Bin", 2)], () => _model.PickDvdFrom == 1 ? 1 : 2,
             v => _model.PickDvdFrom = v, "To the front kiosk area.", 160);
-        _primeraBins2 = cdBin.Row;
-        _primeraBins3 = dvdBin.Row;
+        _primeraCdBin = cdBin.Row;
+        _primeraDvdBin = dvdBin.Row;
         // The two bin combos always point to different bins. Choosing the left bin (index 0) for
         // CDs sets DVDs to 1 - 0 = 1, the right bin, and the other way round. The linking flag
         // stops the second handler from bouncing the change back.
@@ -390,8 +390,8 @@ internal sealed class SettingsWindow : Window
         standard.Box.Checked += (_, _) => SetBinControls();
         standard.Box.Unchecked += (_, _) => SetBinControls();
         SetBinControls();
-        _primeraSpeed1 = page.Number("Burn speed CD", "BurnSpeedCd", () => _model.BurnSpeedCd, v => _model.BurnSpeedCd = v, "0 = automatic", "x").Row;
-        _primeraSpeed2 = page.Number("Burn speed DVD", "BurnSpeedDvd", () => _model.BurnSpeedDvd, v => _model.BurnSpeedDvd = v, "0 = automatic", "x").Row;
+        _primeraSpeedCd = page.Number("Burn speed CD", "BurnSpeedCd", () => _model.BurnSpeedCd, v => _model.BurnSpeedCd = v, "0 = automatic", "x").Row;
+        _primeraSpeedDvd = page.Number("Burn speed DVD", "BurnSpeedDvd", () => _model.BurnSpeedDvd, v => _model.BurnSpeedDvd = v, "0 = automatic", "x").Row;
         _primeraButtons.Add(page.Button("Check disc bin", () => SendPrimeraCommand(job.Box.Text, PrimeraCommands.CheckDiscBin,
             "The command to check the disc bin was sent to the publisher.")));
         _primeraButtons.Add(page.Button("Clean ink cartridge", () => SendPrimeraCommand(job.Box.Text, PrimeraCommands.CleanCartridges,
@@ -406,16 +406,16 @@ internal sealed class SettingsWindow : Window
         _apsPath = page.Path("Location CDsdk.exe", "CdSdkFile", () => _model.CdSdkFile, v => _model.CdSdkFile = v.Trim(), true,
             "Zeus: the PoINT Publisher software that burns the discs. DCMburner passes the jobs to it by itself.",
             "CDsdk.exe|CDsdk.exe|Programs|*.exe").Row;
-        _apsSpeed1 = page.Text("Highest speed for CD", "PointSpeedCd", () => _model.PointSpeedCd, v => _model.PointSpeedCd = v.Trim(),
+        _apsSpeedCd = page.Text("Highest speed for CD", "PointSpeedCd", () => _model.PointSpeedCd, v => _model.PointSpeedCd = v.Trim(),
             "Zeus: Maximum, or a speed as the PoINT software knows it.", 120).Row;
-        _apsSpeed2 = page.Text("Highest speed for DVD", "PointSpeedDvd", () => _model.PointSpeedDvd, v => _model.PointSpeedDvd = v.Trim(),
+        _apsSpeedDvd = page.Text("Highest speed for DVD", "PointSpeedDvd", () => _model.PointSpeedDvd, v => _model.PointSpeedDvd = v.Trim(),
             "Zeus: Maximum, or a speed as the PoINT software knows it.", 120).Row;
         _apsHeading = page.Heading("Zeus labels");
         _apsNote = page.Note("The Zeus prints a label on the disc from a list of the studies on it. These limits keep that list on the label: how many studies, how many characters in all and per field. Studies that do not fit are left off the label (they are still on the disc).");
-        _apsLimits1 = page.Number("Studies on a label", "PointLabelCountStudy", () => _model.PointLabelCountStudy, v => _model.PointLabelCountStudy = v).Row;
-        _apsLimits2 = page.Number("Characters on a label", "PointLabelCountChar", () => _model.PointLabelCountChar, v => _model.PointLabelCountChar = v).Row;
-        _apsLimits3 = page.Number("Characters per field", "PointMaxFieldLength", () => _model.PointMaxFieldLength, v => _model.PointMaxFieldLength = v).Row;
-        _apsLimits4 = page.Text("Allowed characters", "PointLabelAllowed", () => _model.PointLabelAllowed, v => _model.PointLabelAllowed = v,
+        _apsLabelStudies = page.Number("Studies on a label", "PointLabelCountStudy", () => _model.PointLabelCountStudy, v => _model.PointLabelCountStudy = v).Row;
+        _apsLabelChars = page.Number("Characters on a label", "PointLabelCountChar", () => _model.PointLabelCountChar, v => _model.PointLabelCountChar = v).Row;
+        _apsFieldLength = page.Number("Characters per field", "PointMaxFieldLength", () => _model.PointMaxFieldLength, v => _model.PointMaxFieldLength = v).Row;
+        _apsAllowedChars = page.Text("Allowed characters", "PointLabelAllowed", () => _model.PointLabelAllowed, v => _model.PointLabelAllowed = v,
             "Other characters are replaced by a space.", 420).Row;
 
         // ---- Rimage
@@ -669,7 +669,7 @@ internal sealed class SettingsWindow : Window
                 heading.Visibility = kind == PublisherKind.Rimage ? Visibility.Visible : Visibility.Collapsed;
             }
         }
-        foreach (var group in new[] { _primeraBins0, _primeraBins1, _primeraBins2, _primeraBins3, _primeraSpeed1, _primeraSpeed2 })
+        foreach (var group in new[] { _primeraCheckBins, _primeraStandardBins, _primeraCdBin, _primeraDvdBin, _primeraSpeedCd, _primeraSpeedDvd })
         {
             SetShown(group, kind == PublisherKind.Primera);
         }
@@ -677,7 +677,7 @@ internal sealed class SettingsWindow : Window
         {
             b.Visibility = kind == PublisherKind.Primera ? Visibility.Visible : Visibility.Collapsed;
         }
-        foreach (var group in new[] { _apsPath, _apsSpeed1, _apsSpeed2 })
+        foreach (var group in new[] { _apsPath, _apsSpeedCd, _apsSpeedDvd })
         {
             SetShown(group, kind == PublisherKind.AllProSolutions);
         }
@@ -686,7 +686,7 @@ internal sealed class SettingsWindow : Window
             _epsonImage.Visibility = kind == PublisherKind.Epson ? Visibility.Visible : Visibility.Collapsed;
         }
         // the Zeus label data limits belong to All Pro only
-        foreach (var group in new[] { _apsLimits1, _apsLimits2, _apsLimits3, _apsLimits4 })
+        foreach (var group in new[] { _apsLabelStudies, _apsLabelChars, _apsFieldLength, _apsAllowedChars })
         {
             SetShown(group, kind == PublisherKind.AllProSolutions);
         }

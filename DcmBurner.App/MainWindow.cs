@@ -93,10 +93,9 @@ internal sealed class MainWindow : Window
         DockPanel.SetDock(_publisherStrip, Dock.Bottom);
         dock.Children.Add(_publisherStrip);
 
-        var body = _body;
-        body.Children.Add(_web);
-        body.Children.Add(_fallback);
-        dock.Children.Add(body);
+        _body.Children.Add(_web);
+        _body.Children.Add(_fallback);
+        dock.Children.Add(_body);
 
         Content = dock;
 

@@ -1,5 +1,3 @@
-#pragma warning disable 0618
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -144,11 +142,11 @@ internal sealed class MainToolBar : ToolBar
         MinWidth = 62, Margin = new Thickness(4, 2, 4, 2),
         Children =
         {
-            (UIElement)(icon ?? new TextBlock
+            icon ?? new TextBlock
             {
                 Text = glyph, FontFamily = IconFont,
                 FontSize = 26, HorizontalAlignment = HorizontalAlignment.Center
-            }),
+            },
             new TextBlock
             {
                 Text = caption, FontSize = 11.5,

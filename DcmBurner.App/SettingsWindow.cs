@@ -590,7 +590,7 @@ internal sealed class SettingsWindow : Window
                 }
             }
             // the suggested label templates and viewer folder (only into the Default profile, so that other profiles stay)
-            if (_profiles.TryGetValue("Default", out var settings))
+            if (_profiles.TryGetValue(ProfileStore.DefaultName, out var settings))
             {
                 // a template that this publisher uses is not replaced; anything else takes the suggestion when
                 // the file is there, and is emptied when it is not - a publisher must not keep the templates of another one
@@ -883,7 +883,7 @@ internal sealed class SettingsWindow : Window
         page.Heading("Settings of the selected profile");
         var title = new TextBlock { FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 4) };
         page.AddElement(title);
-        bool IsDefault() => _cur.Name.Equals("Default", StringComparison.OrdinalIgnoreCase);
+        bool IsDefault() => _cur.Name.Equals(ProfileStore.DefaultName, StringComparison.OrdinalIgnoreCase);
         // The Default profile shows the receiver AE title and never stores its own. The setter
         // ignores edits for it, and the box is disabled below.
         var ae = page.Text("AE title", "ProfileAeTitle", () => IsDefault() ? _scp.AeTitle : _cur.AeTitle, v =>
@@ -919,7 +919,7 @@ internal sealed class SettingsWindow : Window
             list.Items.Clear();
             // The Default profile sorts under the key "", so it is always first; the others follow
             // by name, case-insensitive.
-            foreach (var profile in _profiles.Values.OrderBy(m => m.Name.Equals("Default", StringComparison.OrdinalIgnoreCase) ? "" : m.Name, StringComparer.OrdinalIgnoreCase))
+            foreach (var profile in _profiles.Values.OrderBy(m => m.Name.Equals(ProfileStore.DefaultName, StringComparison.OrdinalIgnoreCase) ? "" : m.Name, StringComparer.OrdinalIgnoreCase))
             {
                 list.Items.Add(new ProfileItem(profile, _scp.AeTitle));
             }
@@ -1745,7 +1745,7 @@ internal sealed class SettingsWindow : Window
             // The Default row shows the receiver AE title, because Default takes it and every AE
             // title that no other profile has. Another profile without an AE title shows "(not
             // set)".
-            var aeText = Profile.Name.Equals("Default", StringComparison.OrdinalIgnoreCase)
+            var aeText = Profile.Name.Equals(ProfileStore.DefaultName, StringComparison.OrdinalIgnoreCase)
                 ? ReceiverAe + " " + T("and all others")
                 : Profile.AeTitle.Trim().Length > 0 ? Profile.AeTitle.Trim() : T("(not set)");
             return $"{Profile.Name}   -   {T("AE title")} {aeText}{(Profile.AutoBurn ? "   -   " + T("burns automatically") : "")}";

@@ -4,12 +4,12 @@ using DcmBurner.Core.Security;
 
 namespace DcmBurner.App;
 
-/// <summary>Das Einstellungsfenster kennt das konkrete Fenster nicht — nur das hier.</summary>
+/// <summary>The settings window does not know the concrete window, only this.</summary>
 internal interface ISettingsHost
 {
     AppPaths Paths { get; }
 
-    /// <summary>Greift das Gespeicherte wirklich ein?</summary>
+    /// <summary>Does what is saved really take effect?</summary>
     bool AppliesLive { get; }
 
     /// <summary>
@@ -18,8 +18,8 @@ internal interface ISettingsHost
     Task ApplyReceiverSettingsAsync();
 
     /// <summary>
-    /// Startet die Web-Oberfläche mit den gespeicherten Einstellungen neu.
-    /// <c>null</c> = läuft, sonst der Grund, warum nicht.
+    /// Restarts the web interface with the saved settings.
+    /// <c>null</c> = running, otherwise the reason why not.
     /// </summary>
     Task<string?> ApplyWebSettingsAsync();
 
@@ -37,7 +37,7 @@ internal interface ISettingsHost
     /// </summary>
     string? StartImport(string folder, bool recursive, bool deleteAfterwards);
     /// <summary>
-    /// Archivgröße in Aufnahmen.
+    /// Archive size in images.
     /// </summary>
     int ArchiveStudies { get; }
     /// <summary>

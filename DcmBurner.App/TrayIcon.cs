@@ -5,7 +5,7 @@ using DcmBurner.Core.Localization;
 namespace DcmBurner.App;
 
 /// <summary>
-/// Taskleisten-Symbol. Schließt man das Fenster nur, läuft der Dienst weiter.
+/// Tray icon. Closing only the window leaves the service running.
 /// </summary>
 internal sealed class TrayIcon : IDisposable
 {

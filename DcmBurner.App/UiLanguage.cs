@@ -10,8 +10,8 @@ using DcmBurner.Core.Localization;
 namespace DcmBurner.App;
 
 /// <summary>
-/// Die Sprache der <b>Programmfenster</b>. Übersetzt wird beim **Laden** — die Ansichten
-/// bleiben unverändert.
+/// The language of the <b>program windows</b>. Translation happens on **load**; the views
+/// stay unchanged.
 /// </summary>
 internal static class UiLanguage
 {
@@ -20,7 +20,7 @@ internal static class UiLanguage
     private static string FilePath =>
         Path.Combine(WebHost.DataFolder, "..", "language.txt");
 
-    /// <summary>Was auf der Platte steht — `""`, wenn nichts gewählt ist.</summary>
+    /// <summary>What is on disk; `""` when nothing is chosen.</summary>
     public static string Chosen
     {
         get
@@ -43,7 +43,7 @@ internal static class UiLanguage
         _hooked = true;
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
             new RoutedEventHandler((s, _) => Walk((Window)s)));
-        // Auch Fenster, die schon geladen sind, bevor wir hier ankamen.
+        // Also windows that were loaded before we got here.
         var retry = new DispatcherTimer(DispatcherPriority.Background)
             { Interval = TimeSpan.FromMilliseconds(250) };
         retry.Tick += (_, _) =>
@@ -56,8 +56,8 @@ internal static class UiLanguage
 
     private static bool Wanted() => Translator.CurrentCode != "en";
 
-    // Der sichtbare Text eines Controls sitzt in seiner **Vorlage** (`ContentPresenter`),
-    // nicht im Control selbst — drunter steigen.
+    // The visible text of a control sits in its **template** (`ContentPresenter`),
+    // not in the control itself: walk down into it.
     private static void Walk(DependencyObject d)
     {
         Translate(d);
@@ -72,8 +72,8 @@ internal static class UiLanguage
                     Walk(co); // wessen sichtbarer Baum ein anderer ist, da besucht er sich selbst
     }
 
-    // Was schon übersetzt ist, merken wir uns: steht noch derselbe Wert da, bleibt er;
-    // hat ihn die Laufzeit geändert, wird er neu übersetzt.
+    // What is translated already is remembered: while the same value stands there, it stays;
+    // where the runtime has changed it, it is translated anew.
     private static readonly ConditionalWeakTable<DependencyObject, Last> Done = new();
 
     private sealed class Last
@@ -133,7 +133,7 @@ internal static class UiLanguage
     }
 
     /// <summary>
-    /// Richtung und Sprache eines Fensters.
+    /// Direction and language of a window.
     /// </summary>
     public static void Prepare(Window w)
     {

@@ -6,8 +6,8 @@ using Microsoft.Web.WebView2.Core;
 namespace DcmBurner.App;
 
 /// <summary>
-/// Die gemeinsame WebView2-Umgebung für beide Fenster. Eigener, beschreibbarer
-/// Datenordner — ohne das liegt der unter C:\Program Files und lässt sich nicht anlegen.
+/// The WebView2 environment shared by both windows. Its own writable data folder: without
+/// it, the folder lies under C:\Program Files and cannot be created.
 /// </summary>
 internal static class WebHost
 {
@@ -18,13 +18,13 @@ internal static class WebHost
     private static Task<CoreWebView2Environment>? _env;
 
     /// <summary>
-    /// Misstraut WebView2 dem **eigenen** Zertifikat, wird es trotzdem zugelassen.
-    /// Nie der Server eines fremden Rechners — nur was `LocalTrust` als unseres erkennt.
+    /// Where WebView2 distrusts our **own** certificate, it is allowed all the same.
+    /// Never the server of another computer: only what `LocalTrust` recognises as ours.
     /// </summary>
     public static void TrustOurCertificate(CoreWebView2ServerCertificateErrorDetectedEventArgs e,
         string tlsFolder)
     {
-        // Vor der Prüfung eine eigene Kopie im Speicher.
+        // A copy of its own in memory before the check.
         try
         {
             using X509Certificate2? cert = e.ServerCertificate is null ? null
@@ -33,7 +33,7 @@ internal static class WebHost
             // other error keeps the browser's default error page.
             if (cert is not null && LocalTrust.IsOurs(cert, tlsFolder))
                 e.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
-            // Nicht unseres: Standardseite — die ehrliche Antwort.
+            // Not ours: the default page, the honest answer.
         }
         catch (Exception e2) when (e2 is System.Security.Cryptography.CryptographicException
                                      or InvalidOperationException) { }
@@ -46,6 +46,6 @@ internal static class WebHost
     public static Task<CoreWebView2Environment> CreateEnvironmentAsync() =>
         _env ??= CoreWebView2Environment.CreateAsync(
             browserExecutableFolder: null, userDataFolder: DataFolder,
-            // Die Sprache der Programmfenster gilt auch für die WebView2-Laufzeit.
+            // The language of the program windows applies to the WebView2 runtime too.
             options: new CoreWebView2EnvironmentOptions { Language = UiLanguage.Code });
 }

@@ -5,14 +5,14 @@ using System.Windows;
 namespace DcmBurner.App;
 
 /// <summary>
-/// Fenstergröße und -lage werden gemerkt — manche werden nicht froh, wenn das
-/// Programm jedesmal wieder fast-Vollbild kommt. Liegt im DATEN-Ordner, gehört also
-/// nicht zum Programm!
+/// The window's size and position are remembered: some users are not happy when the
+/// program comes up almost full-screen every time. Lies in the DATA folder, so it does
+/// not belong to the program!
 /// </summary>
 internal static class WindowPlacement
 {
     /// <summary>
-    /// Die gemerkte Lage — liegt neben den Daten der WebView2-Umgebung.
+    /// The remembered position; lies beside the data of the WebView2 environment.
     /// </summary>
     private static string FilePath => Path.Combine(WebHost.DataFolder, "..", "window.json");
 
@@ -27,9 +27,9 @@ internal static class WindowPlacement
             // Sizes below 300 by 200 count as corrupt and are ignored.
             if (s is null || s.Width < 300 || s.Height < 200) return;
 
-            // Nur, wenn das Fenster noch **sichtbar** auf einem angeschlossenen Monitor landet:
-            // Sonst Fenster außerhalb des Bildschirms — Anwender hielte das Programm
-            // für abgestürzt. Monitor weg → OS-Standardplatzierung statt Bruch.
+            // Only when the window still lands **visibly** on a connected monitor:
+            // otherwise the window is off-screen and the user would think the program
+            // had crashed. Monitor gone → the OS's default placement instead of breakage.
             var virt = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
                                 SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
             var saved = new Rect(s.Left, s.Top, s.Width, s.Height);
@@ -45,7 +45,7 @@ internal static class WindowPlacement
             w.Top = s.Top;
             w.Width = s.Width;
             w.Height = s.Height;
-            // Erst das normale Fenster herstellen, dann (ggf.) maximieren.
+            // Restore the normal window first, then maximise (if need be).
             if (s.Maximized) w.WindowState = WindowState.Maximized;
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
@@ -55,7 +55,7 @@ internal static class WindowPlacement
     {
         try
         {
-            // Im Normalzustand die aktuellen Abmessungen, sonst die zum Wiederherstellen.
+            // In the normal state the current bounds, otherwise those to restore to.
             var r = w.WindowState == WindowState.Normal
                 ? new Rect(w.Left, w.Top, w.Width, w.Height) : w.RestoreBounds;
             // A width under 300 would be rejected by Restore anyway, so it is not written.

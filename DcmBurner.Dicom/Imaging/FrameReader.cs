@@ -67,7 +67,7 @@ public static class FrameReader
         var photometric = pixels.PhotometricInterpretation.Value.Trim().ToUpperInvariant();
         var signed = pixels.PixelRepresentation == PixelRepresentation.Signed;
 
-        (double X, double Y)? spacing = null;
+        (double RowSpacing, double ColumnSpacing)? spacing = null;
         // Spacing is kept only when both values are present.
         if (ds.TryGetValues(DicomTag.PixelSpacing, out double[] mm) && mm.Length >= 2) spacing = (mm[0], mm[1]);
         var raw = pixels.GetFrame(frame).Data;

@@ -236,7 +236,7 @@ public static class FrameReader
         var first = desc[1];
         var lutBits = desc[2];
 
-        byte[] Lut(DicomTag tag) => [.. ds.GetDicomItem<FellowOakDicom.DicomElement>(tag).Buffer.Data];
+        byte[] Lut(DicomTag tag) => [.. ds.GetDicomItem<DicomElement>(tag).Buffer.Data];
         int Entry(byte[] lut, int idx)
         {
             // Indexes below the first mapped value or past the table end take the nearest end

@@ -157,7 +157,7 @@ public static class FrameReader
                 v = (ushort)(v & mask);
                 // Tests the top stored bit, then fills the upper bits so a signed value reads
                 // correctly as a 16-bit two's-complement number.
-                if (signed && Math.Truncate(v / (double)(1 << (stored - 1))) % 2 != 0)
+                if (signed && (v & (1 << (stored - 1))) != 0)
                     v = (ushort)(v | ~mask);
             }
             outBytes[i * 2] = (byte)v;
@@ -180,7 +180,7 @@ public static class FrameReader
                 int v = (outBytes[i] >> shift) & mask;
                 // Sign extension is limited to the byte, so a 4-bit value of 0xF becomes 0xFF,
                 // that is -1.
-                if (signed && Math.Truncate(v / (double)(1 << (stored - 1))) % 2 != 0) v |= ~mask & 0xff;
+                if (signed && (v & (1 << (stored - 1))) != 0) v |= ~mask & 0xff;
                 outBytes[i] = (byte)v;
             }
         }

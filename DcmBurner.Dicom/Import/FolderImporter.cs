@@ -270,7 +270,7 @@ public sealed class FolderImporter
 			dest = Path.Combine(failedFolder, Guid.NewGuid().ToString("N")[..8] + "-" + name);
 		// The note is written after the move, so if the move throws no orphan note is left behind.
 		File.Move(path, dest);
-		// next to the file so the problem stays tracable when reviewing
+		// next to the file so the problem stays traceable when reviewing
 		File.WriteAllText(dest + ".error.txt",
 			$"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\r\nSource: {path}\r\n{error}\r\n", new System.Text.UTF8Encoding(false));
 	}

@@ -728,7 +728,7 @@ public static class WebModule
 
     private static void MapBurn(WebApplication app, WebModuleServices s)
     {
-        var Preparations = new PreparationTasks();
+        var preparations = new PreparationTasks();
         app.MapPost("/api/burn/estimate", async (BurnBody b) =>
         {
             var (request, error) = ToRequest(b);
@@ -773,7 +773,7 @@ public static class WebModule
             {
                 return Error("No publisher is configured.", 409);
             }
-            var job = Preparations.TryStart(coordinator, request);
+            var job = preparations.TryStart(coordinator, request);
             return job is null
                 ? Error("A selection is being prepared already. Wait until it is ready or cancel it.", 409)
                 : Results.Ok(new { id = job.Id });
@@ -781,16 +781,16 @@ public static class WebModule
 
         app.MapGet("/api/burn/progress/{id}", (string id) =>
         {
-            var p = Preparations.Find(id);
+            var p = preparations.Find(id);
             return p is null ? Error("Unknown preparation.", 404) : Results.Ok(p.Snapshot());
         }).RequireAuthorization("operator");
 
-        app.MapGet("/api/burn/running", () => Results.Ok(new { id = Preparations.Running()?.Id }))
+        app.MapGet("/api/burn/running", () => Results.Ok(new { id = preparations.Running()?.Id }))
             .RequireAuthorization("operator");
 
         app.MapPost("/api/burn/cancel/{id}", (string id) =>
         {
-            var p = Preparations.Find(id);
+            var p = preparations.Find(id);
             if (p is null)
             {
                 return Error("Unknown preparation.", 404);

@@ -175,40 +175,40 @@ public static class WebModule
         app.MapPost("/api/login", async (HttpContext ctx, LoginRequest r) =>
         {
             var ip = ctx.Connection.RemoteIpAddress?.ToString() ?? "";
-            var user0 = r.User ?? "";
-            if (s.Throttle.IsBlocked(user0, ip))
+            var userName = r.User ?? "";
+            if (s.Throttle.IsBlocked(userName, ip))
             {
                 return Error("Too many failed attempts. Try again in a few minutes.", 429);
             }
 
             // The service account signs in from this computer only.
-            if (ServiceAccount.IsServiceName(user0))
+            if (ServiceAccount.IsServiceName(userName))
             {
                 var loopback = ctx.Connection.RemoteIpAddress is { } lp && System.Net.IPAddress.IsLoopback(lp);
                 if (!loopback || !ServiceAccount.Validate(r.Password))
                 {
-                    s.Throttle.Failed(user0, ip);
+                    s.Throttle.Failed(userName, ip);
                     return Error("Wrong user name or password.", 401);
                 }
-                s.Throttle.Succeeded(user0, ip);
+                s.Throttle.Succeeded(userName, ip);
                 s.Log?.Invoke("The service user signed in.");
-                var identity0 = new ClaimsIdentity(new[]
+                var serviceIdentity = new ClaimsIdentity(new[]
                 {
                     new Claim(ClaimTypes.Name, "service"),
                     new Claim(ClaimTypes.Role, "admin")
                 }, "Cookies");
-                await ctx.SignInAsync(new ClaimsPrincipal(identity0));
+                await ctx.SignInAsync(new ClaimsPrincipal(serviceIdentity));
                 return Results.Ok(new { user = "service", role = "admin" });
             }
 
-            var user = s.Users.Validate(user0, r.Password);
+            var user = s.Users.Validate(userName, r.Password);
             if (user is null)
             {
-                s.Throttle.Failed(user0, ip);
+                s.Throttle.Failed(userName, ip);
                 return Error("Wrong user name or password.", 401);
             }
 
-            s.Throttle.Succeeded(user0, ip);
+            s.Throttle.Succeeded(userName, ip);
             var identity = new ClaimsIdentity(new[]
             {
                 new Claim(ClaimTypes.Name, user.Name),

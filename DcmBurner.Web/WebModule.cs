@@ -87,12 +87,12 @@ public static class WebModule
         });
 
         // The sessions survive a restart only with persisted keys, under settings.
-        var data = builder.Services.AddDataProtection()
+        var dataProtection = builder.Services.AddDataProtection()
             .SetApplicationName("DCMburner")
             .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(s.Paths.SettingsFolder, "keys")));
         if (OperatingSystem.IsWindows())
         {
-            data.ProtectKeysWithDpapi(protectToLocalMachine: true);
+            dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
         }
 
         builder.Services.AddAuthentication("Cookies").AddCookie(o =>
@@ -692,9 +692,9 @@ public static class WebModule
         }
         catch (NoPixelDataException ex)
         {
-            var stand = onNoPixels?.Invoke();
-            return stand is null ? Error(ex.Message, StatusCodes.Status415UnsupportedMediaType)
-                : new CachedResult(stand);
+            var fallback = onNoPixels?.Invoke();
+            return fallback is null ? Error(ex.Message, StatusCodes.Status415UnsupportedMediaType)
+                : new CachedResult(fallback);
         }
         catch (NotSupportedException ex)
         {

@@ -195,8 +195,8 @@
     const v = new URLSearchParams(location.search).get('view');
     show(v === 'admin' || v === 'users' ? v : null);
     if (isOp()) {
-      const run0 = await api('GET', '/api/burn/running').catch(() => ({}));
-      if (run0 && run0.id) follow(run0.id);
+      const running = await api('GET', '/api/burn/running').catch(() => ({}));
+      if (running && running.id) follow(running.id);
     }
   }
 

@@ -37,7 +37,7 @@ public sealed class WebModuleServices
     /// <summary>TLS-Zertifikate der Anwendung; null, wenn keine vorhanden sind.</summary>
     public TlsCertificates? Tls { get; init; }
 
-    /// <summary>Creates a BurnCoordinator for the given string argument.</summary>
+    /// <summary>Creates a BurnCoordinator for the given source AE title, with the settings of its profile.</summary>
     public required Func<string, BurnCoordinator> Coordinator { get; init; }
 
     /// <summary>Local DICOM AE title.</summary>

@@ -43,7 +43,7 @@ public sealed class WebUserStore
     /// </summary>
     public const int DefaultIterations = 210_000;
 
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new()
+    private static readonly JsonSerializerOptions Json = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,

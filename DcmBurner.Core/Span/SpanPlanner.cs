@@ -104,13 +104,13 @@ public static class SpanPlanner
         for (int i = 0; i < groups.Count; i++)
         {
             // Number and Count are known only now, once every group is closed.
-            var (items2, used, fits) = groups[i];
+            var (discItems, used, fits) = groups[i];
             discs.Add(new DiscPlan
             {
                 Number = i + 1,
                 Count = groups.Count,
                 Media = largest,
-                Items = items2,
+                Items = discItems,
                 UsedBytes = used,
                 CapacityBytes = capacity,
                 Fits = fits

@@ -39,14 +39,14 @@ public sealed class TlsCertificates : IDisposable
         _names = names;
     }
 
-    string Path_(string name) => System.IO.Path.Combine(_folder, name);
-    string CaCert => Path_("ca.crt.pem");
-    string CaKey => Path_("ca.key.pem");
-    string ServerCert => Path_("server.crt.pem");
-    string ServerKey => Path_("server.key.pem");
-    string ServerNames => Path_("server.names.txt");
-    string OwnCert => Path_("own.crt.pem");
-    string OwnKey => Path_("own.key.pem");
+    string FileIn(string name) => System.IO.Path.Combine(_folder, name);
+    string CaCert => FileIn("ca.crt.pem");
+    string CaKey => FileIn("ca.key.pem");
+    string ServerCert => FileIn("server.crt.pem");
+    string ServerKey => FileIn("server.key.pem");
+    string ServerNames => FileIn("server.names.txt");
+    string OwnCert => FileIn("own.crt.pem");
+    string OwnKey => FileIn("own.key.pem");
 
     /// <summary>Whether the connection uses your own certificate.</summary>
     public bool IsOwn => File.Exists(OwnCert) && File.Exists(OwnKey);
@@ -441,9 +441,9 @@ public sealed class TlsCertificates : IDisposable
     // and keeps the key, the certificate is brought back signed
     // ---------------------------------------------------------------------
 
-    string RequestKey => Path_("request.key.pem");
-    string RequestCsr => Path_("request.csr.pem");
-    string RequestNames => Path_("request.names.txt");
+    string RequestKey => FileIn("request.key.pem");
+    string RequestCsr => FileIn("request.csr.pem");
+    string RequestNames => FileIn("request.names.txt");
 
     public bool HasPendingRequest => File.Exists(RequestKey) && File.Exists(RequestCsr);
     public DateTime? PendingRequestDate => HasPendingRequest ? File.GetLastWriteTime(RequestCsr) : null;

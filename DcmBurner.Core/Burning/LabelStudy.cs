@@ -29,10 +29,9 @@ public sealed record LabelStudy(
     {
         // The ordinal order of raw yyyyMMdd and HHmmss strings is chronological order. The
         // formatted dates such as d-m-y are not, so they must not be used as keys.
-        var s = f.SortAscending
+        return f.SortAscending
             ? studies.OrderBy(x => x.SortDate, StringComparer.Ordinal).ThenBy(x => x.RawStudyTime, StringComparer.Ordinal)
             : studies.OrderByDescending(x => x.SortDate, StringComparer.Ordinal).ThenByDescending(x => x.RawStudyTime, StringComparer.Ordinal);
-        return s;
     }
 
     /// <summary>

@@ -133,7 +133,7 @@ public sealed class ProfileStore
         foreach (var n in Names()) colours[n] = Load(n).Color;
         var fallback = colours.TryGetValue(DefaultName, out var c) ? c : "";
         // A null title is treated as "", which never matches, so it gets the default colour.
-        return ae => map.TryGetValue(ae ?? "", out var profile) && colours.TryGetValue(profile, out var cc) ? cc : fallback;
+        return ae => map.TryGetValue(ae ?? "", out var profile) && colours.TryGetValue(profile, out var colour) ? colour : fallback;
     }
 
     // ----- AE titles ----------------------------------------------------------------------------

@@ -33,11 +33,11 @@ public static class RimageLabelFields
         // the label order does not depend on study order.
         var patients = studies.GroupBy(s => s.PatientId).Select(g => g.First()).OrderBy(s => s.PatientId, StringComparer.Ordinal)
             .ToList();
-        var patientSummary = string.Join(", ", patients.Take(10).Select(p => PersonName(p.PatientName)));
+        var patientSummary = string.Join(", ", patients.Take(RimageBridgeClient.MaxPatientSummaryNames).Select(p => PersonName(p.PatientName)));
         // At most ten names are listed; 13 patients give ten names followed by " + 3 more".
-        if (patients.Count > 10)
+        if (patients.Count > RimageBridgeClient.MaxPatientSummaryNames)
         {
-            patientSummary += $" + {patients.Count - 10} more";
+            patientSummary += $" + {patients.Count - RimageBridgeClient.MaxPatientSummaryNames} more";
         }
         // Each study counts once under its combined modality, so a CT/PT study adds to "CT/PT" and
         // not to CT and PT separately.

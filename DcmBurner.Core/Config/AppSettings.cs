@@ -190,7 +190,7 @@ public sealed class AppSettings
             PointLabelCountStudy = _ini.GetInt("Main", "PointLabelCountStudy", 4),
             PointLabelCountChar = _ini.GetInt("Main", "PointLabelCountChar", 700),
             PointMaxFieldLength = _ini.GetInt("Main", "PointMaxFieldLength", 30),
-            PointLabelAllowed = S("PointLabelAllowed", "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789 /:.-_()")
+            PointLabelAllowed = S("PointLabelAllowed", LabelFormat.DefaultPointLabelAllowed)
         };
     }
 
@@ -212,7 +212,7 @@ public sealed class AppSettings
                 DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Series")),
                 DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Image")),
                 DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Select")),
-                string.IsNullOrEmpty(drag) ? "#ff732f" : DcmBurner.Core.Config.PanelColors.Clean(drag));
+                string.IsNullOrEmpty(drag) ? DcmBurner.Core.Config.PanelColors.DefaultDrag : DcmBurner.Core.Config.PanelColors.Clean(drag));
         }
     }
 

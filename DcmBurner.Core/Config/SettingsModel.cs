@@ -54,8 +54,7 @@ public sealed class SettingsModel
     public string DeleteAfterBurnTime { get; set; } = "00:05:00";
     public bool DoNotDeleteBurnSession { get; set; }
 
-    public string CdSdkFile { get; set; } =
-        @"C:\Program Files (x86)\PoINT\PoINT Publisher NG\CDserver\CDsdk.exe";
+    public string CdSdkFile { get; set; } = AppSettings.DefaultCdSdk;
 
     /// <summary>PoINT CD speed name for CD media.</summary>
     public string PointSpeedCd { get; set; } = "Maximum";
@@ -125,7 +124,7 @@ public sealed class SettingsModel
     public string PanelColorSeries { get; set; } = "";
     public string PanelColorImage { get; set; } = "";
     public string PanelColorSelect { get; set; } = "";
-    public string PanelColorDrag { get; set; } = "#ff732f";
+    public string PanelColorDrag { get; set; } = PanelColors.DefaultDrag;
 
     /// <summary>Keep the preview panel hidden.</summary>
     public bool HideImages { get; set; }

@@ -31,7 +31,7 @@ public sealed class AppSettings
         get
         {
             var r = S("RimageQueueRoot");
-            return string.IsNullOrEmpty(r) ? DcmBurner.Core.Publishing.RimageBridgeClient.DefaultRoot : r;
+            return string.IsNullOrEmpty(r) ? RimageBridgeClient.DefaultRoot : r;
         }
     }
 
@@ -207,12 +207,12 @@ public sealed class AppSettings
         {
             var drag = _ini.Get("PanelColor", "Drag");
             return new(
-                DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Patient")),
-                DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Study")),
-                DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Series")),
-                DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Image")),
-                DcmBurner.Core.Config.PanelColors.Clean(_ini.Get("PanelColor", "Select")),
-                string.IsNullOrEmpty(drag) ? DcmBurner.Core.Config.PanelColors.DefaultDrag : DcmBurner.Core.Config.PanelColors.Clean(drag));
+                PanelColors.Clean(_ini.Get("PanelColor", "Patient")),
+                PanelColors.Clean(_ini.Get("PanelColor", "Study")),
+                PanelColors.Clean(_ini.Get("PanelColor", "Series")),
+                PanelColors.Clean(_ini.Get("PanelColor", "Image")),
+                PanelColors.Clean(_ini.Get("PanelColor", "Select")),
+                string.IsNullOrEmpty(drag) ? PanelColors.DefaultDrag : PanelColors.Clean(drag));
         }
     }
 

@@ -376,7 +376,7 @@ public sealed class SettingsModel
         // With no set passed in, the publisher's job writer decides which media are allowed, both
         // for the disc type and for the spanning limit.
         var supported = supportedByPublisher
-            ?? DcmBurner.Core.Publishing.JobWriters.For(Publisher).SupportedMedia.ToHashSet();
+            ?? JobWriters.For(Publisher).SupportedMedia.ToHashSet();
 
         // Only the first failing job folder check is reported; the full-path check uses the
         // trimmed path, while the character check looks at the raw text.

@@ -89,7 +89,7 @@ public sealed class SettingsModel
     public bool NoDicomOnMedia { get; set; }
     public bool AddDcmExtension { get; set; }
 
-    /// <summary>0: YYYYMMDD, 1: DD&lt;sep&gt;MM&lt;sep&gt;YYYY, 2: MM&lt;sep&gt;DD&lt;sep&gt;YYYY.</summary>
+    /// <summary>0: DD&lt;sep&gt;MM&lt;sep&gt;YYYY, 1: YYYY&lt;sep&gt;MM&lt;sep&gt;DD, 2: MM&lt;sep&gt;DD&lt;sep&gt;YYYY.</summary>
     public int DateFormat { get; set; }
     public string DateSeparator { get; set; } = "/";
     public bool SwapName { get; set; }

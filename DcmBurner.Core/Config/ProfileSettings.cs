@@ -3,7 +3,7 @@ namespace DcmBurner.Core.Config;
 public sealed class ProfileSettings
 {
     // profile\<name>\profile.ini [Profile], AETITLE.ini picks the profile
-    public string Name { get; init; } = "Default";
+    public string Name { get; init; } = ProfileStore.DefaultName;
     public string ViewerFolder { get; init; } = "";
     public bool AddDicomDir { get; init; } = true;
     public string PrintSeparator { get; init; } = ",";
@@ -18,8 +18,8 @@ public sealed class ProfileSettings
         var sel = IniFile.Load(Path.Combine(profileRoot, "aetitle.ini"));
         // The sender's AE title is looked up first, then the AETITLE entry in the same section,
         // then Default; an entry set to an empty value is caught on the next line.
-        var name = sel.Get("AETITLE", aeTitle, sel.Get("AETITLE", "AETITLE", "Default"));
-        if (name.Length == 0) name = "Default";
+        var name = sel.Get("AETITLE", aeTitle, sel.Get("AETITLE", "AETITLE", ProfileStore.DefaultName));
+        if (name.Length == 0) name = ProfileStore.DefaultName;
         // The profile name is used directly as a folder under the profile root.
         var dir = Path.Combine(profileRoot, name);
         var ini = IniFile.Load(Path.Combine(dir, "profile.ini"));

@@ -147,10 +147,9 @@ public sealed partial class BurnCoordinator
 
         var options = SpanOptionsFor();
         long imageBytes = images.Sum(i => i.FileSize);
-        long nonImageBytes = DiscBuilder.DirectorySize(_profile.ViewerFolder);
-        // Despite its name, this holds the extra files and the staged unpack tool in bytes, not a
-        // sector count.
-        long sectors = DiscBuilder.DirectorySize(_profile.ExtraFilesFolder) + EncryptToolBytes;
+        long viewerBytes = DiscBuilder.DirectorySize(_profile.ViewerFolder);
+        // The extra files and the staged unpack tool, in bytes.
+        long extraFilesBytes = DiscBuilder.DirectorySize(_profile.ExtraFilesFolder) + EncryptToolBytes;
         // Example: 2000 images with a DICOMDIR come to 16384 + 400 × 2000 = 816384 bytes.
         long dicomDirBytes = _profile.AddDicomDir ? DicomDirBaseBytes + DicomDirBytesPerImage * images.Count : 0;
 
@@ -163,7 +162,7 @@ public sealed partial class BurnCoordinator
 
         // The same parts SpanOptionsFor counts as non-image bytes, plus the per-image DICOMDIR
         // cost and the sector round-up, so this total and the planner start from the same figures.
-        long total = imageBytes + nonImageBytes + sectors + dicomDirBytes + ReserveBytes + roundUp;
+        long total = imageBytes + viewerBytes + extraFilesBytes + dicomDirBytes + ReserveBytes + roundUp;
 
         var warnings = new List<string>();
         var fits = new List<MediumFit>();
@@ -196,7 +195,7 @@ public sealed partial class BurnCoordinator
         return new SizeEstimate(
             images.Select(i => i.PatientId).Distinct().Count(),
             images.Select(i => i.StudyUid).Distinct().Count(),
-            images.Count, imageBytes, nonImageBytes, sectors, dicomDirBytes, ReserveBytes, roundUp, total,
+            images.Count, imageBytes, viewerBytes, extraFilesBytes, dicomDirBytes, ReserveBytes, roundUp, total,
             fits, discs, warnings);
     }
 

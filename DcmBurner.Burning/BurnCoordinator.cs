@@ -906,7 +906,7 @@ public sealed partial class BurnCoordinator
     /// <summary>Brings Rimage jobs' statuses in step with the bridge's tracking folders.</summary>
     private IReadOnlyList<string> RefreshRimage()
     {
-        var removed = new List<string>();
+        var changed = new List<string>();
         var bridge = RimageClient();
 
         foreach (BurnSessionRow session in _store.GetSessions(openOnly: false))
@@ -927,7 +927,7 @@ public sealed partial class BurnCoordinator
                 {
                     DeleteJob(session.SessionId);
                     Log?.Invoke($"[jobs] {session.SessionId}: stopped and removed");
-                    removed.Add(session.SessionId);
+                    changed.Add(session.SessionId);
                     continue;
                 }
             }
@@ -958,9 +958,9 @@ public sealed partial class BurnCoordinator
             }
 
             LogState(session.SessionId, status, job.IsSuccess ? "" : message);
-            removed.Add(session.SessionId);
+            changed.Add(session.SessionId);
         }
-        return removed;
+        return changed;
     }
 
     // ------------------------------ Refresh ------------------------------
@@ -995,7 +995,7 @@ public sealed partial class BurnCoordinator
     /// </summary>
     public IReadOnlyList<string> RefreshStatuses()
     {
-        var removed = new List<string>();
+        var changed = new List<string>();
         if (_writer.Kind == PublisherKind.Rimage)
         {
             IReadOnlyList<string> rimageResult = RefreshRimage();
@@ -1005,7 +1005,7 @@ public sealed partial class BurnCoordinator
 
         string jobFolder = _settings.JobFolder;
         if (jobFolder.Length == 0)
-            return removed;
+            return changed;
 
         foreach (BurnSessionRow session in _store.GetSessions(openOnly: false))
         {
@@ -1020,7 +1020,7 @@ public sealed partial class BurnCoordinator
             {
                 DeleteJob(session.SessionId);
                 Log?.Invoke($"[jobs] {session.SessionId}: stopped and removed");
-                removed.Add(session.SessionId);
+                changed.Add(session.SessionId);
                 continue;
             }
 
@@ -1032,7 +1032,7 @@ public sealed partial class BurnCoordinator
                     continue;
                 // Cannot be null here, because the branch above has already handled a null status.
                 _store.SetSessionStatus(session.SessionId, detected!, CancelMessage, finished: false);
-                removed.Add(session.SessionId);
+                changed.Add(session.SessionId);
                 continue;
             }
 
@@ -1075,12 +1075,12 @@ public sealed partial class BurnCoordinator
                 }
 
                 LogState(session.SessionId, detected, message);
-                removed.Add(session.SessionId);
+                changed.Add(session.SessionId);
             }
         }
 
         CleanRemovedJobs();
-        return removed;
+        return changed;
     }
 
     /// <summary>Asks that a job be tried again; true if there was a failed job to retry.</summary>

@@ -874,15 +874,15 @@ public sealed partial class BurnCoordinator
             return false;
 
         using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(recordPath));
-        JsonElement o = doc.RootElement;
+        JsonElement root = doc.RootElement;
 
-        string Str(string key) => o.TryGetProperty(key, out JsonElement p) && p.ValueKind == JsonValueKind.String
+        string Str(string key) => root.TryGetProperty(key, out JsonElement p) && p.ValueKind == JsonValueKind.String
             ? p.GetString() ?? "" : "";
-        int Num(string key) => o.TryGetProperty(key, out JsonElement p) && p.TryGetInt32(out int v) ? v : 0;
+        int Num(string key) => root.TryGetProperty(key, out JsonElement p) && p.TryGetInt32(out int v) ? v : 0;
 
         var fields = new List<KeyValuePair<string, string>>();
-        if (o.TryGetProperty("LabelFields", out JsonElement f) && f.ValueKind == JsonValueKind.Object)
-            foreach (JsonProperty p in f.EnumerateObject())
+        if (root.TryGetProperty("LabelFields", out JsonElement labelFields) && labelFields.ValueKind == JsonValueKind.Object)
+            foreach (JsonProperty p in labelFields.EnumerateObject())
                 fields.Add(new KeyValuePair<string, string>(p.Name, p.Value.GetString() ?? ""));
 
         bridge.Submit(new RimageJobRequest
@@ -968,18 +968,18 @@ public sealed partial class BurnCoordinator
     /// <summary>
     /// The status a job's signal files in the job folder say it has, or null when there is none.
     /// </summary>
-    public static string? DetectStatus(string jobFolder, string sessionId, JobStatusFiles f)
+    public static string? DetectStatus(string jobFolder, string sessionId, JobStatusFiles files)
     {
         bool Has(string extension) => File.Exists(Path.Combine(jobFolder, sessionId + extension));
 
         // When more than one file is there, the later check wins.
         string? status = null;
-        if (Has(f.Waiting)) status = "Wait";
-        if (Has(f.Preprocessing)) status = "Preprocessing";
-        if (Has(f.InProcess)) status = "In-Process";
-        if (Has(f.Completed)) status = "Completed";
-        if (Has(f.Error)) status = "Error";
-        if (f.Paused != null && Has(f.Paused)) status = "Pausing";
+        if (Has(files.Waiting)) status = "Wait";
+        if (Has(files.Preprocessing)) status = "Preprocessing";
+        if (Has(files.InProcess)) status = "In-Process";
+        if (Has(files.Completed)) status = "Completed";
+        if (Has(files.Error)) status = "Error";
+        if (files.Paused != null && Has(files.Paused)) status = "Pausing";
         return status;
     }
 
@@ -1248,10 +1248,10 @@ public sealed partial class BurnCoordinator
             return false;
 
         // A job whose order is gone from the folder is not held by the publisher.
-        string work = Path.Combine(_settings.JobFolder, sessionId + _writer.OrderExtension);
-        if (!File.Exists(work))
+        string order = Path.Combine(_settings.JobFolder, sessionId + _writer.OrderExtension);
+        if (!File.Exists(order))
             return !Has(files.Preprocessing) && !Has(files.InProcess);
-        return TryTakeOrder(work);
+        return TryTakeOrder(order);
     }
 
     /// <summary>
@@ -1364,12 +1364,12 @@ public sealed partial class BurnCoordinator
             else
             {
                 JobStatusFiles files = _writer.StatusFiles;
-                bool attention = Has(files.Completed) || Has(files.Error);
+                bool finished = Has(files.Completed) || Has(files.Error);
                 bool stillWorking = Has(files.Waiting) || Has(files.Preprocessing) || Has(files.InProcess)
                                     || (files.Paused != null && Has(files.Paused));
                 // A Completed or Error file outranks any leftover Waiting or In-Process file, so
                 // such a job is cleaned.
-                if (!attention && stillWorking)
+                if (!finished && stillWorking)
                     continue;
             }
 

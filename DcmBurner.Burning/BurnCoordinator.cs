@@ -948,9 +948,8 @@ public sealed partial class BurnCoordinator
                 _store.MarkSessionStudiesBurned(session.SessionId);
                 if (_settings.MonthReport)
                     MonthlyReport.Append(_paths, _store, session.SessionId, DateTime.Now);
-                var staged = Path.Combine(_settings.JobFolder, "TempCD", session.SessionId);
                 // The staging folder is spent once the disc has succeeded.
-                DiscBuilder.TryDelete(staged);
+                DiscBuilder.TryDelete(Path.Combine(_settings.JobFolder, "TempCD", session.SessionId));
             }
             else
             {
@@ -1149,15 +1148,15 @@ public sealed partial class BurnCoordinator
         return status switch
         {
             "Completed" => job.BadDiscs == 0 ? ""
-                : BurnCoordinator.JoinParts(
+                : JoinParts(
                     Translator.T("Completed, but {0} disc(s) were rejected.", job.BadDiscs),
                     job.Reasons),
 
-            "Error" => BurnCoordinator.JoinParts(
+            "Error" => JoinParts(
                 job.Reasons.Length > 0 ? job.Reasons : job.Activity,
                 job.BadDiscs > 0 ? Translator.T("{0} disc(s) were rejected.", job.BadDiscs) : ""),
 
-            _ => BurnCoordinator.JoinParts(
+            _ => JoinParts(
                 job.Activity,
                 job.BadDiscs > 0 ? Translator.T("{0} disc(s) were rejected.", job.BadDiscs) : "",
                 errorText),

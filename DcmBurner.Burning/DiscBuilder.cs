@@ -68,17 +68,17 @@ public sealed class DiscBuilder(AppPaths paths)
     /// viewer is named, and viewer.ini. Relative paths work with autorun and with
     /// double clicking the batch file.
     /// </summary>
-    public static void WriteViewerStart(string data, DiscBuilderOptions o)
+    public static void WriteViewerStart(string data, DiscBuilderOptions options)
     {
         // Runs after the viewer and extra files are copied, because detection looks at the files
         // already in the data folder.
-        var exe = FindViewerExe(data, o.ViewerExe);
+        var exe = FindViewerExe(data, options.ViewerExe);
         if (exe is null)
         {
             return; // no viewer copied, nothing to start
         }
 
-        var param = o.ViewerParameter.Trim();
+        var param = options.ViewerParameter.Trim();
         var autorun = Path.Combine(data, "AUTORUN.INF");
         // An AUTORUN.INF that came with the viewer or extra files is kept. viewer.ini below is
         // always overwritten.
@@ -90,7 +90,7 @@ public sealed class DiscBuilder(AppPaths paths)
         }
 
         // Double click start on the disc, written as ASCII.
-        if (o.ViewerExe.Trim().Length > 0)
+        if (options.ViewerExe.Trim().Length > 0)
         {
             var bat = Path.Combine(data, "START_VIEWER.BAT");
             // cd /d to the batch file's own folder makes the relative exe path resolve on any
@@ -137,23 +137,23 @@ public sealed class DiscBuilder(AppPaths paths)
     /// Session folder for one job: StageRoot\sessionId, or TempCD\sessionId in the
     /// jobs folder when no stage root is set.
     /// </summary>
-    public static string SessionFolder(DiscBuilderOptions o, string sessionId)
+    public static string SessionFolder(DiscBuilderOptions options, string sessionId)
     {
-        var root = o.StageRoot;
+        var root = options.StageRoot;
         // A null or empty StageRoot both fall back to TempCD inside the jobs folder.
         return string.IsNullOrEmpty(root)
-            ? Path.Combine(o.JobFolder, "TempCD", sessionId) // inside the jobs folder
+            ? Path.Combine(options.JobFolder, "TempCD", sessionId) // inside the jobs folder
             : Path.Combine(root, sessionId);
     }
 
     public DiscBuildResult Build(
         string sessionId,
         IReadOnlyList<BurnImageRow> images,
-        DiscBuilderOptions o,
+        DiscBuilderOptions options,
         IProgress<(int done, int total)> progress = null,
         CancellationToken ct = default)
     {
-        var session = SessionFolder(o, sessionId);
+        var session = SessionFolder(options, sessionId);
         var data = Path.Combine(session, "data");
         var print = Path.Combine(session, "print");
 
@@ -164,23 +164,23 @@ public sealed class DiscBuilder(AppPaths paths)
 
             // The viewer folder is copied first, so a file with the same name in the extra files
             // folder overwrites it.
-            if (o.ViewerFolder.Length > 0 && Directory.Exists(o.ViewerFolder))
+            if (options.ViewerFolder.Length > 0 && Directory.Exists(options.ViewerFolder))
             {
-                CopyDirectory(o.ViewerFolder, data);
+                CopyDirectory(options.ViewerFolder, data);
             }
-            if (o.ExtraFilesFolder.Length > 0 && Directory.Exists(o.ExtraFilesFolder))
+            if (options.ExtraFilesFolder.Length > 0 && Directory.Exists(options.ExtraFilesFolder))
             {
-                CopyDirectory(o.ExtraFilesFolder, data);
+                CopyDirectory(options.ExtraFilesFolder, data);
             }
 
-            WriteViewerStart(data, o);
+            WriteViewerStart(data, options);
 
             var entries = new List<(string path, string relative)>();
             long bytes = 0;
 
             // When NoDicomOnMedia is set, the disc gets only the viewer and extra files, and the
             // result reports 0 images and 0 bytes.
-            if (!o.NoDicomOnMedia)
+            if (!options.NoDicomOnMedia)
             {
                 var dicom = Path.Combine(data, DicomFolderName);
                 Directory.CreateDirectory(dicom);
@@ -229,18 +229,18 @@ public sealed class DiscBuilder(AppPaths paths)
                         $"PAT{patient}",
                         $"STUDY{study}",
                         $"SERIES{series}",
-                        $"IM{counter}") + (o.AddDcmExtension ? ".DCM" : "");
+                        $"IM{counter}") + (options.AddDcmExtension ? ".DCM" : "");
                     var target = Path.Combine(data, relative.Replace('\\', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
 
                     var source = Path.Combine(paths.ImagesFolder, img.RelativeFile);
                     // Anonymization takes precedence, so ReplacePatientName has no effect when an
                     // anonymizer is set.
-                    if (o.Anonymizer is not null)
+                    if (options.Anonymizer is not null)
                     {
-                        o.Anonymizer.Write(source, target);
+                        options.Anonymizer.Write(source, target);
                     }
-                    else if (o.ReplacePatientName is { } forJob)
+                    else if (options.ReplacePatientName is { } forJob)
                     {
                         WriteWithPatientName(source, target, forJob);
                     }
@@ -255,7 +255,7 @@ public sealed class DiscBuilder(AppPaths paths)
                     progress?.Report((++done, images.Count));
                 }
 
-                if (o.AddDicomDir)
+                if (options.AddDicomDir)
                 {
                     WriteDicomDir(Path.Combine(data, "DICOMDIR"), entries, sessionId, ct);
                 }

@@ -34,8 +34,8 @@ public static class MonthlyReport
         lock (FileLock)
         {
             // An existing but empty file also gets the header.
-            var write_header = !File.Exists(file) || new FileInfo(file).Length == 0;
-            File.AppendAllText(file, (write_header ? string.Join(",", Columns) + "\r\n" : "") + Line(row) + "\r\n");
+            var writeHeader = !File.Exists(file) || new FileInfo(file).Length == 0;
+            File.AppendAllText(file, (writeHeader ? string.Join(",", Columns) + "\r\n" : "") + Line(row) + "\r\n");
         }
         return file;
     }

@@ -1,6 +1,5 @@
 using System.Numerics;
 using FellowOakDicom;
-using FellowOakDicom.IO.Writer;
 
 namespace DcmBurner.Burning;
 
@@ -19,14 +18,14 @@ public sealed class DicomDeidentifier
         DicomTag.ReferencedSOPInstanceUID,
         DicomTag.ReferencedFrameOfReferenceUID,
         DicomTag.SynchronizationFrameOfReferenceUID,
-        new DicomTag(0x3006, 0x00C2),
+        DicomTag.RelatedFrameOfReferenceUID,
     };
 
     private static readonly DicomTag[] Removed =
     {
         DicomTag.PatientBirthDate,
         DicomTag.PatientBirthTime,
-        new DicomTag(0x0010, 0x1000),
+        DicomTag.OtherPatientIDs,
         DicomTag.OtherPatientNames,
         DicomTag.OtherPatientIDsSequence,
         DicomTag.PatientBirthName,
@@ -35,7 +34,7 @@ public sealed class DicomDeidentifier
         DicomTag.PatientTelephoneNumbers,
         DicomTag.PatientComments,
         DicomTag.MilitaryRank,
-        new DicomTag(0x0010, 0x2160),
+        DicomTag.EthnicGroup,
         DicomTag.PatientReligiousPreference,
         DicomTag.ResponsiblePerson,
         DicomTag.ResponsibleOrganization,

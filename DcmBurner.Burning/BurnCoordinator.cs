@@ -362,10 +362,10 @@ public sealed partial class BurnCoordinator
     {
         try
         {
-            return new System.IO.DriveInfo(System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(folder))!)
+            return new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder))!)
                    .AvailableFreeSpace;
         }
-        catch (Exception ex) when (ex is System.IO.IOException or ArgumentException
+        catch (Exception ex) when (ex is IOException or ArgumentException
                                           or UnauthorizedAccessException or NotSupportedException)
         {
             return null;

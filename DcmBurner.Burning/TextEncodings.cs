@@ -23,7 +23,7 @@ public static class TextEncodings
 
         // Registering the code pages provider again on each call does no harm, and it has to
         // happen before GetEncoding(1252), which otherwise throws on .NET Core.
-        Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         return Encoding.GetEncoding(
             1252,
             EncoderFallback.ReplacementFallback,

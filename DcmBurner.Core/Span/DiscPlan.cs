@@ -2,14 +2,14 @@ using DcmBurner.Core.Media;
 
 namespace DcmBurner.Core.Span;
 
-/// <summary>Eine Einheit für die Verteilung mit Kennung und Größe in Bytes.</summary>
+/// <summary>One unit to distribute, with its id and size in bytes.</summary>
 public sealed record SpanItem(string Id, long SizeBytes);
 
-/// <summary>Gemeinsame Planungsvorgaben. <see cref="OnlyThisMedia"/> erzwingt ein einziges Medium für alle Scheiben.</summary>
+/// <summary>Shared planning settings. <see cref="OnlyThisMedia"/> forces one medium for all discs.</summary>
 public sealed class SpanOptions
 {
     public MediaType BaseMedia { get; init; }
-    /// <summary>Nur dieses Medium für alle Scheiben.</summary>
+    /// <summary>Only this medium for all discs.</summary>
     public bool OnlyThisMedia { get; init; }
     public MediaType MaxAutoMedia { get; init; } = MediaType.DVD;
     public bool DowngradeLastDisc { get; init; } = true;
@@ -42,7 +42,7 @@ public sealed class SpanOptions
 }
 
 /// <summary>
-/// Ein geplanter Datenträger (Scheibe); <see cref="Media"/> kann pro Scheibe verschieden sein.
+/// A planned disc; <see cref="Media"/> may differ from disc to disc.
 /// </summary>
 public sealed class DiscPlan
 {
@@ -64,7 +64,7 @@ public sealed class DiscPlan
     public string Label => Count <= 1 ? Media.DisplayName() : $"{Media.DisplayName()} {Number}/{Count}";
 }
 
-/// <summary>Ergebnis der Verteilung</summary>
+/// <summary>The result of the distribution</summary>
 public sealed class SpanPlan
 {
     public required IReadOnlyList<DiscPlan> Discs { get; init; }

@@ -18,6 +18,6 @@ public sealed record StudyDetail(string StudyUid, string? PatientId, string? Pat
                                  string? StudyId, string? StudyDate, string? StudyTime,
                                  string? Description, string? AccessionNumber,
                                  string? ReferringPhysician, string? Modalities,
-                                 // Freie Felder 1–5
+                                 // Free fields 1–5
                                  string? Free1, string? Free2, string? Free3,
                                  string? Free4, string? Free5);

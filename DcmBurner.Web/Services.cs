@@ -34,7 +34,7 @@ public sealed class WebModuleServices
 
     public required WebUserStore Users { get; init; }
 
-    /// <summary>TLS-Zertifikate der Anwendung; null, wenn keine vorhanden sind.</summary>
+    /// <summary>The application's TLS certificates; null when there are none.</summary>
     public TlsCertificates? Tls { get; init; }
 
     /// <summary>Creates a BurnCoordinator for the given source AE title, with the settings of its profile.</summary>
@@ -43,32 +43,32 @@ public sealed class WebModuleServices
     /// <summary>Local DICOM AE title.</summary>
     public required Func<string> LocalAe { get; init; }
 
-    /// <summary>META-Filter-Profilfarben aus der Konfiguration; null → Standardfarben.</summary>
+    /// <summary>The profiles' colours by source AE, from the settings; null → no colours.</summary>
     public Func<Func<string,string>>? ProfileColors { get; init; }
 
-    /// <summary>Login-Token für die lokale Anmeldung; null, wenn nicht aktiv.</summary>
+    /// <summary>Login token for the local sign-in; null when it is not active.</summary>
     public string? LocalLoginToken { get; init; }
 
-    /// <summary>Verbleibende Demo-Minuten; null, wenn der Demo-Modus nicht aktiv ist.</summary>
+    /// <summary>Demo minutes left; null when demo mode is not active.</summary>
     public Func<int?>? DemoMinutesLeft { get; init; } = null;
 
-    /// <summary>Panel-/Toast-Farben der Anwendung (Konfiguration .panelColors); null → Standardfarben.</summary>
+    /// <summary>The application's panel and toast colours (setting .panelColors); null → the default colours.</summary>
     public Func<DcmBurner.Core.Config.PanelColors>? PanelColors { get; init; }
 
-    /// <summary>CSS-Variablenblock der Oberfläche aus der Konfiguration; null → kein Block.</summary>
+    /// <summary>The interface's block of CSS variables, from the settings; null → no block.</summary>
     public Func<string>? Style { get; init; }
 
-    /// <summary>Globaler „Bilder ausblenden"-Schalter.</summary>
+    /// <summary>The global "hide images" switch.</summary>
     public Func<bool>? HideImages { get; init; }
 
-    /// <summary>Löscht die übergebenen Studien; liefert die Zahl tatsächlich gelöschter Studien.
-    /// Null → das Löschen per Web nicht möglich.</summary>
+    /// <summary>Deletes the given studies; returns the count of studies really deleted.
+    /// Null → deleting from the web is not possible.</summary>
     public Func<IEnumerable<string>, int>? RemoveStudies { get; init; }
 
-    /// <summary>Protokolliert eine Nachricht im Anwendungsprotokoll.</summary>
+    /// <summary>Writes a message to the application log.</summary>
     public Action<string>? Log { get; init; }
 
-    /// <summary>Passwort-Bruteforce-Schutz des Anmeldeformulars.</summary>
+    /// <summary>The login form's protection against password guessing.</summary>
     public LoginThrottle Throttle { get; init; } = new(5);
 
     public string Version { get; init; } = "";

@@ -717,7 +717,7 @@
           await api('POST', `/api/jobs/${enc(j.sessionId)}/retry`);
           note(t('The job is tried again.'));
           await load();
-        }) : null, j.finished ? null : button('Remove', () => removeJob(j), 'danger')] : null]
+        }) : null, button('Remove', () => removeJob(j), 'danger')] : null]
       ], js, { cls: j => j.finished ? 'done' : '' }));
       retrievalList(rets, rs);
       put(imps, table([
